@@ -1,0 +1,43 @@
+using NetTopologySuite.Geometries;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace ALDENO.DataProviders.Models
+{
+    /// <summary>
+    /// Represents a private message between players.
+    /// </summary>
+    [Table("PrivateMessages")]
+    public class PrivateMessagesModel
+    {
+        [Key]
+        public int Id { get; set; }
+
+        public int SenderId { get; set; }
+        /// <summary>
+        /// Defaults to a new empty PlayerModel, so it is never null. When not loaded it is a blank
+        /// placeholder with Id 0.
+        /// </summary>
+        public PlayerModel Sender { get; set; } = new();
+
+        public int RecipientId { get; set; }
+        public PlayerModel? Recipient { get; set; }
+
+        /// <summary>
+        /// Gets or sets the message text
+        /// </summary>
+        public string Content { get; set; } = string.Empty;
+
+        public DateTime SentAt { get; set; }
+
+        public bool IsRead { get; set; }
+
+        public Point? Location { get; set; }
+
+        /// <summary>
+        /// Not stored; false on every loaded row until code in this assembly sets it.
+        /// </summary>
+        [NotMapped]
+        public bool IsLastMessage { get; internal set; }
+    }
+}

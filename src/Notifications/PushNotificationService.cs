@@ -1,0 +1,51 @@
+using System.Threading;
+using System.Threading.Tasks;
+using ALDENO.DataProviders.Models;
+using ALDENO.Extensions;
+using ALDENO.PushNotifications;
+
+namespace ALDENO.Notifications;
+
+/// <summary>
+/// Push-based INotificationService. All delivery goes through IFcmNotificationService.
+/// </summary>
+public class PushNotificationService : INotificationService
+{
+    private readonly IFcmNotificationService fcmNotificationService;
+
+    public PushNotificationService(IFcmNotificationService _fcmNotificationService)
+    {
+        fcmNotificationService = _fcmNotificationService;
+    }
+
+    public async Task NotifyInactivePlayerAsync(HandModel hand, bool isWarning, CancellationToken cancellationToken)
+    {
+        var translation = hand.Player.GetTranslation();
+
+        // In the warning, the body depends on the hand type. In the final notice, the title
+        // depends on it instead. Player1 gets the plain text and every other hand type gets the
+        // WeakHand variant.
+        if (isWarning)
+        {
+            await fcmNotificationService.SendInactiveNotificationAsync(
+                hand.Player,
+                title: translation.Push_InactiveWarning_Title,
+                text: hand.HandType == HandType.Player1 ? translation.Push_InactiveWarning_Body : translation.Push_InactiveWarning_Body_WeakHand,
+                cancellationToken);
+
+            return;
+        }
+
+        await fcmNotificationService.SendInactiveNotificationAsync(
+            hand.Player,
+            title: hand.HandType == HandType.Player1 ? translation.Push_InactiveNotification_Title : translation.Push_InactiveNotification_Title_WeakHand,
+            text: translation.Push_InactiveNotification_Body,
+            cancellationToken);
+    }
+
+    public async Task NotifySendMessage(PrivateMessagesModel message, CancellationToken cancellationToken)
+    {
+        // Title and text are left null so the FCM service builds them in the recipient's language.
+        await fcmNotificationService.SendNewMessageNotificationAsync(message, cancellationToken: cancellationToken);
+    }
+}
