@@ -115,7 +115,7 @@ public abstract class ActionsBase : IAldenoAction, IAsyncDisposable
         }
 
         // Loads all allowed chats on every call and matches by Telegram chat id.
-        var allowed = (await chatService.GetAllowedChatsAsync(validateWithChatSettings: true)).Any(s => s.TelegramChatId == chat.Id);
+        var allowed = (await chatService.GetAllowedChatsAsync(useCache: true)).Any(s => s.TelegramChatId == chat.Id);
 
         if (!allowed)
         {

@@ -6,6 +6,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 
 using ALDENO.Commands.Models;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -24,6 +25,15 @@ public class BroadcastAction : ActionsBase
     private readonly ITelegramBotClient botClient;
     private readonly IChatService chatService;
     private readonly Dialog dialog;
+
+    public BroadcastAction(ILogger<BroadcastAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient, IChatService chatService, Dialog dialog)
+        : base(logger, database, botSettings)
+    {
+        this.logger = logger;
+        this.botClient = botClient;
+        this.chatService = chatService;
+        this.dialog = dialog;
+    }
 
     public const string BROADCAST_CONFIRMED = "BroadcastConfirmed";
     public const string CHANGE_LANGUAGE = "ChangeLanguage";
@@ -155,7 +165,7 @@ public class BroadcastAction : ActionsBase
         // The dialog is completed before any group message is sent.
         await dialog.CompleteAsync(ids, message.Id, command, player.Id);
 
-        var settings = await chatService.GetAllowedChatsAsync(byAction: true);
+        var settings = await chatService.GetAllowedChatsAsync(useCache: true);
 
         if (command.LanguageCode.HasValue)
         {

@@ -5,6 +5,7 @@ using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -56,6 +57,18 @@ public class ChatSettingsAction : ActionsBase
     private IGeocoding _geocoding;
     private Dialog _dialogService;
 
+    public ChatSettingsAction(ILogger<ChatSettingsAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient,
+        IPlayerService playerService, IChatService chatService, IGeocoding geocoding, Dialog dialogService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _botClient = botClient;
+        _playerService = playerService;
+        _chatService = chatService;
+        _geocoding = geocoding;
+        _dialogService = dialogService;
+    }
+
     /// <summary>
     /// Registers the group, replies with the link confirmation, and records default bot admins. It
     /// then warns if the group is smaller than the configured minimum and always ends with the
@@ -74,8 +87,8 @@ public class ChatSettingsAction : ActionsBase
         }
 
         var telegramChatId = message.Chat.Id;
-        await _chatService.AddChatAsync(telegramChatId, chat.Title, chatUrl: chat.GetChatUrl());
-        var admins = await _botClient.GetChatAdministrators(telegramChatId, cancellationToken);
+        await _chatService.AddChatAsync(telegramChatId, chat.Title, chatLink: chat.GetChatUrl());
+        var admins = await _botClient.GetChatAdministrators(telegramChatId, cancellationToken: cancellationToken);
         string chatLink = message.Chat.CreateChatLink();
         await _botClient.RespondInChat(message, string.Format(translation.Chat_bot_successfully_linked, chatLink, $"@{BotName}"), null, cancellationToken);
         await AddDefaultAdminsAsync(telegramChatId, admins, player, cancellationToken);
@@ -144,7 +157,7 @@ public class ChatSettingsAction : ActionsBase
         // when the bot joins as a new member.
         if (message.Type == MessageType.NewChatMembers)
         {
-            var admins = await _botClient.GetChatAdministrators(chatId, cancellationToken);
+            var admins = await _botClient.GetChatAdministrators(chatId, cancellationToken: cancellationToken);
             foreach (var admin in admins)
             {
                 await SafeRespondPersonalMessage(_botClient, _botSettings.Configuration.SuperAdmin, $"{admin.User.ToUserLink()}, {admin.Status}", cancellationToken);
@@ -213,7 +226,7 @@ public class ChatSettingsAction : ActionsBase
         var translation = Translation();
         // Only chats where this player is a bot admin are listed; the ChatModel.Id in each button
         // is the internal id, not the Telegram chat id.
-        var chats = await _chatService.GetAllowedChatsAsync(chatAdminId: admin.Id);
+        var chats = await _chatService.GetAllowedChatsAsync(adminId: admin.Id);
 
         if (chats.Count == 0)
         {
@@ -332,7 +345,7 @@ public class ChatSettingsAction : ActionsBase
             return;
         }
 
-        var admins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken);
+        var admins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken: cancellationToken);
         await ShowChatAdminsInternalAsync(callbackQuery, admin, admins, settings, cancellationToken);
     }
 
@@ -355,7 +368,7 @@ public class ChatSettingsAction : ActionsBase
         await _chatService.AddChatAdministratorAsync(settings.TelegramChatId, playerId);
         // The settings are re-read so the rebuilt keyboard shows the admin that was just added.
         settings = await _chatService.GetChatInfoAsync(settings.TelegramChatId);
-        var admins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken);
+        var admins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken: cancellationToken);
         await ShowChatAdminsInternalAsync(callbackQuery, admin, admins, settings, cancellationToken);
     }
 
@@ -375,7 +388,7 @@ public class ChatSettingsAction : ActionsBase
         }
 
         var member = await _playerService.GetPlayerAsync(playerId, cancellationToken: cancellationToken);
-        var chatAdmins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken);
+        var chatAdmins = await _botClient.GetChatAdministrators(settings.TelegramChatId, cancellationToken: cancellationToken);
         // The Telegram chat creator may not be removed from the bot admins. Even if removed,
         // AddChatOwnerIfMissingAsync would add them back the next time the list is shown.
         if (chatAdmins.Any(a => a.Status == ChatMemberStatus.Creator && a.User.Id == member.TelegramUserId))
@@ -657,7 +670,7 @@ public class ChatSettingsAction : ActionsBase
         List<InlineKeyboardButton[]> buttons = new(admins.Length + 2);
         foreach (var admin in settings.Admins)
         {
-            string telegramName = Translation().IconSettingsPassed + " " + admin.ToString(hideLink: true);
+            string telegramName = Translation().IconSettingsPassed + " " + admin.ToString(hideTelegramUserId: true);
             buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetRemoveAdminLink(chat, admin) }]);
         }
 
@@ -670,7 +683,7 @@ public class ChatSettingsAction : ActionsBase
                 // A player record is created on demand so that the add button can carry an
                 // internal player id.
                 var member = await admin.User.GetOrCreatePlayerAsync(_database, chat.TelegramChatId, cancellationToken);
-                string telegramName = Translation().IconSettingsFailed + " " + member.ToString(hideLink: true);
+                string telegramName = Translation().IconSettingsFailed + " " + member.ToString(hideTelegramUserId: true);
                 buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetAddAdminLink(chat, member) }]);
             }
         }
@@ -706,7 +719,7 @@ public class ChatSettingsAction : ActionsBase
             return null;
         }
 
-        var chats = await _chatService.GetAllowedChatsAsync(chatAdminId: admin.Id);
+        var chats = await _chatService.GetAllowedChatsAsync(adminId: admin.Id);
         return chats.FirstOrDefault(s => s.Id == chatId);
     }
 
@@ -896,7 +909,7 @@ public class ChatSettingsAction : ActionsBase
         ArgumentNullException.ThrowIfNull(model.ChatId, nameof(model.ChatId));
         AddDeferred(_botClient.TryRemoveMessage(_logger, message, cancellationToken));
 
-        var chat = await _chatService.GetChatInfoAsync(chatId: model.ChatId)
+        var chat = await _chatService.GetChatInfoAsync(null, chatId: model.ChatId)
             ?? throw new ChatNotFoundException(model.ChatId.Value);
 
         var translation = Translation();

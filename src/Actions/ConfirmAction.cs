@@ -5,6 +5,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
@@ -29,8 +30,10 @@ public class ConfirmAction(
     GameMessageGenerator gameMessageGenerator,
     IRatingCalculator ratingCalculator,
     IDiscardAction discardAction,
-    IFcmNotificationService fcmNotificationService)
-    : ActionsBase(logger, botClient), IConfirmAction
+    IFcmNotificationService fcmNotificationService,
+    IDbService database,
+    BotSettings botSettings)
+    : ActionsBase(logger, database, botSettings), IConfirmAction
 {
     private readonly ILogger<ConfirmAction> _logger = logger;
     private readonly ITelegramBotClient _botClient = botClient;
@@ -133,7 +136,7 @@ public class ConfirmAction(
                                 true,
                                 cancellationToken: cancellationToken));
 
-                            var msg = _gameMessageGenerator.ConfirmationExpired(game, game.GetCultureInfo(chatLanguage));
+                            var msg = _gameMessageGenerator.ConfirmationExpired(game, CultureInfoHelper.GetCultureInfo(game, chatLanguage));
 
                             AddDeferred(_botClient.SafeEditMessageText(
                                     _logger,
@@ -144,7 +147,7 @@ public class ConfirmAction(
                                     replyMarkup: null,
                                     cancellationToken: cancellationToken));
 
-                            foreach (var hand in game.PlayerHands)
+                            foreach (var hand in new[] { game.PlayerHand1, game.PlayerHand2 })
                             {
                                 msg = _gameMessageGenerator.ConfirmationExpired(game, hand.GetCultureInfo());
 
@@ -255,7 +258,7 @@ public class ConfirmAction(
         {
             _logger.LogInformation($"Game {game} has been confirmed by one of players.");
 
-            ProcessPartiallyConfirmedGame(game, chatLanguage, cancellationToken);
+            ProcessPartiallyConfirmedGame(confirmedGame, chatLanguage, cancellationToken);
         }
 
         return confirmedGame;
@@ -267,7 +270,7 @@ public class ConfirmAction(
         // the group message is left as it is.
         if (game.Chat != null && game.TelegramMessageId != null)
         {
-            var msg = _gameMessageGenerator.Confirmation(game, culture: null, chatLanguage, out var confirmGameMarkup);
+            var msg = _gameMessageGenerator.Confirmation(game, cultureInfo: null, chatLanguage, out var confirmGameMarkup);
 
             AddDeferred(_botClient.SafeEditMessageText(
                _logger,
@@ -320,11 +323,11 @@ public class ConfirmAction(
             // below.
             if (game.TelegramMessageId == null)
             {
-                var msg = _gameMessageGenerator.NewConfirmedGame(game, game.GetCultureInfo(chatLanguage));
+                var msg = _gameMessageGenerator.NewConfirmedGame(game, CultureInfoHelper.GetCultureInfo(game, chatLanguage));
 
                 try
                 {
-                    var m = await _botClient.RespondInChat(game.Chat.TelegramChatId, game.TelegramTopicId, msg, replyParameters: null, cancellationToken);
+                    var m = await _botClient.RespondInChat(game.Chat.TelegramChatId, game.TelegramTopicId, msg, forceReplyTemplate: null, cancellationToken);
                     await _gameRepository.UpdateGameMessageIdAsync(game.Id, m.Id);
                 }
                 catch (Exception ex)
@@ -334,7 +337,7 @@ public class ConfirmAction(
             }
             else if (game.TelegramMessageId != null)
             {
-                var msg = _gameMessageGenerator.NewConfirmedGame(game, game.GetCultureInfo(chatLanguage));
+                var msg = _gameMessageGenerator.NewConfirmedGame(game, CultureInfoHelper.GetCultureInfo(game, chatLanguage));
                 AddDeferred(_botClient.SafeEditMessageText(
                     _logger,
                     chatId: game.Chat.TelegramChatId,
@@ -378,7 +381,7 @@ public class ConfirmAction(
 
         var msg = _gameMessageGenerator.QualificationCongrats(player, chatLanguage);
 
-        AddDeferred(_botClient.RespondInChat(chatId.Value, topicId, msg, replyParameters: null, cancellationToken));
+        AddDeferred(_botClient.RespondInChat(chatId.Value, topicId, msg, forceReplyTemplate: null, cancellationToken));
     }
 
     private void SendConfirmationPMtoOpponent(GameModel game, int fromId, string chatLanguage, CancellationToken cancellationToken)
@@ -391,7 +394,7 @@ public class ConfirmAction(
         AddDeferred(SafeRespondPersonalMessage(
             _botClient,
             to,
-            string.Format(Translation(to.GetCultureInfo(chatLanguage)).Player_confirmed_match, from.ToHistoryLink(BotName, isHtml: true)),
+            string.Format(Translation(to.GetCultureInfo(chatLanguage)).Player_confirmed_match, from.ToHistoryLink(BotName)),
             cancellationToken));
     }
 
@@ -538,7 +541,7 @@ public class ConfirmAction(
 
                             // In the batch path, one text in the chat culture goes to both
                             // players, unlike the single-game path.
-                            var msg = _gameMessageGenerator.NewConfirmedGame(confirmedGame, confirmedGame.GetCultureInfo(chatLanguage));
+                            var msg = _gameMessageGenerator.NewConfirmedGame(confirmedGame, CultureInfoHelper.GetCultureInfo(confirmedGame, chatLanguage));
 
                             SendConfirmationPMtoOpponent(confirmedGame, confirmer.Id, chatLanguage, cancellationToken);
 
@@ -598,9 +601,9 @@ public class ConfirmAction(
         }
 
         // The batch is reloaded after the loop, so the message shows current confirmation states
-        // for all games. The save button is left out.
+        // for all games. The header is kept.
         games = await _gameRepository.GetAllGamesAsync(ids);
-        var gameText = _gameMessageGenerator.Confirmation(games, chatLanguage, out var inlineKeyboard, isSaveButtonNeeded: false);
+        var gameText = _gameMessageGenerator.Confirmation(games, chatLanguage, out var inlineKeyboard, noHeader: false);
         AddDeferred(_botClient.SafeEditMessageText(
             _logger,
             chatId: message.Chat.Id,
@@ -619,7 +622,7 @@ public class ConfirmAction(
                 cancellationToken: cancellationToken));
 
         // Each player is told in their own culture, since there is no chat language here.
-        foreach (var hand in game.PlayerHands)
+        foreach (var hand in new[] { game.PlayerHand1, game.PlayerHand2 })
         {
             var msg = _gameMessageGenerator.ConfirmationExpired(game, hand.GetCultureInfo());
 

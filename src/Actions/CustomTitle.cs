@@ -132,7 +132,7 @@ namespace ALDENO.Actions
                 {
                     _logger.LogInformation($"Unable to promote {player}: {ex.Message}. Trying to demote random user.");
 
-                    var admins = await client.GetChatAdministrators(chatId, cancellationToken);
+                    var admins = await client.GetChatAdministrators(chatId, cancellationToken: cancellationToken);
                     var chat = await client.GetChat(chatId, cancellationToken);
                     var permissions = chat.Permissions;
 
@@ -242,7 +242,7 @@ namespace ALDENO.Actions
 
         private async Task<ChatMember[]> GetAdminsAsync(long chatId, CancellationToken cancellationToken)
         {
-            return await _cache.GetChatAdminsAsync(_botSettings.Type, chatId, () => client.GetChatAdministrators(chatId, cancellationToken));
+            return await _cache.GetChatAdminsAsync(_botSettings.Type, chatId, () => client.GetChatAdministrators(chatId, cancellationToken: cancellationToken));
         }
 
         /// <summary>

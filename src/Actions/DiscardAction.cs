@@ -1,5 +1,6 @@
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -9,7 +10,6 @@ using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Types;
 using ALDENO.Translations;
-using ALDENO.Types.Notifications;
 using Microsoft.Extensions.Options;
 using Telegram.Bot;
 using Telegram.Bot.Types;
@@ -18,7 +18,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
-using ALDENO.Telegram.Configurations;
 using static Telegram.Bot.TelegramBotClientExtensions;
 
 namespace ALDENO.Actions;
@@ -32,6 +31,19 @@ public class DiscardAction : ActionsBase, IDiscardAction
     private readonly Dialog dialog;
     private readonly Discarder discarder;
     private readonly IFcmNotificationService fcmService;
+
+    public DiscardAction(ILogger<DiscardAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient client,
+        IGameRepository gamesProvider, IChatService chatProvider, Dialog dialog, Discarder discarder, IFcmNotificationService fcmService)
+        : base(logger, database, botSettings)
+    {
+        this.logger = logger;
+        this.client = client;
+        this.gamesProvider = gamesProvider;
+        this.chatProvider = chatProvider;
+        this.dialog = dialog;
+        this.discarder = discarder;
+        this.fcmService = fcmService;
+    }
 
     public const string SELECT_GAME = "SelectGameDiscard";
     public const string CONFIRM_DISCARD = "ConfirmDiscard";
@@ -120,7 +132,7 @@ public class DiscardAction : ActionsBase, IDiscardAction
             // The dialog maps game id to selection state; only the ids marked as selected are
             // withdrawn.
             selectedGames = discardingDialog.Games
-                .Where(g => g.Value.isSelected).Select(g => g.Key);
+                .Where(g => g.Value.Item2).Select(g => g.Key);
         }
 
         // The callback is answered here only when something will be withdrawn. With an empty

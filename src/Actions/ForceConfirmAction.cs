@@ -5,6 +5,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
@@ -20,7 +21,7 @@ namespace ALDENO.Actions;
 
 public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBotClient bot, IGameRepository gameRepository,
     IChatService chatService, CustomTitle customTitle, GameMessageGenerator gameMessageGenerator,
-    Dialog dialog, IRatingCalculator ratingCalculator) : ActionsBase(bot)
+    Dialog dialog, IRatingCalculator ratingCalculator, IDbService database, BotSettings botSettings) : ActionsBase(logger, database, botSettings)
 {
     public const string FORCE_CONFIRMED = "ForceConfirmed";
 
@@ -54,7 +55,7 @@ public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBot
             InitiatorId = fromUser.Id,
             OriginalIds = ids
         };
-        var markup = new InlineKeyboardMarkup(
+        var markup = new InlineKeyboardMarkup((InlineKeyboardButton[])
         [
             new(preloadedTranslation.ButtonYes) { CallbackData = FORCE_CONFIRMED },
             new(preloadedTranslation.ButtonNo) { CallbackData = FORCE_DISCARDED },
@@ -222,8 +223,8 @@ public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBot
 
         //Send notification to group
         var gameText = string.Format(translation.New_unconfirmed_game_Template,
-            game.PlayerHand1.ToHistoryLink(BotName, hideScore: true),
-            game.PlayerHand2.ToHistoryLink(BotName, hideScore: true), game.Score1, game.Score2);
+            game.PlayerHand1.ToHistoryLink(BotName, displayProfileIcon: false),
+            game.PlayerHand2.ToHistoryLink(BotName, displayProfileIcon: false), game.Score1, game.Score2);
         var resultText = string.Format(translation.ForceConfirm_No_telegram_Id, gameText,
             string.Join(", ", unknown.Select(p => p.ToUserLink())));
         // With no known chat for the game, a null chat id is passed.

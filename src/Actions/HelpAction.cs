@@ -4,6 +4,8 @@ using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
+using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
 using ALDENO.Translations;
@@ -24,6 +26,13 @@ public class HelpAction : ActionsBase
 	/// until the queued tasks complete.
 	/// </summary>
 	private ITelegramBotClient _telegramBotClient;
+
+	public HelpAction(ILogger<HelpAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient telegramBotClient)
+		: base(logger, database, botSettings)
+	{
+		_logger = logger;
+		_telegramBotClient = telegramBotClient;
+	}
 
 	/// <summary>
 	/// Virtual and internal, so the welcome text can be overridden or checked on its own.
@@ -566,7 +575,7 @@ public class HelpAction : ActionsBase
 			cancellationToken: cancellationToken);
 
 		// Для новых игроков отправляем сообщение с рекомендациями для заполнения профиля
-		if (command.Type == StartCommandType.NewPlayer)
+		if (command.Type == StartCommandData.StartType.NewPlayer)
 		{
 			// Sent only for the NewPlayer start type, and only after the welcome has been awaited,
 			// so the recommendation always arrives second. No link preview option is passed here,

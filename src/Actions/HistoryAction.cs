@@ -7,7 +7,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Parsers;
 using ALDENO.Configuration;
-using ALDENO.Configuration.Features;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;
@@ -29,6 +29,18 @@ public class HistoryAction : ActionsBase
     private readonly IPlayerEntityParser _playerEntityParser;
     private readonly IPlayerService _playerService;
     private readonly IChatService _chatService;
+
+    public HistoryAction(ILogger<HistoryAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient client,
+        IGameRepository handRepository, IPlayerEntityParser playerEntityParser, IPlayerService playerService, IChatService chatService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _client = client;
+        _handRepository = handRepository;
+        _playerEntityParser = playerEntityParser;
+        _playerService = playerService;
+        _chatService = chatService;
+    }
 
     public const string GET_HISTORY = "getHistory";
     public const string GET_FILTERED_HISTORY = "getFilteredHistory";
@@ -80,7 +92,7 @@ public class HistoryAction : ActionsBase
         {
             // HandNotFoundException is turned into InvalidConstraintException. The error text
             // carries the source message ids, date and text for diagnosis.
-            hand = await _database.GetHandAsync(targetHandId, asNoTracking: true);
+            hand = await _database.GetHandAsync(targetHandId, includeHands: true);
         }
         catch (HandNotFoundException)
         {
@@ -123,7 +135,7 @@ public class HistoryAction : ActionsBase
         HandModel hand;
         try
         {
-            hand = await _database.GetHandAsync(targetHandId, asNoTracking: true);
+            hand = await _database.GetHandAsync(targetHandId, includeHands: true);
         }
         catch (HandNotFoundException)
         {

@@ -1,12 +1,12 @@
 #nullable enable
 using Microsoft.Extensions.Logging;
-using NickBuhro.Translit;
 using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
@@ -25,7 +25,8 @@ namespace ALDENO.Actions;
 public partial class ImportAction (
   ILogger<ImportAction> logger, IRttfRepository profileProvider, ITelegramBotClient client,
   IGameRepository gameRepository, IChatService chatService, Dialog dialog, CustomTitle customTitle, GameMessageGenerator gameMessageGenerator,
-  IExternalTournamentProvider tournamentProvider, IExternalProfileProvider profileProvider2, IRatingCalculator ratingCalculator) : ActionsBase, Abstractions.IImportAction
+  IExternalTournamentProvider tournamentProvider, IExternalProfileProvider profileProvider2, IRatingCalculator ratingCalculator,
+  IDbService database, BotSettings botSettings) : ActionsBase(logger, database, botSettings), Abstractions.IImportAction
 {
   private ILogger<ImportAction> _logger = logger;
   private IRttfRepository _rttfRepository = profileProvider;

@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.ReplyMarkups;
+using ALDENO.Core;
+using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
@@ -18,6 +20,14 @@ public class LoginAction
     private ILogger<LoginAction> _logger;
     private ITelegramBotClient _botClient;
     private IPlayerService _playerService;
+
+    public LoginAction(ILogger<LoginAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient, IPlayerService playerService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _botClient = botClient;
+        _playerService = playerService;
+    }
 
     /// <summary>
     /// These names are the prefixes callback data is matched against, so renaming one strands

@@ -13,7 +13,6 @@ using ALDENO.Dialogs;
 using ALDENO.Exceptions;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.Models;
 using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Translations;

@@ -1,10 +1,9 @@
-using ErrorOr;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
-using ALDENO.Actions.Results;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -13,8 +12,6 @@ using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.ExternalRatings.Models;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.IdsGenerator;
-using ALDENO.Localizations;
 using ALDENO.Services;
 using ALDENO.Translations;
 using ALDENO.Types;
@@ -28,6 +25,17 @@ public class ProfileSettingsAction : ActionsBase
     private readonly ITelegramBotClient _botClient;
     private readonly Dialog _dialog;
     private readonly IExternalProfileProvider _externalProfileProvider;
+
+    public ProfileSettingsAction(ILogger<ProfileSettingsAction> logger, IDbService database, BotSettings botSettings, IRttfRepository rttf,
+        ITelegramBotClient botClient, Dialog dialog, IExternalProfileProvider externalProfileProvider)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _rttf = rttf;
+        _botClient = botClient;
+        _dialog = dialog;
+        _externalProfileProvider = externalProfileProvider;
+    }
 
     public const string LINK_RTTF = "LinkRTTF";
     public const string USE_RTTF_NAME = "UseRTTFName";
@@ -167,7 +175,7 @@ public class ProfileSettingsAction : ActionsBase
         var link = message.Text!;
         var ids = new TelegramIds(message.Chat.Id, model.DialogRespondId);
         var (profile, error) = await _externalProfileProvider.TryLoadProfileAsync(link, cancellationToken);
-        if (profile != null && error == LoadProfileError.OK)
+        if (profile != null && error == LoadProfileError.None)
         {
             // The dialog is completed before the profile is stored, so a later reply to the same
             // prompt is not treated as another link attempt.
@@ -177,7 +185,7 @@ public class ProfileSettingsAction : ActionsBase
             // stored external id and name.
             player = await _rttf.UpdateRttfProfileAsync(player.Id,
                 rttfUserId: profile.Id,
-                rttfUsername: profile.Name
+                rttfUserName: profile.Name
             );
             await ShowPersonalSettingsAsync(message, player, cancellationToken);
             return;
@@ -185,7 +193,7 @@ public class ProfileSettingsAction : ActionsBase
 
         //ask again
         await _dialog.CompleteAsync(ids, message.Id, model, player.Id);
-        // Any error value not listed here, including OK with a null profile, throws
+        // Any error value not listed here, including None with a null profile, throws
         // NotImplementedException, so a new LoadProfileError member needs its own message.
         var text = error switch
         {

@@ -11,7 +11,6 @@ using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.ImageProviders;
 using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Types;
@@ -31,7 +30,7 @@ public class RevertAction(
 	Dialog aldenoDialog,
 	CustomTitle customTitle,
 	Discarder discarder,
-	IFcmNotificationService fcmNotificationService) : ActionsBase(routerParameters), IRevertAction
+	IFcmNotificationService fcmNotificationService) : ActionsBase(routerParameters.Logger, routerParameters.Database, routerParameters.BotSettings), IRevertAction
 {
 	#region Constants
 	/// <summary>
@@ -120,7 +119,7 @@ public class RevertAction(
 				.Where(g => !g.IsDiscarded())
 				.Select(g => g.Id)
 			: discardingDialog.Games
-				.Where(g => g.Value.Selected)
+				.Where(g => g.Value.Item2)
 				.Select(g => g.Key);
 		// The confirmation popup is shown only when there is something to revert. The dialog is
 		// still completed and its message removed in both cases.
@@ -164,7 +163,7 @@ public class RevertAction(
 			// player 1 and -5 as player 2 gives 7, which is displayed as -7.
 			var delta = games.Where(g => g.PlayerHand1Id == player.HandId).Sum(g => g.RatingDelta1)
 				+ games.Where(g => g.PlayerHand2Id == player.HandId).Sum(g => g.RatingDelta2);
-			results += string.Format(translation.Revert_OK_Template, player.ToHistoryLink(BotName), player.ToHandModel().FormatPlayerRating(-delta));
+			results += string.Format(translation.Revert_OK_Template, player.ToHistoryLink(BotName), Helper.FormatPlayerRating(player.ToHandModel(), -delta));
 			AddDeferred(customTitle.UpdateCustomTitleAsync(message.Chat.Id, player.PlayerId, cancellationToken));
 		}
 		await botClient.RespondInChat(discardingDialog.OriginalIds, results, cancellationToken: cancellationToken);
@@ -187,8 +186,8 @@ public class RevertAction(
 		var translation = Translation(CultureInfoHelper.GetCultureInfo(gameModel.PlayerHand1, null));
 		var messageText = string.Format(translation.Revert_PM_results_discarded,
 			gameModel.PlayerHand1.ToHistoryLink(BotName), gameModel.PlayerHand2.ToHistoryLink(BotName),
-			gameModel.Score1, gameModel.Score2, gameModel.PlayerHand1
-			.FormatPlayerRating(-gameModel.RatingDelta1));
+			gameModel.Score1, gameModel.Score2, Helper.FormatPlayerRating(gameModel.PlayerHand1,
+			-gameModel.RatingDelta1));
 		// A private message needs a Telegram account. The push notification is queued either way.
 		if (gameModel.PlayerHand1.TelegramUserId != null)
 		{
@@ -196,23 +195,23 @@ public class RevertAction(
 		}
 		messageText = string.Format(translation.Push_GameReverted_Text,
 			gameModel.PlayerHand1.GetDisplayNameRTL(), gameModel.PlayerHand2.GetDisplayNameRTL(),
-			gameModel.Score1, gameModel.Score2, gameModel.PlayerHand1
-			.FormatPlayerRating(-gameModel.RatingDelta1, true));
+			gameModel.Score1, gameModel.Score2, Helper.FormatPlayerRating(gameModel.PlayerHand1,
+			-gameModel.RatingDelta1, true));
 		AddDeferred(fcmNotificationService.SendRevertGameNotificationAsync(gameModel.PlayerHand1.Player, gameModel, translation.Push_GameReverted_Title, messageText, cancellationToken));
 
 		translation = Translation(CultureInfoHelper.GetCultureInfo(gameModel.PlayerHand2, null));
 		messageText = string.Format(translation.Revert_PM_results_discarded,
 			gameModel.PlayerHand1.ToHistoryLink(BotName), gameModel.PlayerHand2.ToHistoryLink(BotName),
-			gameModel.Score1, gameModel.Score2, gameModel.PlayerHand2
-			.FormatPlayerRating(-gameModel.RatingDelta2));
+			gameModel.Score1, gameModel.Score2, Helper.FormatPlayerRating(gameModel.PlayerHand2,
+			-gameModel.RatingDelta2));
 		if (gameModel.PlayerHand2.TelegramUserId != null)
 		{
 			AddDeferred(SafeRespondPersonalMessage(botClient, gameModel.PlayerHand2, messageText, cancellationToken));
 		}
 		messageText = string.Format(translation.Push_GameReverted_Text,
 			gameModel.PlayerHand1.GetDisplayNameRTL(), gameModel.PlayerHand2.GetDisplayNameRTL(),
-			gameModel.Score1, gameModel.Score2, gameModel.PlayerHand2
-			.FormatPlayerRating(-gameModel.RatingDelta2, true));
+			gameModel.Score1, gameModel.Score2, Helper.FormatPlayerRating(gameModel.PlayerHand2,
+			-gameModel.RatingDelta2, true));
 		AddDeferred(fcmNotificationService.SendRevertGameNotificationAsync(gameModel.PlayerHand2.Player, gameModel, translation.Push_GameReverted_Title, messageText, cancellationToken));
 
 		return gameModel;

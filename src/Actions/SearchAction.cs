@@ -19,12 +19,12 @@ namespace ALDENO.Actions;
 public class SearchAction(
 	ILogger<SearchAction> logger,
 	ALDENO.Actions.RouterParameters routerParameters,
-	ITelegramBotClient botClient) : ActionsBase(routerParameters)
+	ITelegramBotClient botClient) : ActionsBase(routerParameters.Logger, routerParameters.Database, routerParameters.BotSettings)
 {
 	public async Task ShowInlineSearchResultsAsync(InlineQuery inlineQuery, CancellationToken cancellationToken)
 	{
 		logger.LogDebug("Obtaining search data for \"{query}\" with offset {offset}...", inlineQuery.Query, inlineQuery.Offset);
-		var player = await inlineQuery.From.GetOrCreatePlayerAsync(_database, cancellationToken: cancellationToken);
+		var player = await inlineQuery.From.GetOrCreatePlayerAsync(_database, chatId: null, cancellationToken: cancellationToken);
 
 		var translation = Translation(CultureInfoHelper.GetCultureInfo(player, null));
 		// Telegram sends an empty offset on the first request. After that the offset is the page
@@ -64,14 +64,14 @@ public class SearchAction(
 		var queryParam = string.IsNullOrWhiteSpace(inlineQuery.Query)
 			? string.Empty
 			: inlineQuery.Query[..(inlineQuery.Query.Length >= 30 ? 30 : inlineQuery.Query.Length)];
-		return $"{StartCommandData.StartType.SearchSwitch}={queryParam}".ToBase64Url();
+		return Helper.ToBase64Url($"{StartCommandData.StartType.SearchSwitch}={queryParam}");
 	}
 
 	private async Task<List<InlineQueryResult>> CreateSearchResults(string query, Translation translation, PageInfo pageInfo, NetTopologySuite.Geometries.Point? location, CancellationToken cancellationToken = default)
 	{
 		var search = Helper.CreateMultilanguageSearchPattern(query);
 		var players = (await _database.SearchByName(search, pageInfo, false, false, false, location,
-				cancellationToken: cancellationToken)).Items
+				cancellationToken: cancellationToken)).Item1
 			.Select(s => s.Player);
 
 		var results = new List<InlineQueryResult>();

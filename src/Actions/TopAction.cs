@@ -11,13 +11,13 @@ using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands;
 using ALDENO.Commands.Models;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
 using ALDENO.Pagination;
-using ALDENO.Resources.Resources;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 using ALDENO.Translations;
@@ -35,6 +35,19 @@ public class TopAction : ActionsBase
     private readonly IGeocoding _geocoding;
     private readonly Dialog _dialog;
     private readonly GameMessageGenerator _messageGenerator;
+
+    public TopAction(ILogger<TopAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient, IChatService chat,
+        IPlayerService playerService, IGeocoding geocoding, Dialog dialog, GameMessageGenerator messageGenerator)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _botClient = botClient;
+        _chat = chat;
+        _playerService = playerService;
+        _geocoding = geocoding;
+        _dialog = dialog;
+        _messageGenerator = messageGenerator;
+    }
 
     public const string SELECT_CHAT = "selectChatTopInterval";
     public const string NAVIGATE_CHATS = "GetPagedChats";
@@ -250,7 +263,7 @@ public class TopAction : ActionsBase
                 _logger.LogError($"Unable to resolve chat {chatInfo}: {e.Message}");
                 // Called without a title or link when the fetch fails. The menu text still uses
                 // the chatInfo read before the refresh.
-                await _chat.UpdateChatAsync(chatId);
+                await _chat.UpdateChatAsync(chatId, null, null);
             }
         }
 
@@ -434,12 +447,12 @@ public class TopAction : ActionsBase
             // A null chat means chat id -1 or an unknown chat, so the data layer gets a null
             // Telegram id and builds the all-chats board. player is passed in to mark the player's
             // positions.
-            topFull = await _database.GetTopAsync(chat?.TelegramChatId, pageInfo: pageInfo, player: player, cancellationToken: cancellationToken);
+            topFull = await _database.GetTopAsync(chat?.TelegramChatId, pageInfo: pageInfo, targetPlayer: player, cancellationToken: cancellationToken);
         }
         else
         {
-            // In a group no player is passed, so the board has no player highlighting.
-            topFull = await _database.GetTopAsync(message.Chat.Id, pageInfo: pageInfo, cancellationToken: cancellationToken);
+            // In a group the board has no player highlighting: only personal mode shows it.
+            topFull = await _database.GetTopAsync(message.Chat.Id, pageInfo: pageInfo, targetPlayer: player, cancellationToken: cancellationToken);
         }
 
         return (GenerateFullTop(topFull, chat, isPersonalMode), topFull.PageInfo);
@@ -463,7 +476,7 @@ public class TopAction : ActionsBase
 
         foreach (var (position, hand) in topFull.Top)
         {
-            var historyLink = hand.ToHistoryLink(BotName, isPersonalMode: isPersonalMode);
+            var historyLink = hand.ToHistoryLink(BotName, displayProfileIcon: isPersonalMode);
             // The whole board is passed in so usernames can be told apart when displayed names
             // collide.
             historyLink += _messageGenerator.GenerateAdditionalUsername(hand, topFull.Top.Values);
@@ -530,7 +543,7 @@ public class TopAction : ActionsBase
         if (isPersonalMode)
         {
             var chat = await _chat.GetChatInfoAsync(null, command.TargetChatId);
-            (topActive, playerPositions, pageInfo) = await _database.GetTopActiveAsync(chat?.TelegramChatId, days, pageInfo, player: player,
+            (topActive, playerPositions, pageInfo) = await _database.GetTopActiveAsync(chat?.TelegramChatId, days, pageInfo, targetPlayer: player,
                                                                  cancellationToken: cancellationToken);
             result = chat == null
                          ? string.Format(translation.Top_active_personal_title_ALL, intervalText)
@@ -538,7 +551,7 @@ public class TopAction : ActionsBase
         }
         else
         {
-            (topActive, playerPositions, pageInfo) = await _database.GetTopActiveAsync(message.Chat.Id, days, pageInfo, cancellationToken: cancellationToken);
+            (topActive, playerPositions, pageInfo) = await _database.GetTopActiveAsync(message.Chat.Id, days, pageInfo, targetPlayer: player, cancellationToken: cancellationToken);
             // In groups the title shows the page size the data layer returned.
             result = string.Format(translation.Top_active_chat_title, pageInfo.PageSize, intervalText);
         }
@@ -551,7 +564,7 @@ public class TopAction : ActionsBase
 
         foreach (var (pos, (hand, delta)) in topActive)
         {
-            var gameLink = hand.ToHistoryLink(BotName, isPersonalMode: isPersonalMode);
+            var gameLink = hand.ToHistoryLink(BotName, displayProfileIcon: isPersonalMode);
             gameLink += _messageGenerator.GenerateAdditionalUsername(hand, topActive.Values.Select(t => t.Item1));
             string resultLine;
             if (hand.IsNotQualified())

@@ -8,6 +8,7 @@ using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Abstractions;
 using ALDENO.Commands.Models;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -49,6 +50,27 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
     private AvatarUpdateCoordinator _avatarUpdateCoordinator;
 
     private IPlayerService _playerService;
+
+    public UnclassifiedAction(ILogger<UnclassifiedAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient,
+        AldenoConfiguration configuration, IGameRepository gameRepository, IChatService chatService, Dialog dialog,
+        GameMessageGenerator messageGenerator, IRatingCalculator ratingCalculator, ProfileSettingsAction profileSettingsAction,
+        ISystemService systemService, IImageStore imageStore, AvatarUpdateCoordinator avatarUpdateCoordinator, IPlayerService playerService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _botClient = botClient;
+        _configuration = configuration;
+        _gameRepository = gameRepository;
+        _chatService = chatService;
+        _dialog = dialog;
+        _messageGenerator = messageGenerator;
+        _ratingCalculator = ratingCalculator;
+        _profileSettingsAction = profileSettingsAction;
+        _systemService = systemService;
+        _imageStore = imageStore;
+        _avatarUpdateCoordinator = avatarUpdateCoordinator;
+        _playerService = playerService;
+    }
 
     [Obsolete("All users have possibility to link their profiles with RTTF")]
     public async Task ImportRatingAsync(Message message, RatingImportCommandData command, CancellationToken cancellationToken)
@@ -120,7 +142,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             {
                 GameModel game = item2;
                 GameModel gameModel = await _gameRepository.GetGameAsync(new TelegramIds(game));
-                string convertedText = _messageGenerator.NewConfirmedGame(gameModel, gameModel.GetCultureInfo(LanguageCode.en.ToString()));
+                string convertedText = _messageGenerator.NewConfirmedGame(gameModel, CultureInfoHelper.GetCultureInfo(gameModel, LanguageCode.en.ToString()));
                 long? telegramChatId = game.Chat?.TelegramChatId;
                 // TelegramMessageId.Value throws if a game has no stored message id. A null chat
                 // id is passed through to SafeEditMessageText as null.
@@ -311,7 +333,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
     public async Task TestAsync(Message message, CancellationToken cancellationToken)
     {
         long chatId = -1001551936872L;
-        ChatMember[] admins = await _botClient.GetChatAdministrators(chatId, cancellationToken);
+        ChatMember[] admins = await _botClient.GetChatAdministrators(chatId, cancellationToken: cancellationToken);
         _ = (await _botClient.GetChat(chatId, cancellationToken)).Permissions;
         string textToSend = "Список пользователей на удаление:\n";
         // Only admins whose FirstName is null or empty are listed.
@@ -322,7 +344,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             textToSend = textToSend + "\n" + item.User.ToUserLink();
         }
 
-        await _botClient.SendMessage(message.From.Id, textToSend, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, (int?)null, (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken);
+        await _botClient.SendMessage(message.From.Id, textToSend, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, (int?)null, (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken);
     }
 
     public async Task SystemStatusAsync(Message message, CancellationToken cancellationToken)
@@ -330,12 +352,12 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         SystemStatusResponse status = await _systemService.GetSystemStatusAsync();
         string unformattedText = Translation(message.From.GetCultureInfo((string)null)).SystemStatus_text;
         string text = string.Format(unformattedText, status.EnvironmentName, status.Version, status.DatabaseStatus, status.UseRttfProxy, status.Timestamp);
-        await _botClient.SendMessage(message.Chat, text, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken);
+        await _botClient.SendMessage(message.Chat, text, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken);
     }
 
     public void RemoveKeyboard(Message message, CancellationToken cancellationToken)
     {
-        AddDeferred(_botClient.SendMessage(message.Chat.Id, "Attempt to remove the keyboard.", ParseMode.None, (ReplyParameters)null, new ReplyKeyboardRemove(), (LinkPreviewOptions)true, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken));
+        AddDeferred(_botClient.SendMessage(message.Chat.Id, "Attempt to remove the keyboard.", ParseMode.None, (ReplyParameters)null, new ReplyKeyboardRemove(), (LinkPreviewOptions)true, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken));
     }
 
     public async Task CancelCurrentDialogAsync(Message message, PlayerModel player, CancellationToken cancellationToken)

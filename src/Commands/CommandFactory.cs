@@ -161,7 +161,7 @@ public class CommandFactory : ICommandBuilder
         command = null;
         // Passing the bot name lets the extension match or strip the "@bot" suffix. Commands
         // addressed to another bot in a group can then be told apart.
-        switch (message.GetCommandName(bot: botSettings.Name))
+        switch (message.GetCommandName(botName: botSettings.Name))
         {
             case "/new":
                 // More than one bot command entity in a single message selects the batch variant.
@@ -281,8 +281,8 @@ public class CommandFactory : ICommandBuilder
                 // notice deleted.
                 if (message.NewChatMembers?.Any(m => m.Username == botSettings.Name) == true ||
                     message.LeftChatMember?.Username == botSettings.Name ||
-                    message.Type == MessageType.GroupCreated ||
-                    message.Type == MessageType.SupergroupCreated)
+                    message.Type == MessageType.GroupChatCreated ||
+                    message.Type == MessageType.SupergroupChatCreated)
                 {
                     command = _serviceProvider.GetRequiredService<ChatMembershipCommand>();
                     break;
@@ -290,11 +290,11 @@ public class CommandFactory : ICommandBuilder
 
                 // Both migration messages go to the same handler, since a group-to-supergroup move
                 // can arrive as either message type.
-                if (message.Type == MessageType.MigratedToSupergroup || message.Type == MessageType.MigratedFromGroup)
+                if (message.Type == MessageType.MigrateToChatId || message.Type == MessageType.MigrateFromChatId)
                 {
                     command = _serviceProvider.GetRequiredService<ChatMigrationCommand>();
                 }
-                else if (message.Type == MessageType.ChatMembersAdded)
+                else if (message.Type == MessageType.NewChatMembers)
                 {
                     command = _serviceProvider.GetRequiredService<RemoveJoinMessageCommand>();
                 }

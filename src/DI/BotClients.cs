@@ -39,7 +39,8 @@ public static class BotClients
             {
                 // A missing TokenTT throws when the client is first resolved, not at registration;
                 // the message names AldenoConfiguration, not TokenTT.
-                var options = new TelegramBotClientOptions(configuration.GetValue<string>("TokenTT") ?? throw new InvalidOperationException("Configuration section 'AldenoConfiguration' is missing."))
+                var options = new TelegramBotClientOptions(configuration.GetValue<string>("TokenTT") ?? throw new InvalidOperationException("Configuration section 'AldenoConfiguration' is missing."),
+                    configuration.GetValue<string>("TelegramBotApiUrl"))
                 {
                     RetryThreshold = 60, // 60 seconds
                     RetryCount = 5

@@ -1,18 +1,15 @@
 using System.Data;
 using System.Text.Json;
 
-using GeocodeSharp;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
-using Microsoft.OpenApi;
 
 using MimeKit.Tnef;
 
 using NetTopologySuite.Geometries;
 
-using Pomelo.EntityFrameworkCore.MySql.NetTopologySuite.Functions;
 
 using Telegram.Bot;
 using Telegram.Bot.Types;
@@ -23,7 +20,6 @@ using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.Helpers.HtmlByDate;
 using ALDENO.Pagination;
 using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
@@ -129,33 +125,6 @@ public partial class DbService : SqlServicesBase, IDbService
             player.IsPMAllowed = isPMAllowed;
             await context.SaveChangesAsync();
         }
-    }
-
-    public async Task<(List<TopChats> restPlayers, PageInfo pageInfo)> GetTopChatsAsync(PlayerModel player, PageInfo pageInfo)
-    {
-        using var context = GetContext();
-        var toDate = _now();
-        var fromDate = _now().AddYears(-aea.GameYears);
-
-        var query = context.Chats
-                           .Where(c => c.IsVisible == true)
-                           .Where(c => c.Games.Any(g => g.ActualDate() > fromDate && g.ActualDate() < toDate))
-                           .Select(c => new TopChats
-                           {
-                               Rating = null,
-                               PlayerId = player.Id,
-                               Place = c.Hands
-                                        .Where(h => h.IsValuableSeason(fromDate, toDate))
-                                        .Select(h => (int?) h.Place)
-                                        .Min(),
-                               Title = c.Title,
-                               ChatId = c.Id,
-                               Display = true,
-                               QueryKey = new ChatRequest(c.Id).ToString()
-                           })
-                           .OrderBy(a => a.Place ?? 9999999);
-
-        return await context.PaginateAsync(query, pageInfo, limitPageSize: false, cancellationToken: default);
     }
 
     public async Task UpdateDialogAsync(TelegramIds confirmationIds, int newMessageId, string? commandType, string? commandObject, int playerId, bool completeDialog = false)

@@ -11,8 +11,6 @@ using ALDENO.DataProviders.Models;
 using ALDENO.Pagination;
 using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
-using ALDENO.Types.ExportResponses;
-using ALDENO.Types.Views;
 
 namespace ALDENO.DataProviders;
 

@@ -1,3 +1,4 @@
+using ALDENO.Pagination;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,12 +11,10 @@ using SixLabors.ImageSharp;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Types;
-using VContext;
 
 namespace ALDENO.DataProviders;
 
-public partial class DbService(IDbContextFactory<ApplicationContext> factory, IMemoryCache memoryCache)
-    : SqlServicesBase(factory, memoryCache), IDbService
+public partial class DbService
 {
     public async Task<TopActive> GetTopActiveHandsAsync(
         int? chatId,

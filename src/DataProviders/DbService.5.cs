@@ -5,7 +5,6 @@ using ALDENO.Types;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using Telegram.Bot.Types;
-using ALDENO.Digests;
 using ALDENO.Pagination;
 using ALDENO.Types.ApiResponses;
 
@@ -157,39 +156,6 @@ namespace ALDENO.DataProviders
 				{
 					TotalItems = ranked.Count
 				});
-		}
-
-		public async Task<(List<TopChats> Chats, PageInfo PageInfo)> GetTopChatsAsync(
-			PlayerModel? player, PageInfo pageInfo)
-		{
-			var context = await GetReadOnlyDbContextAsync();
-
-			var query = context.InvolvedIn(player);
-			int totalCount = await query.CountAsync();
-
-			var chats = await query
-				.GroupBy(g => new { g.Chat!.Title, g.Chat!.Type })
-				.Select(g => new
-				{
-					g.Key.Title,
-					g.Key.Type,
-					PlayersInvolvedInside = g.Select(p => p.PlayerHand1.PlayerId).Union(g.Select(p => p.PlayerHand2.PlayerId)).Distinct().Count(),
-					GamesCount = g.Count()
-				})
-				.OrderByDescending(p => p.PlayersInvolvedInside)
-				.ThenByDescending(p => p.GamesCount)
-				.Skip(pageInfo.StartIndex)
-				.Take(pageInfo.PageSize)
-				.ToListAsync();
-
-			return
-				(
-				Chats: chats.Select(a => new TopChats(a.Title, a.Type, a.PlayersInvolvedInside, a.GamesCount, null)).ToList(),
-				PageInfo: pageInfo with
-				{
-					TotalItems = totalCount
-				}
-				);
 		}
 	}
 }

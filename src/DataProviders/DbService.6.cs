@@ -13,7 +13,7 @@ using Types.ApiResponses;
 
 public partial class DbService
 {
-	public async Task<(List<TopChats> Chats, PageInfo PageInfo)> GetTopChats(PlayerModel player, PageInfo pageInfo)
+	public async Task<(List<TopChats>, PageInfo)> GetTopChatsAsync(PlayerModel player, PageInfo pageInfo)
 	{
 		await using var context = this.GetContext();
 	

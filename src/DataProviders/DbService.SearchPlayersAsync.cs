@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using ALDENO.DataProviders.Models;
-using ALDENO.DataProviders.Models.Extensions;
 using ALDENO.Pagination;
 using ALDENO.Types;
 

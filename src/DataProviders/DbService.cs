@@ -10,18 +10,15 @@ using System.Diagnostics.CodeAnalysis;
 using ALDENO.Configuration;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
-using ALDENO.DataProviders.Telegram;
-using ALDENO.DataProviders.Types;
 using ALDENO.Exceptions;
 using ALDENO.Extensions;
-using ALDENO.Models;
 using ALDENO.Pagination;
 using ALDENO.Types;
 using static System.Net.WebRequestMethods;
 
 namespace ALDENO.DataProviders
 {
-    public class DbService : SqlServicesBase, IDbService
+    public partial class DbService : SqlServicesBase, IDbService
     {
         private readonly AldenoConfiguration _aldenoConfiguration;
         private readonly ILogger<DbService> _logger;

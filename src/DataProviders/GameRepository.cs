@@ -436,7 +436,7 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     /// TotalItems is set only after both queries succeed. History is newest first, with Id as the
     /// tiebreak so paging stays stable.
     /// </summary>
-    public async Task<(List<GameModel> Games, ImportModel? Import)> GetLatestGamesAsync(int handId, PageInfo pageInfo, bool includeImages = true, CancellationToken cancellationToken = default)
+    public async Task<(List<GameModel> games, ImportModel import)> GetLatestGamesAsync(int handId, PageInfo pageInfo, bool includeImages = true, CancellationToken cancellationToken = default)
     {
         using var context = GetContext();
 

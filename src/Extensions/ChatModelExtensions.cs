@@ -15,9 +15,9 @@ public static class ChatModelExtensions
             return null;
 
         return new TelegramIds(
-            ChatId: chat.TelegramChatId,
-            MessageId: null,
-            TopicId: chat.DefaultTopicId
+            chatId: chat.TelegramChatId,
+            messageId: null,
+            topicId: chat.DefaultTopicId
         );
     }
 }

@@ -12,9 +12,9 @@ public static class MessageExtensions
     public static TelegramIds GetTelegramIds(this Message message, bool noMessageId = false)
     {
         return new TelegramIds(
-            ChatId: message.Chat.Id,
-            MessageId: noMessageId ? null : message.Id,
-            TopicId: message.GetTopicId()
+            chatId: message.Chat.Id,
+            messageId: noMessageId ? null : message.Id,
+            topicId: message.GetTopicId()
         );
     }
 

@@ -43,13 +43,13 @@ namespace ALDENO.ExternalRatings
             return $"<a href=\"{uri}\">{name}</a>";
         }
 
-        public async Task<(ExternalProfile?, LoadProfileError loadProfileError) > TryLoadProfileAsync(int profileId, CancellationToken cancellationToken)
+        public async Task<(ExternalProfile? profile, LoadProfileError code)> TryLoadProfileAsync(int profileId, CancellationToken cancellationToken)
         {
             var href = CreateProfileUri(profileId).AbsoluteUri;
             return await TryLoadProfileAsync(href, cancellationToken);
         }
 
-        public async Task<(ExternalProfile?, LoadProfileError loadProfileError)> TryLoadProfileAsync(string linkId, CancellationToken cancellationToken)
+        public async Task<(ExternalProfile? profile, LoadProfileError code)> TryLoadProfileAsync(string linkId, CancellationToken cancellationToken)
         {
             LoadProfileError error = LoadProfileError.None;
             ExternalProfile? profile = null;

@@ -155,7 +155,7 @@ namespace ALDENO.Helpers
         {
             value = -1;
 
-            if (!TryParseCallbackLink(data, prefix, out var componentValue))
+            if (!TryParseCallbackLink(data, prefix, out string? componentValue))
                 return false;
 
             if (!int.TryParse(componentValue, out value))
@@ -169,7 +169,7 @@ namespace ALDENO.Helpers
         {
             value1 = default;
 
-            if (!TryParseCallbackLink(data, prefix, out var componentValue1))
+            if (!TryParseCallbackLink(data, prefix, out string? componentValue1))
                 return false;
 
             if (!TryParseObject(componentValue1, out value1))

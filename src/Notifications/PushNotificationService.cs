@@ -1,3 +1,4 @@
+using ALDENO.Types;
 using System.Threading;
 using System.Threading.Tasks;
 using ALDENO.DataProviders.Models;
@@ -23,14 +24,14 @@ public class PushNotificationService : INotificationService
         var translation = hand.Player.GetTranslation();
 
         // In the warning, the body depends on the hand type. In the final notice, the title
-        // depends on it instead. Player1 gets the plain text and every other hand type gets the
+        // depends on it instead. The main hand gets the plain text and every other hand type gets the
         // WeakHand variant.
         if (isWarning)
         {
             await fcmNotificationService.SendInactiveNotificationAsync(
                 hand.Player,
                 title: translation.Push_InactiveWarning_Title,
-                text: hand.HandType == HandType.Player1 ? translation.Push_InactiveWarning_Body : translation.Push_InactiveWarning_Body_WeakHand,
+                text: hand.HandType == HandType.Main ? translation.Push_InactiveWarning_Body : translation.Push_InactiveWarning_Body_WeakHand,
                 cancellationToken);
 
             return;
@@ -38,7 +39,7 @@ public class PushNotificationService : INotificationService
 
         await fcmNotificationService.SendInactiveNotificationAsync(
             hand.Player,
-            title: hand.HandType == HandType.Player1 ? translation.Push_InactiveNotification_Title : translation.Push_InactiveNotification_Title_WeakHand,
+            title: hand.HandType == HandType.Main ? translation.Push_InactiveNotification_Title : translation.Push_InactiveNotification_Title_WeakHand,
             text: translation.Push_InactiveNotification_Body,
             cancellationToken);
     }

@@ -1,3 +1,4 @@
+using ALDENO.Types;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -47,14 +48,14 @@ public class TelegramNotificationService : INotificationService
         // This branch stores nothing in the database. Only the final notice below marks the hand.
         if (isWarning)
         {
-            var text = hand.HandType == HandType.Player1 ? translation.Inactive_notification : translation.Inactive_notification_WeakHand;
+            var text = hand.HandType == HandType.Main ? translation.Inactive_notification : translation.Inactive_notification_WeakHand;
             text += string.Format(translation.Inactive_top_explanation, botSettings.Name);
 
             await botClient.SafeRespondPersonalMessage(logger, database, hand.Player.TelegramUserId.Value, text, cancellationToken);
             return;
         }
 
-        var warningMessageFinal = hand.HandType == HandType.Player1 ? translation.Inactive_warning : translation.Inactive_warning_WeakHand;
+        var warningMessageFinal = hand.HandType == HandType.Main ? translation.Inactive_warning : translation.Inactive_warning_WeakHand;
         warningMessageFinal += string.Format(translation.Inactive_top_explanation, botSettings.Name);
 
         var message = await botClient.SafeRespondPersonalMessage(logger, database, hand.Player.TelegramUserId.Value, warningMessageFinal, cancellationToken);

@@ -1,5 +1,4 @@
 using ALDENO.DataProviders.Abstractions;
-using ALDENO.DataProviders.Enums;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
 using ALDENO.Configuration;

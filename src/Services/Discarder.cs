@@ -67,7 +67,7 @@ public class Discarder(ILogger<Discarder> _logger, IGameRepository _gameReposito
 
         // The edit result gives the ids the dialog is saved under next, so a null result makes the
         // following line throw.
-        Message? sentMessage = await botClient.SafeEditMessageText(_logger, ids.ChatId, ids.MessageId!.Value, newMessage, ParseMode.Html, replyMarkup: newKeyboard, cancellationToken: cancellationToken, caller: nameof(SelectGameAsync));
+        Message? sentMessage = await botClient.SafeEditMessageText(_logger, ids.ChatId, ids.MessageId!.Value, newMessage, ParseMode.Html, replyMarkup: newKeyboard, cancellationToken: cancellationToken, memberName: nameof(SelectGameAsync));
         await _dialog.UpdateAsync(sentMessage!.GetTelegramIds(), sentMessage!.Id, discardingDialog, player.Id);
     }
 
@@ -129,7 +129,6 @@ public class Discarder(ILogger<Discarder> _logger, IGameRepository _gameReposito
         return gameId;
     }
 
-    [Experimental("EXP002")]
     internal async Task UpdateGamesMessageAsync(ITelegramBotClient botClient, TelegramIds ids, string chatLanguage, CancellationToken cancellationToken)
     {
         List<GameModel> games = await _gameRepository.GetAllGamesAsync(ids);

@@ -120,7 +120,7 @@ public class ErrorReporting : IErrorReporting
             // Text over the single-message limit is sent in several parts.
             if (message.Length > AldenoConfiguration.MaxMessageLength)
             {
-                await _botClient.SendTextMessageDivided(_configuration.SuperAdmin, message, parseMode: ParseMode.Html, doEncodeMessage: true);
+                await _botClient.SendTextMessageDivided(_configuration.SuperAdmin, message, parseMode: ParseMode.Html);
             }
             else
             {

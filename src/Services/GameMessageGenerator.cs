@@ -43,8 +43,8 @@ public class GameMessageGenerator : ActionsBase
 			, game.PlayerHand2.ToHistoryLink(BotName) + GenerateAdditionalUsername(game.PlayerHand2, players)
 			, game.Score1
 			, game.Score2
-			, game.PlayerHand1.FormatPlayerRating(game.RatingDelta1)
-			, game.PlayerHand2.FormatPlayerRating(game.RatingDelta2));
+			, Helper.FormatPlayerRating(game.PlayerHand1, game.RatingDelta1)
+			, Helper.FormatPlayerRating(game.PlayerHand2, game.RatingDelta2));
 		message += translation.NewLine;
 
 		if (game.ContainsWeakHand())
@@ -109,8 +109,8 @@ public class GameMessageGenerator : ActionsBase
 			, game.PlayerHand2.ToHistoryLink(BotName) + GenerateAdditionalUsername(game.PlayerHand2, players)
 			, game.Score1
 			, game.Score2
-			, game.PlayerHand1.FormatPlayerRating(game.RatingDelta1, true)
-			, game.PlayerHand2.FormatPlayerRating(game.RatingDelta2, true));
+			, Helper.FormatPlayerRating(game.PlayerHand1, game.RatingDelta1, true)
+			, Helper.FormatPlayerRating(game.PlayerHand2, game.RatingDelta2, true));
 
 		if (game.IsQualifying)
 		{
@@ -228,7 +228,7 @@ public class GameMessageGenerator : ActionsBase
 		{
 			s += t.New_game_Discard_request;
 
-			keyboard = new([
+			keyboard = new((InlineKeyboardButton[])[
 					new(t.ButtonDiscard){CallbackData = "MatchDiscarded"}
 				]);
 		}
@@ -236,7 +236,7 @@ public class GameMessageGenerator : ActionsBase
 		{
 			s += string.Format(t.New_game_Confirm_request, string.Join(", ", users.Select(user => user.ToUserLink())));
 
-			keyboard = new([
+			keyboard = new((InlineKeyboardButton[])[
 					new(t.ButtonConfirm){CallbackData = "MatchConfirmed"},
 					new(t.ButtonDiscard){CallbackData = "MatchDiscarded"}
 				]);

@@ -33,7 +33,7 @@ public sealed class DialogsTimer(IServiceScopeFactory serviceScopeFactory) : Tim
             else
                 logger.LogWarning($"unable to remove old dialog {ids} for player id {dialog.PlayerId}.");
 
-            await database.CompleteDialogAsync(ids);
+            await database.CompleteDialogAsync(ids, dialog.PlayerId);
         }
     }
 }

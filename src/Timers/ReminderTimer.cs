@@ -107,7 +107,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
             logger.LogWarning("Reminder: unable to send Telegram reminder for game {game} to {Player}.", game, hand.Player);
         }
 
-        var translation = hand.GetCultureInfo().GetTranslation();
+        var translation = Helper.GetTranslation(hand.GetCultureInfo());
 
         var title = translation.Push_Reminder_Title;
         var text = string.Format(translation.Push_Reminder_Body, FormatRemainingHours(hours, translation));
@@ -118,7 +118,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
     private static async void SendReminderToOpponent(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
         GameModel game, HandModel opponent, int hours, string botName, CancellationToken cancellationToken)
     {
-        var translation = opponent.GetCultureInfo(AldenoConfiguration.LanguageCode).GetTranslation();
+        var translation = Helper.GetTranslation(opponent.GetCultureInfo(AldenoConfiguration.LanguageCode));
         var remainingHours = FormatRemainingHours(hours, translation);
 
         string text;
@@ -131,7 +131,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
             (player.Id == game.PlayerHand2.PlayerId && game.Player2MessageId != null))
         {
             // there is PM-based game, so link to PM-game is to be inserted to message text
-            text = string.Format(translation.Reminder_opponent_PM_based, player.ToHistoryLink(botName, isPersonalMessage: true), remainingHours);
+            text = string.Format(translation.Reminder_opponent_PM_based, player.ToHistoryLink(botName), remainingHours);
             // Replies to the opponent's own private game message so the reminder threads under it.
             replyToMessageId = opponent == game.PlayerHand1 ? game.Player1MessageId : game.Player2MessageId;
         }
@@ -140,7 +140,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
             var telegramIds = new TelegramIds(game.Chat.TelegramChatId, game.TelegramMessageId, game.TelegramTopicId);
             var link = Helper.CreatePostLink(telegramIds);
 
-            text = string.Format(translation.Reminder_opponent, player.ToHistoryLink(botName, isPersonalMessage: true), link, remainingHours);
+            text = string.Format(translation.Reminder_opponent, player.ToHistoryLink(botName), link, remainingHours);
             replyToMessageId = null;
         }
         else
@@ -157,7 +157,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
     private static async void SendReminderToPlayer(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
         GameModel game, HandModel player, int hours, CancellationToken cancellationToken)
     {
-        var translation = player.GetCultureInfo(AldenoConfiguration.LanguageCode).GetTranslation();
+        var translation = Helper.GetTranslation(player.GetCultureInfo(AldenoConfiguration.LanguageCode));
         var remainingHours = FormatRemainingHours(hours, translation);
 
         string text;

@@ -49,9 +49,9 @@ public class TournamentsTimer(IServiceScopeFactory serviceScopeFactory) : Timers
             // Links the loaded tournament to its stored record before import.
             externalTournament.DbId = dbTounament.Id;
 
-            // Only ongoing tournaments are imported; finished or not-yet-started ones are skipped
-            // on this tick.
-            if (externalTournament.Status == TournamentStatus.Ongoing)
+            // Only completed tournaments are imported; running ones are checked again on the next
+            // tick.
+            if (externalTournament.Status == TournamentStatus.Completed)
             {
                 // Imported games need a chat destination, so tournaments without Telegram ids are
                 // skipped and logged as critical every run until configured.

@@ -1,3 +1,4 @@
+using ALDENO.Actions;
 using Telegram.Bot.Types;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Abstractions;

@@ -26,5 +26,6 @@ public class StartCommandData : AbstractCommandModel
         SearchSwitch,
         UserToken,
         ChatCoordinates,
+        NewPlayer,
     }
 }

@@ -1,6 +1,5 @@
 using ALDENO.Types.ApiResponses;
 using Microsoft.AspNetCore.Http;
-using ALDENO.Services.Helpers;
 
 namespace ALDENO.Services.Abstractions;
 

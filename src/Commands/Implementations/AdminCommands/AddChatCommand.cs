@@ -1,3 +1,4 @@
+using Telegram.Bot;
 using ALDENO.Actions;
 using ALDENO.Commands.Abstractions;
 
