@@ -114,7 +114,7 @@ public abstract class ActionsBase : IAldenoAction, IAsyncDisposable
             return false;
         }
 
-        // Loads all allowed chats on every call and matches by Telegram chat id.
+        // Reads all allowed chats (cached) on every call and matches by Telegram chat id.
         var allowed = (await chatService.GetAllowedChatsAsync(useCache: true)).Any(s => s.TelegramChatId == chat.Id);
 
         if (!allowed)
