@@ -7,5 +7,6 @@ builder.Services.AddTelegramBotEngine(builder.Configuration);
 builder.Services.AddHostServices();
 
 using var host = builder.Build();
+host.Services.EnsureDatabaseCreated();
 host.Services.GetRequiredService<IErrorReporting>().Register();
 await host.RunAsync();

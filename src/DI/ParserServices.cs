@@ -32,6 +32,7 @@ namespace ALDENO.DI
             // startup rather than later on first use of a provider.
             var rttfConfiguration = rttfSection.Get<RttfConfiguration>()
                 ?? throw new InvalidOperationException("Configuration section 'RTTF' is missing or invalid.");
+            AbstractRttfProvider.BaseUri = new Uri(configuration["RTTF:BaseUrl"] ?? AbstractRttfProvider.DefaultBaseUrl);
             services.AddSingleton(rttfConfiguration);
             // The proxy handler below dereferences Proxy lazily, when the first RTTF_Proxy client
             // is built; this check moves that failure to registration time.

@@ -64,12 +64,11 @@ namespace ALDENO.ExternalRatings
             IHtmlDocument document;
             try
             {
-                // A 404 anywhere among the inner exceptions means the id does not exist, which is
-                // kept apart from a page that could not be reached.
+                // The site answers 404 for an id that does not exist (HttpClient throws it as an
+                // HttpRequestException), which is kept apart from a page that could not be reached.
                 document = await _rttfProvider.GetAuthenticatedPageAsync(uri, cancellationToken);
             }
-            catch (AggregateException ex)
-            when (ex.InnerExceptions.Any(e => e is HttpRequestException hrex && hrex.StatusCode == HttpStatusCode.NotFound))
+            catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
                 _logger.LogWarning("Unable to locate RTTF profile id {id}", profileId);
                 error = LoadProfileError.IncorrectId;
@@ -332,22 +331,14 @@ namespace ALDENO.ExternalRatings
 
         private static bool TryParseProfileId(string link, out int profileId)
         {
-            // Accepts a bare id, a full profile link, or a link to the mobile site.
+            // Accepts a bare id, or a profile link to the configured site, rttf.ru or the mobile
+            // site m.rttf.ru; the id alone is kept, so every form loads from the configured site.
             if (!int.TryParse(link, out profileId))
             {
-                var regex = Regex.Match(link, $@"{AbstractRttfProvider.ProfilesUri}(\d+)");
+                var regex = Regex.Match(link.Trim(), $@"{AbstractRttfProvider.SiteRootPattern}/players/(\d+)(?:[/?#]|$)", RegexOptions.IgnoreCase);
                 if (regex.Success)
                 {
-                    // full link
-                    profileId = int.Parse(regex.Groups[1].Value);
-                    return true;
-                }
-                regex = MobileVersionRegex().Match(link);
-                if (regex.Success)
-                {
-                    // mobile version link
-                    profileId = int.Parse(regex.Groups[2].Value);
-                    return true;
+                    return int.TryParse(regex.Groups[1].Value, out profileId);
                 }
                 return false;
             }
@@ -375,9 +366,6 @@ namespace ALDENO.ExternalRatings
         {
             return new Uri(AbstractRttfProvider.MessagesUri, $"?userID={profileId}");
         }
-
-        [GeneratedRegex("https://(m.)*rttf.ru/players/(\\d+)$")]
-        private static partial Regex MobileVersionRegex();
 
         [GeneratedRegex("[^\\w ]")]
         private static partial Regex ExceptCharactersRegex();

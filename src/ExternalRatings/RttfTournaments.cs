@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using Microsoft.Extensions.Logging;
+using ALDENO.Exceptions;
 using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.ExternalRatings.Models;
 using ALDENO.Types;
@@ -38,7 +41,17 @@ namespace ALDENO.ExternalRatings
             int tournamentId = GetTournamentId(uri);
             Uri tournamentUri = CreateTournamentUri(tournamentId);
 
-            IHtmlDocument document = await _rttfProvider.GetAuthenticatedPageAsync(tournamentUri, cancellationToken);
+            IHtmlDocument document;
+            try
+            {
+                document = await _rttfProvider.GetAuthenticatedPageAsync(tournamentUri, cancellationToken);
+            }
+            catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound)
+            {
+                // The site answers 404 for a tournament id that does not exist.
+                throw new TournamentNotFoundException(tournamentId);
+            }
+
             // Read before the games because game rows with an unreadable date fall back to it.
             DateTime date = ExtractDate(document);
 
@@ -268,15 +281,16 @@ namespace ALDENO.ExternalRatings
         /// * https://rttf.ru/tournaments/2553
         /// * https://m.rttf.ru/tournaments/2553
         /// * https://rttf.ru/games/?tourID=1934
+        /// and the same paths on the configured site (AbstractRttfProvider.BaseUri).
         /// </summary>
         internal static int GetTournamentId(Uri uri)
         {
-            var tourRegex = new Regex(@"https://(m.)*rttf.ru/tournaments/(\d+)$");
+            var tourRegex = new Regex($@"{AbstractRttfProvider.SiteRootPattern}/tournaments/(\d+)/?$");
             Match tourMatch = tourRegex.Match(uri.GetLeftPart(UriPartial.Path));
 
             if (!tourMatch.Success)
             {
-                var gamesRegex = new Regex(@"https://(m.)*rttf.ru/games/\?tourID=(\d+)$");
+                var gamesRegex = new Regex($@"{AbstractRttfProvider.SiteRootPattern}/games/\?tourID=(\d+)$");
                 tourMatch = gamesRegex.Match(uri.AbsoluteUri);
 
                 if (!tourMatch.Success)
@@ -285,7 +299,7 @@ namespace ALDENO.ExternalRatings
                 }
             }
 
-            return int.Parse(tourMatch.Groups[2].Value);
+            return int.Parse(tourMatch.Groups[1].Value);
         }
 
         private static Uri CreateTournamentUri(int tournamentId)
