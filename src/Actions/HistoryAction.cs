@@ -186,7 +186,7 @@ public class HistoryAction : ActionsBase
         var pageInfo = new PageInfo();
 
         // The target is reloaded by id, and Hand is called on the reloaded player.
-        whoisTarget = await _playerService.GetPlayerAsync(whoisTarget.Id);
+        whoisTarget = await _playerService.GetPlayerAsync(whoisTarget.Id, includeHands: true);
 
         var hand = whoisTarget.Hand(DefaultRatingType);
 

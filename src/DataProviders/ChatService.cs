@@ -106,7 +106,7 @@ internal class ChatService : SqlServicesBase, IChatService
 
         using var context = GetContext();
 
-        var query = context.Chats.AsNoTracking().Include(ch => ch.Admins);
+        var query = context.Chats.AsNoTracking().Include(ch => ch.Admins).Include(ch => ch.LastMessagePlayer);
         // The Telegram id takes precedence when both ids are given.
         var chat = telegramChatId is not null
             ? await query.FirstOrDefaultAsync(c => c.TelegramChatId == telegramChatId)
@@ -129,7 +129,7 @@ internal class ChatService : SqlServicesBase, IChatService
         using var transaction = await context.Database.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
 
         var sourceChat = await context.Chats
-            .Include(ch => ch.PlayersChats)
+            .Include(ch => ch.PlayersChats).ThenInclude(pc => pc.Player)
             .Include(ch => ch.Admins)
             .FirstOrDefaultAsync(ch => ch.TelegramChatId == fromTelegramChatId, cancellationToken);
 
@@ -145,7 +145,7 @@ internal class ChatService : SqlServicesBase, IChatService
             .ForEachAsync(ch => ch.TelegramChatId = toTelegramChatId, cancellationToken);
 
         var targetChat = await context.Chats
-            .Include(ch => ch.PlayersChats)
+            .Include(ch => ch.PlayersChats).ThenInclude(pc => pc.Player)
             .Include(ch => ch.Admins)
             .FirstOrDefaultAsync(ch => ch.TelegramChatId == toTelegramChatId, cancellationToken);
 
@@ -181,10 +181,11 @@ internal class ChatService : SqlServicesBase, IChatService
                 }
             }
 
-            // Games keep pointing at a chat row by its database id, so they must be moved to the
+            // Games and tournaments point at a chat row by its database id, so they must be moved to the
             // target id before the source row is removed in the same save, or they would be left
             // pointing at a deleted chat.
             await context.Games.Where(g => g.ChatId == sourceChat.Id).ForEachAsync(g => g.ChatId = targetChat.Id, cancellationToken);
+            await context.Tournaments.Where(t => t.ChatId == sourceChat.Id).ForEachAsync(t => t.ChatId = targetChat.Id, cancellationToken);
 
             context.Chats.Remove(sourceChat);
         }

@@ -193,7 +193,7 @@ public partial class DbService : SqlServicesBase, IDbService
     /// </summary>
     private IOrderedQueryable<DialogModel> QueryAvailableDialogs(TTRatingDB context, TelegramIds confirmationIds, int playerId)
     {
-        var fromDate = _now() - TimeSpan.FromMinutes(aea.DialogTimeout);
+        var fromDate = _now() - TimeSpan.FromMinutes(_aldenoConfiguration.DialogTimeout);
 
         return context.Dialogs
                       .Where(d => d.TelegramChatId == confirmationIds.ChatId &&
@@ -214,7 +214,7 @@ public partial class DbService : SqlServicesBase, IDbService
     public async Task<List<DialogModel>> GetExpiredDialogsAsync()
     {
         using var context = GetContext();
-        var fromDate = _now() - TimeSpan.FromMinutes(aea.DialogTimeout);
+        var fromDate = _now() - TimeSpan.FromMinutes(_aldenoConfiguration.DialogTimeout);
 
         // Returns dialogs left incomplete past the timeout; AsNoTracking means changes to the
         // returned models are not saved by this context.
@@ -238,7 +238,7 @@ public partial class DbService : SqlServicesBase, IDbService
 
         // Tournaments older than TournamentImportTimeout are rejected before any chat lookup or
         // insert.
-        if (_now() - tournamentDate > aea.TournamentImportTimeout)
+        if (_now() - tournamentDate > _aldenoConfiguration.TournamentImportTimeout)
         {
             throw new TournamentExpiredException(tournamentDate);
         }
@@ -295,33 +295,7 @@ public partial class DbService : SqlServicesBase, IDbService
                                                                           Point? searchFrom = null,
                                                                           IEnumerable<int>? excludedPlayerIds = null,
                                                                           CancellationToken cancellationToken = default)
-    {
-        var toDate = _now();
-        var fromDate = toDate.AddYears(-aea.GameYears);
-
-        using var context = GetContext();
-
-        var searchResult = context.Players
-            .Where(p => p.Hands.Any() && p.IsExternal == false || includeEmptyPlayers)
-            .Where(p => !excludedPlayerIds!.Contains(p.Id) && p.Hands.Count > 0 || includeEmptyPlayers)
-            .Where(p => p.LastHand!.HandType == HandType.Main || p.LastHand!.HandType == HandType.Weak || includeEmptyPlayers)
-            .Select(p => new SearchPlayerResults
-            {
-                Rating = p.LastHand!.Rating,
-                PlayerId = p.Id,
-                Place = p.LastHand.Place,
-                Title = (p.CustomName ?? p.Name).CovertForSearch(),
-                PhotoPath = null,
-                SubTitle = null,
-                Display = true,
-                QueryKey = new PlayerRequest(p.Id).ToString(),
-                Position = searchFrom != null && p.Location != null ? searchFrom.Distance(p.Location) : p.LastHand!.Rating,
-                LastGameLocation = p.LastGameLocation!
-            })
-            .OrderBy(a => a.Position);
-
-        return await context.PaginateAsync(searchResult, pageInfo, cancellationToken: cancellationToken);
-    }
+        => await SearchPlayersAsync(excludedPlayerIds, pattern, searchFrom, includeChats, includeImages, includeEmptyPlayers, pageInfo, cancellationToken);
 
     public async Task<List<HandModel>> GetInactivePlayersAsync(int inactiveDays, CancellationToken cancellationToken = default)
     {
@@ -350,7 +324,7 @@ public partial class DbService : SqlServicesBase, IDbService
         // Main or Weak hand of an internal player, it has no valuable game submitted after the
         // cutoff, and its last import is older than the cutoff or absent.
         return context.Hands
-                      .Where(h => h.QualificationPoints > aea.InactiveQualificationPoints)
+                      .Where(h => h.QualificationPoints > _aldenoConfiguration.InactiveQualificationPoints)
                       .Where(h => !h.Player.IsExternal) // храним последний рейтинг даже для ушедших, но поиск не показываем
                       .Where(h => h.HandType == HandType.Main || h.HandType == HandType.Weak)
                       .Where(h => !context.Games.Any(g => g.IsValuable && g.SubmitDate > fromDate && (g.PlayerHand1Id == h.Id || g.PlayerHand2Id == h.Id)))

@@ -52,7 +52,7 @@ public partial class DbService : SqlServicesBase, IDbService
         // created by username alone gets claimed here; external players are never matched.
         var user = await context.Players
             .Include(p => p.Hands)
-            .Include(p => p.PlayersChats)
+            .Include(p => p.PlayersChats).ThenInclude(pc => pc.Chat)
             .Include(p => p.Images)
             .Where(p => !p.IsExternal)
             .FirstOrDefaultAsync(p => p.TelegramUserId == telegramId
@@ -84,8 +84,7 @@ public partial class DbService : SqlServicesBase, IDbService
         }
         else if (telegramChatId is not null)
         {
-            // Relies on each loaded PlayersChats entry having its Chat available; only the link
-            // collection itself is explicitly included above.
+            // Each loaded PlayersChats entry comes with its Chat (ThenInclude above).
             var playerChat = user.PlayersChats.FirstOrDefault(ch => ch.Chat.TelegramChatId == telegramChatId);
             if (playerChat is not null)
             {

@@ -25,6 +25,7 @@ public partial class DbService
         bool includeNewbies = false,
         CancellationToken cancellationToken = default)
     {
+        using var context = GetContext();
         DateTime fromDate = _now() - TimeSpan.FromDays(days);
 
         // Each game appears twice, once per seat, so every hand's games in the period line up with

@@ -62,7 +62,7 @@ public partial class DbService
 
 		return await context.Tournaments
 			.Where(t => !t.IsFinished)
-			.Where(t => !onlyNotExpired || t.ImportDate > _now() - _config.TournamentImportTimeout)
+			.Where(t => !onlyNotExpired || t.ImportDate > _now() - _aldenoConfiguration.TournamentImportTimeout)
 			.Include(t => t.ImportedBy)
 			.Include(t => t.Chat)
 			.ToListAsync(cancellationToken);

@@ -43,7 +43,7 @@ namespace ALDENO.DataProviders
             // With 500, a player 1234 units away lands in band 2 and is reported as 1000. Players
             // with no location, or any search with no point, get int.MaxValue / 500 and come back
             // with a null distance.
-            int precision = this._applicationConfiguration.GeoSearchPrecisionInMeters;
+            int precision = this._aldenoConfiguration.GeoSearchPrecisionInMeters;
             // Whitespace-only patterns count as no pattern, so no full-text filter is applied and
             // every match score is 0.
             bool includePattern = !string.IsNullOrWhiteSpace(pattern);
@@ -115,7 +115,7 @@ namespace ALDENO.DataProviders
                         : int.MaxValue)) / precision,
             })
             .OrderBy(x => x.Distance)
-            .ThenBy(x => x.SearchMatch)
+            .ThenByDescending(x => x.SearchMatch)
             .ThenBy(x => x.Player.Id);
 
             // 5. Apply pagination and convert to domain objects

@@ -181,7 +181,7 @@ internal class PlayerRepository : SqlServicesBase, IPlayerRepository
         // in. Qualifying and non-valuable games are skipped, so the history shows only rated
         // results.
         var playerHands = context.Hands
-            .Where(hand => hand.PlayerId == playerId && (int)hand.HandType == (int)handType)
+            .Where(hand => hand.PlayerId == playerId && hand.HandType == handType)
             .SelectMany(hand => context.Games, (hand, game) => new { hand, game })
             .Where(h => h.game.IsValuable && !h.game.IsQualifying &&
                         (h.game.PlayerHand1Id == h.hand.Id || h.game.PlayerHand2Id == h.hand.Id))

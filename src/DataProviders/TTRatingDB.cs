@@ -1,5 +1,7 @@
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ALDENO.DataProviders.Models;
+using ALDENO.Types;
 
 namespace ALDENO.DataProviders;
 
@@ -34,9 +36,32 @@ public class TTRatingDB(ILoggerFactory loggerFactory, string connectionString, b
             .EnableSensitiveDataLogging(isDebug);
     }
 
+    /// <summary>Enums are stored as their names, which the models' enum(...) column types list.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<HandType>().HaveConversion<string>();
+        configurationBuilder.Properties<TopInterval>().HaveConversion<string>();
+        configurationBuilder.Properties<ImageType>().HaveConversion<string>();
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.HasCharSet("utf8mb4");
         modelBuilder.Entity<PlayersChatsModel>().HasKey(pc => new { pc.PlayersId, pc.ChatsId });
+        modelBuilder.Entity<PlayersChatsModel>().HasOne(pc => pc.Player).WithMany(p => p.PlayersChats).HasForeignKey(pc => pc.PlayersId);
+        modelBuilder.Entity<PlayersChatsModel>().HasOne(pc => pc.Chat).WithMany(c => c.PlayersChats).HasForeignKey(pc => pc.ChatsId);
+        modelBuilder.Entity<ChatModel>().HasMany(c => c.Admins).WithMany(p => p.AdminChats).UsingEntity(j => j.ToTable("ChatAdmins"));
+        modelBuilder.Entity<ChatModel>().HasOne(c => c.LastMessagePlayer).WithMany().HasForeignKey(c => c.LastMessagePlayerId);
+        modelBuilder.Entity<GameModel>().Property(g => g.IsValuable)
+            .HasComputedColumnSql("IsConfirmed1 AND IsConfirmed2 AND DiscardedById IS NULL");
+        // The player search's boolean MATCH names exactly these columns, in this order.
+        modelBuilder.Entity<PlayerModel>().HasIndex(p => new { p.CustomName, p.Name, p.TelegramUsername, p.RttfUsername }).IsFullText();
+        modelBuilder.Entity<ExceptionLogModel>().Property(e => e.AdditionalInfo).HasConversion(
+            v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null),
+            v => JsonSerializer.Deserialize<Dictionary<string, object>>(v, (JsonSerializerOptions?)null));
+        // A hand is always read with its player (names, Telegram ids, the external flag) and a game
+        // with its chat (where to answer): both load without an Include.
+        modelBuilder.Entity<HandModel>().Navigation(h => h.Player).AutoInclude();
+        modelBuilder.Entity<GameModel>().Navigation(g => g.Chat).AutoInclude();
     }
 }

@@ -214,12 +214,12 @@ namespace ALDENO.DataProviders.Abstractions
 
         /// <summary>
         /// Returns valuable games that have a hand from hand1Ids on one side and one of player2's
-        /// hands on the other, in either order. player2.Hands must already be loaded.
+        /// hands on the other, in either order. player2's hands are read from the database.
         /// </summary>
         internal static IQueryable<GameModel> QueryGamesForBoth(TTRatingDB context, PlayerModel player2,
-            params int[] hand1Ids)
+            params IEnumerable<int> hand1Ids)
         {
-            var hands = player2.Hands.Select(h => h.Id);
+            var hands = context.Hands.Where(h => h.PlayerId == player2.Id).Select(h => h.Id);
             return context.Games.Where(g =>
                 ((hand1Ids.Contains(g.PlayerHand1Id) && hands.Contains(g.PlayerHand2Id)) ||
                  (hand1Ids.Contains(g.PlayerHand2Id) && hands.Contains(g.PlayerHand1Id))) && g.IsValuable);

@@ -40,7 +40,7 @@ namespace ALDENO.DataProviders.Models
         /// <summary>
         /// Chat top interval
         /// </summary>
-        [Column(TypeName = "enum('Full','Daily','Weekly','Monthly')")]
+        [Column(TypeName = "enum('Full','Daily','Weekly','Monthly','Yearly')")]
         public TopInterval TopInterval { get; set; } = TopInterval.Monthly;
 
         /// <summary>

@@ -1,4 +1,3 @@
-using Xunit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -81,4 +80,4 @@ public sealed class DatabaseFixture : IDisposable
 }
 
 [CollectionDefinition("Database")]
-public class DatabaseCollection : ICollectionFixture<DatabaseFixture>;
+public class DatabaseCollection : ICollectionFixture<DatabaseFixture>, ICollectionFixture<ALDENO.Tests.Support.BotFixture>;

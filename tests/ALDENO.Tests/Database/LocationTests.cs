@@ -1,4 +1,3 @@
-using Xunit;
 using ALDENO.Pagination;
 using ALDENO.Types;
 
@@ -29,9 +28,10 @@ public class LocationTests(DatabaseFixture db)
         Assert.Equal(55.76, hand.Player.LastGameLocation!.Y, 6);
 
         var player = await db.Players.GetPlayerAsync(carol.PlayerId);
-        var (chats, pageInfo) = await db.Db.GetTopChatsAsync(player!, new PageInfo());
-        Assert.Equal(["Near club", "Far club"], chats.Where(c => c.Distance != null).Select(c => c.ChatName));
-        Assert.InRange(chats[0].Distance!.Value, 0, 2_000);
-        Assert.InRange(chats[1].Distance!.Value, 2_700_000, 2_900_000);
+        var (chats, _) = await db.Db.GetTopChatsAsync(player!, new PageInfo());
+        var located = chats.Where(c => c.Distance != null).ToList();
+        Assert.Equal(["Near club", "Far club"], located.Select(c => c.ChatName));
+        Assert.InRange(located[0].Distance!.Value, 0, 2_000);            // metres
+        Assert.InRange(located[1].Distance!.Value, 2_700_000, 2_900_000);
     }
 }

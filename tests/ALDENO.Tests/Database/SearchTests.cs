@@ -1,4 +1,3 @@
-using Xunit;
 using ALDENO.Pagination;
 using ALDENO.Types;
 
