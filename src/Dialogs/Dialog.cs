@@ -16,7 +16,7 @@ public class Dialog(IDbService database)
     /// Telegram's own options, so that a stored Telegram message round-trips; fields are included
     /// for the value tuples and the public fields of the models.
     /// </summary>
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonBotAPI.Options) { IncludeFields = true };
+    internal static readonly JsonSerializerOptions SerializerOptions = new(JsonBotAPI.Options) { IncludeFields = true };
 
     public Task UpdateAsync(TelegramIds ids, int messageId, AbstractCommandModel command, int playerId) =>
         database.UpdateDialogAsync(ids, messageId, command.GetType().FullName!, JsonSerializer.Serialize(command, command.GetType(), SerializerOptions), playerId);
