@@ -162,7 +162,7 @@ public class RatingCalculator : IRatingCalculator
             var newQualifiedRating2 = newRating2;
             // The bonus calculation happens at most once per pair of players. The marker is saved
             // before the calculation.
-            if (!await _gameRepository.IsQualifyingMultiplierAppliedAsync(player1.PlayerId, player2.PlayerId))
+            if (!await _gameRepository.IsQualifyingMultiplierAppliedAsync(player1.Id, player2.Id))
             {
                 await _gameRepository.SetQualifyingMultiplierAppliedAsync(game.Id); // mark that the "Qualification Bonus" has been applied
                 _ratingSystem.CalculateNewRating(player1, player2, game.Score1, game.Score2, out newQualifiedRating1, out newQualifiedRating2, isQualified: true, canIncreaseRating400);
