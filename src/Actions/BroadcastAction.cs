@@ -57,6 +57,7 @@ public class BroadcastAction : ActionsBase
         }
 
         var responce = await botClient.RespondInChat(message, translation.Broadcast_ask_message, translation.Broadcast_sample_message, cancellationToken);
+        command.DialogRespondId = responce.Id;
         // The dialog is keyed by the user's Telegram id and the command message id, and it points
         // at the bot's prompt for the next step.
         await dialog.UpdateAsync(new TelegramIds(player.TelegramUserId!.Value, message.Id), responce.Id, command, player.Id);
@@ -77,7 +78,9 @@ public class BroadcastAction : ActionsBase
         {
             var okKeyboard = GenerateKeyboard(command, translation);
             var resultMessage = await botClient.RespondInChat(message, translation.Broadcast_ask_confirmation, okKeyboard, cancellationToken);
-            await dialog.UpdateAsync(new TelegramIds(user.Id, command.DialogRespondId), resultMessage.Id, command, player.Id);
+            var ids = new TelegramIds(user.Id, command.DialogRespondId);
+            command.DialogRespondId = resultMessage.Id;
+            await dialog.UpdateAsync(ids, resultMessage.Id, command, player.Id);
         }
     }
 
@@ -200,7 +203,7 @@ public class BroadcastAction : ActionsBase
     {
         // Callback data that does not parse as a language link is treated as a caller error rather
         // than ignored.
-        if (!Helper.TryParseCallbackLink<LanguageCode>(callbackQuery.Data!, CHANGE_LANGUAGE, out var languageCode))
+        if (!Helper.TryParseCallbackLink<LanguageCode>(callbackQuery.Data!, CHANGE_LANGUAGE, out var languageCode) && callbackQuery.Data != GetChangeLanguageLink())
         {
             throw new ArgumentException("Unable to parse callback data: " + callbackQuery.Data, nameof(callbackQuery));
         }
@@ -211,7 +214,7 @@ public class BroadcastAction : ActionsBase
             logger.LogWarning("Unable to locate broadcast dialog: {ids}", ids);
             return;
         }
-        command.LanguageCode = languageCode;
+        command.LanguageCode = callbackQuery.Data == GetChangeLanguageLink() ? null : languageCode;
         var translation = Translation();
         var okKeyboard = GenerateKeyboard(command, translation);
         var resultMessage = await botClient.SafeEditMessageText(logger, callbackQuery.From.Id, callbackQuery.Message.Id, translation.Broadcast_ask_confirmation, replyMarkup: okKeyboard, cancellationToken: cancellationToken);

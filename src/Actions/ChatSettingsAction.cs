@@ -127,6 +127,7 @@ public class ChatSettingsAction : ActionsBase
                 report = string.Format(Translation().Chat_removed_report, chat.Type, chat.CreateChatLink(), playerLink);
                 break;
             case MessageType.NewChatMembers:
+            case MessageType.GroupChatCreated:
             case MessageType.SupergroupChatCreated:
             case MessageType.ChannelChatCreated:
                 _logger.LogInformation($"The bot has been added to new chat {chatId} by {message.From}");

@@ -291,7 +291,7 @@ internal class ChatService : SqlServicesBase, IChatService
     public async Task<ChatModel> UpdateChatLocationAsync(int chatId, NetTopologySuite.Geometries.Point location, CancellationToken cancellationToken = default)
     {
         using var context = GetContext();
-        var chat = await context.Chats.FindAsync(new object[] { chatId }, cancellationToken);
+        var chat = await context.Chats.Include(ch => ch.Admins).FirstOrDefaultAsync(ch => ch.Id == chatId, cancellationToken);
 
         if (chat is null) throw new ChatNotFoundException(chatId);
 
