@@ -23,10 +23,11 @@ public class PushNotificationService : INotificationService
     {
         var translation = hand.Player.GetTranslation();
 
-        // In the warning, the body depends on the hand type. In the final notice, the title
-        // depends on it instead. The main hand gets the plain text and every other hand type gets the
-        // WeakHand variant.
-        if (isWarning)
+        // InactivePlayersTimer passes true for the final notice and false for the warning. In the
+        // warning, the body depends on the hand type. In the final notice, the title depends on it
+        // instead. The main hand gets the plain text and every other hand type gets the WeakHand
+        // variant.
+        if (!isWarning)
         {
             await fcmNotificationService.SendInactiveNotificationAsync(
                 hand.Player,

@@ -45,7 +45,8 @@ public class TelegramNotificationService : INotificationService
 
         var translation = hand.Player.GetTranslation();
 
-        // This branch stores nothing in the database. Only the final notice below marks the hand.
+        // InactivePlayersTimer passes true for the final notice, whose points it has already taken:
+        // this branch stores nothing. The warning below marks the hand, so that it is sent once.
         if (isWarning)
         {
             var text = hand.HandType == HandType.Main ? translation.Inactive_notification : translation.Inactive_notification_WeakHand;

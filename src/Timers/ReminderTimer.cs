@@ -127,8 +127,8 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
         // The player is the other hand of the game, the one whose confirmation is awaited.
         var player = opponent == game.PlayerHand1 ? game.PlayerHand2 : game.PlayerHand1;
 
-        if ((player.Id == game.PlayerHand1.PlayerId && game.Player1MessageId != null) ||
-            (player.Id == game.PlayerHand2.PlayerId && game.Player2MessageId != null))
+        if ((player.Id == game.PlayerHand1.Id && game.Player1MessageId != null) ||
+            (player.Id == game.PlayerHand2.Id && game.Player2MessageId != null))
         {
             // there is PM-based game, so link to PM-game is to be inserted to message text
             text = string.Format(translation.Reminder_opponent_PM_based, player.ToHistoryLink(botName), remainingHours);
@@ -164,8 +164,8 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
         int? replyToMessageId;
         // A stored private message id for this player's side means the game was entered by private
         // message, so the reminder replies to it instead of linking a chat post.
-        if ((player.Id == game.PlayerHand1.PlayerId && game.Player1MessageId != null) ||
-            (player.Id == game.PlayerHand2.PlayerId && game.Player2MessageId != null))
+        if ((player.Id == game.PlayerHand1.Id && game.Player1MessageId != null) ||
+            (player.Id == game.PlayerHand2.Id && game.Player2MessageId != null))
         {
             // there is PM-based game, link to history is not required
             text = string.Format(translation.Reminder_direct_PM_based, remainingHours);
