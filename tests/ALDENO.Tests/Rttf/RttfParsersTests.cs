@@ -1,13 +1,16 @@
 using Xunit;
 using ALDENO.DataProviders.Models;
-using ALDENO.Exceptions;
 using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.ExternalRatings.Models;
 using ALDENO.Types;
 
 namespace ALDENO.Tests.Rttf;
 
-/// <summary>The RTTF parsers against the stand-in: what jobs 8 (profile link) and 14 (/import) read.</summary>
+/// <summary>
+/// The RTTF parsers against the stand-in: what jobs 8 (profile link) and 14 (/import) read, beyond what
+/// RttfJobsTests sees through the bot. In the Database collection, as those tests edit the site's data.
+/// </summary>
+[Collection("Database")]
 public class RttfParsersTests
 {
     private readonly RttfSite _site = RttfSite.Shared;
@@ -50,18 +53,6 @@ public class RttfParsersTests
     }
 
     [Fact]
-    public async Task Confirmation_NoTelegramIdInThePlayersMessages_LeavesThePlayerUnconfirmed()
-    {
-        var player = new PlayerModel { Id = 2, TelegramUserId = 555, RttfUserId = 2003 };
-        var repository = new FakeRttfRepository(player);
-
-        var result = await _site.Profiles(repository, FakeDb.Create().Db).CheckConfirmationAsync(player, default);
-
-        Assert.False(result!.IsRttfProfileConfirmed);
-        Assert.Contains((2003, "Привет"), repository.Checked);
-    }
-
-    [Fact]
     public async Task Tournament_Finished_HasItsPlayersAndGamesWithScoresAndRatings()
     {
         var tournament = await _site.Tournaments().LoadAsync(new Uri("https://rttf.ru/tournaments/7001"), default);
@@ -82,23 +73,5 @@ public class RttfParsersTests
             $"{g.Player1RttfId} {g.Player1HandType} {g.Player1Name} {g.Player1OriginalRating}/{g.Player1Rating} {g.Score1}:{g.Score2} " +
             $"{g.Player2RttfId} {g.Player2HandType} {g.Player2Name} {g.Player2OriginalRating}/{g.Player2Rating} '{g.Comment}'"));
         Assert.All(tournament.Games, g => Assert.Equal(RttfSite.FinishedDate, g.Date));
-    }
-
-    [Fact]
-    public async Task Tournament_Running_IsNotFinishedAndHasNoGames()
-    {
-        var tournament = await _site.Tournaments().LoadAsync(new Uri("https://rttf.ru/games/?tourID=7002"), default);
-
-        Assert.Equal(TournamentStatus.NotFinished, tournament.Status);
-        Assert.Equal(new Uri(_site.Url, "/tournaments/7002"), tournament.Uri);
-        Assert.Equal($"{RttfSite.RunningDate:dd.MM.yyyy}: Турнир B", tournament.Name);
-        Assert.Empty(tournament.Games);
-    }
-
-    [Fact]
-    public async Task Tournament_Unknown_IsNotFound()
-    {
-        await Assert.ThrowsAsync<TournamentNotFoundException>(() =>
-            _site.Tournaments().LoadAsync(new Uri(_site.Url, "/tournaments/7999"), default));
     }
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using AngleSharp.Html.Parser;
 using Microsoft.Extensions.Logging.Abstractions;
 using ALDENO.Configuration;
@@ -24,7 +25,10 @@ public sealed class RttfSite
     private static readonly Lazy<RttfSite> Instance = new(() => new RttfSite(), LazyThreadSafetyMode.ExecutionAndPublication);
     public static RttfSite Shared => Instance.Value;
 
-    /// <summary>The finished tournament 7001 was played yesterday (so it can still be imported); the running 7002 today.</summary>
+    /// <summary>
+    /// The finished tournament 7001 was played yesterday (so it can still be imported); the running 7002 and 7003 today.
+    /// The job tests link 2004 (profile), 2002 (7001) and 2005 (7003, which they finish), apart from the players the parser tests read.
+    /// </summary>
     public static readonly DateTime FinishedDate = DateTime.Today.AddDays(-1).AddHours(10);
     public static readonly DateTime RunningDate = DateTime.Today.AddHours(9);
     public const long MariaTelegramId = 123456789;
@@ -36,18 +40,23 @@ public sealed class RttfSite
           "players": [
             { "id": 2001, "name": "Мария Иванова", "main": { "rating": 600, "tournaments": 8, "games": 1500, "wins": 900 }, "weak": { "rating": 300 } },
             { "id": 2002, "name": "Глеб Орлов", "main": { "rating": 520 } },
-            { "id": 2003, "name": "Ян Ли", "main": { "rating": 800 } }
+            { "id": 2003, "name": "Ян Ли", "main": { "rating": 800 } },
+            { "id": 2004, "name": "Олег Смирнов", "main": { "rating": 700, "tournaments": 12, "games": 300, "wins": 200, "lastTournament": "2025-03-12" } },
+            { "id": 2005, "name": "Анна Белова", "main": { "rating": 450 } },
+            { "id": 2006, "name": "Пётр Ким", "main": { "rating": 500 } }
           ],
           "tournaments": [
             { "id": 7001, "name": "Кубок A", "date": "{{FinishedDate:s}}", "finished": true },
-            { "id": 7002, "name": "Турнир B", "date": "{{RunningDate:s}}", "finished": false }
+            { "id": 7002, "name": "Турнир B", "date": "{{RunningDate:s}}", "finished": false },
+            { "id": 7003, "name": "Турнир C", "date": "{{RunningDate:s}}", "finished": false }
           ],
           "games": [
             { "tournament": 7001, "player1": 2001, "player2": 2002, "score": "3:1" },
             { "tournament": 7001, "player1": 2002, "player2": 2003, "score": "2:3", "rating1": 515, "comment": "полуфинал" },
             { "tournament": 7001, "player1": 2001, "weak1": true, "player2": 2003, "score": "1:3" },
             { "tournament": 7001, "player1": 2003, "player2": 2002, "score": "+:-" },
-            { "tournament": 7002, "player1": 2001, "weak1": true, "player2": 2002, "score": "3:0" }
+            { "tournament": 7002, "player1": 2001, "weak1": true, "player2": 2002, "score": "3:0" },
+            { "tournament": 7003, "player1": 2005, "player2": 2006, "score": "3:2" }
           ],
           "messages": [
             { "user": 2001, "text": "{{MariaTelegramId}}!" },
@@ -58,6 +67,7 @@ public sealed class RttfSite
 
     private readonly Process _process;
     private readonly StringBuilder _output = new();
+    private readonly string _dataFile;
 
     public Uri Url { get; }
 
@@ -73,7 +83,7 @@ public sealed class RttfSite
         if (build.ExitCode != 0)
             throw new InvalidOperationException("stubs/Rttf does not build:\n" + _output);
 
-        var dataFile = Path.Combine(Path.GetTempPath(), $"aldeno-rttf-{Environment.ProcessId}.json");
+        var dataFile = _dataFile = Path.Combine(Path.GetTempPath(), $"aldeno-rttf-{Environment.ProcessId}.json");
         File.WriteAllText(dataFile, Data);
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -99,6 +109,24 @@ public sealed class RttfSite
         }
 
         AbstractRttfProvider.BaseUri = Url;
+    }
+
+    /// <summary>A tester's edit of the data file: a player writes a private message to the bot's account.</summary>
+    public void AddMessage(int rttfUserId, string text) =>
+        Edit(data => data.Replace("\"messages\": [", $"\"messages\": [ {{ \"user\": {rttfUserId}, \"text\": \"{text}\" }},"));
+
+    /// <summary>A tester's edit of the data file: a running tournament ends.</summary>
+    public void FinishTournament(int id) =>
+        Edit(data => Regex.Replace(data, $@"(""id"": {id},[^}}]*""finished"": )false", "${1}true"));
+
+    /// <summary>Replaces the data file at once (the site rereads it when it changes).</summary>
+    private void Edit(Func<string, string> edit)
+    {
+        var data = File.ReadAllText(_dataFile);
+        var edited = edit(data);
+        if (edited == data) throw new InvalidOperationException("The edit changed nothing in the data file.");
+        File.WriteAllText(_dataFile + ".new", edited);
+        File.Move(_dataFile + ".new", _dataFile, true);
     }
 
     private Process Run(params string[] args)
@@ -137,11 +165,8 @@ public sealed class RttfSite
 /// </summary>
 public sealed class FakeRttfRepository(params PlayerModel[] players) : IRttfRepository
 {
-    public List<(int RttfUserId, string Text)> Checked { get; } = [];
-
     public Task<PlayerModel?> ConfirmRttfProfileAsync(int rttfUserId, string confirmation, CancellationToken cancellationToken = default)
     {
-        lock (Checked) Checked.Add((rttfUserId, confirmation));
         var player = players.FirstOrDefault(p => p.RttfUserId == rttfUserId && p.TelegramUserId.ToString() == confirmation);
         if (player != null) player.IsRttfProfileConfirmed = true;
         return Task.FromResult(player);
