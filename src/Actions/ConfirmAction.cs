@@ -142,7 +142,7 @@ public class ConfirmAction(
                                     _logger,
                                     ids.ChatId,
                                     ids.MessageId!.Value,
-                                    msg,
+                                    msg, ParseMode.Html,
                                     linkPreviewOptions: true,
                                     replyMarkup: null,
                                     cancellationToken: cancellationToken));
@@ -276,7 +276,7 @@ public class ConfirmAction(
                _logger,
                chatId: game.Chat.TelegramChatId,
                messageId: game.TelegramMessageId.Value,
-               msg,
+               msg, ParseMode.Html,
                replyMarkup: confirmGameMarkup,
                cancellationToken: cancellationToken));
         }
@@ -293,7 +293,7 @@ public class ConfirmAction(
                _logger,
                chatId: game.Player1ChatId,
                messageId: game.Player1MessageId.Value,
-               msg,
+               msg, ParseMode.Html,
                replyMarkup: confirmDiscardMarkup,
                cancellationToken: cancellationToken));
         }
@@ -308,7 +308,7 @@ public class ConfirmAction(
                _logger,
                chatId: game.Player2ChatId,
                messageId: game.Player2MessageId.Value,
-               msg,
+               msg, ParseMode.Html,
                replyMarkup: confirmDiscardMarkup,
                cancellationToken: cancellationToken));
         }
@@ -342,7 +342,7 @@ public class ConfirmAction(
                     _logger,
                     chatId: game.Chat.TelegramChatId,
                     messageId: game.TelegramMessageId.Value,
-                    msg,
+                    msg, ParseMode.Html,
                     cancellationToken: cancellationToken));
             }
         }
@@ -608,7 +608,7 @@ public class ConfirmAction(
             _logger,
             chatId: message.Chat.Id,
             messageId: message.Id,
-            text: gameText,
+            text: gameText, parseMode: ParseMode.Html,
             replyMarkup: inlineKeyboard,
             cancellationToken: cancellationToken));
     }

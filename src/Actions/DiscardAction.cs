@@ -132,7 +132,7 @@ public class DiscardAction : ActionsBase, IDiscardAction
             // The dialog maps game id to selection state; only the ids marked as selected are
             // withdrawn.
             selectedGames = discardingDialog.Games
-                .Where(g => g.Value.Item2).Select(g => g.Key);
+                .Where(g => g.Value.IsSelected).Select(g => g.Key);
         }
 
         // The callback is answered here only when something will be withdrawn. With an empty

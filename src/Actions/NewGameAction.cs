@@ -521,6 +521,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
     {
         var messageId = message.Id;
         var telegramIds = new TelegramIds(message.Chat.Id, messageId, message.GetTopicId());
+        // The dialog row is keyed by the last prompt (DialogRespondId); each new prompt takes its place.
+        var dialogIds = new TelegramIds(telegramIds.ChatId, command.DialogRespondId, telegramIds.TopicId);
         var initialMessageFromUser = message.From;
 
         var translation = Translation();
@@ -589,9 +591,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                 }
 
                 var sentMessage = await _botClient.RespondInChat(message, askScoreMessage, "3 6", cancellationToken);
-                // The dialog is keyed by the original command message id, not the current reply,
-                // so later replies find the same dialog.
-                await _dialog.UpdateAsync(new TelegramIds(telegramIds.ChatId, command.DialogRespondId, telegramIds.TopicId), sentMessage.Id, command, command.Hand1.PlayerId);
+                command.DialogRespondId = sentMessage.Id;
+                await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             }
             else if (_playerEntityParser.TrySwitchRatingType(message.Text, command.Hand1.HandType, HandTypeSwitches, out var newHandType))
             {
@@ -606,7 +607,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                 }
 
                 var sentMessage = await _botClient.RespondInChat(message, askScoreMessage, "@username", cancellationToken);
-                await _dialog.UpdateAsync(new TelegramIds(telegramIds.ChatId, command.DialogRespondId, telegramIds.TopicId), sentMessage.Id, command, command.Hand1.PlayerId);
+                command.DialogRespondId = sentMessage.Id;
+                await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             }
             else
             {
@@ -619,7 +621,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                 }
 
                 var sentMessage = await _botClient.RespondInChat(message, errorMessage, "@username", cancellationToken);
-                await _dialog.UpdateAsync(new TelegramIds(telegramIds.ChatId, command.DialogRespondId, telegramIds.TopicId), sentMessage.Id, command, command.Hand1.PlayerId);
+                command.DialogRespondId = sentMessage.Id;
+                await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             }
         }
         else
@@ -658,7 +661,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                     }
 
                     responseMessage = await _botClient.RespondInChat(message, userMessage, "3 6", cancellationToken);
-                    await _dialog.UpdateAsync(new TelegramIds(telegramIds.ChatId, command.DialogRespondId, telegramIds.TopicId), responseMessage.Id, command, command.Hand1.PlayerId);
+                    command.DialogRespondId = responseMessage.Id;
+                    await _dialog.UpdateAsync(dialogIds, responseMessage.Id, command, command.Hand1.PlayerId);
                     return;
                 }
 

@@ -119,7 +119,7 @@ public class RevertAction(
 				.Where(g => !g.IsDiscarded())
 				.Select(g => g.Id)
 			: discardingDialog.Games
-				.Where(g => g.Value.Item2)
+				.Where(g => g.Value.IsSelected)
 				.Select(g => g.Key);
 		// The confirmation popup is shown only when there is something to revert. The dialog is
 		// still completed and its message removed in both cases.

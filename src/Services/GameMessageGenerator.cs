@@ -134,8 +134,9 @@ public class GameMessageGenerator : ActionsBase
 	public string GenerateAdditionalUsername(HandModel player, IEnumerable<HandModel> players)
 	{
 		// The alternative username is added only when another player with a different id has the
-		// same transliterated name. A player with no Telegram username never gets the suffix.
-		if (player.TelegramUsername != null && players.Any(p => p.Name.Transliterate() == player.Name.Transliterate() && p.PlayerId != player.PlayerId))
+		// same transliterated name. A player with no Telegram username or no name (shown by the
+		// username already) never gets the suffix.
+		if (player.TelegramUsername != null && player.Name != null && players.Any(p => p.Name?.Transliterate() == player.Name.Transliterate() && p.PlayerId != player.PlayerId))
 		{
 			return string.Format(Translation(player.GetCultureInfo()).Top_alternative_username, player.TelegramUsername);
 		}

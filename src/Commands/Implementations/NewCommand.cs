@@ -79,7 +79,7 @@ public class NewCommand : AbstractCommand
             /*          /new username1 username2 7:6
             *               ^your opponent^
             */
-            var opponent = playerParser.ParsePlayerAsync(Message).Result;
+            var opponent = playerParser.ParsePlayerAsync(Message, 1).Result;
             // A null result leaves Hand1 unset and parsing goes on.
             if (opponent != null)
             {

@@ -4,14 +4,14 @@ using ALDENO.Types;
 namespace ALDENO.Commands.Models
 {
     /// <summary>
-    /// Discard request. Games are keyed by an integer, each holding the score text and whether the
-    /// game was a win.
+    /// Discard request. Games are keyed by their id, each holding the button text and whether the
+    /// game is selected.
     /// </summary>
     [Serializable]
     public class DiscardCommandData : AbstractCommandModel
     {
         public long InitiatorId { get; set; }
         public TelegramIds OriginalIds { get; set; }
-        public Dictionary<int, (string Score, bool IsVictory)> Games { get; set; } = [];
+        public Dictionary<int, (string Score, bool IsSelected)> Games { get; set; } = [];
     }
 }
