@@ -893,9 +893,9 @@ public class ChatSettingsAction : ActionsBase
             translation.Settings_Location_was_set,
             cancellationToken: cancellationToken,
             replyMarkup: new ReplyKeyboardRemove());
-        // The dialog is keyed by the prompt the user replied to, when the reply is linked to it;
-        // otherwise by the incoming message itself.
-        await _dialogService.CompleteAsync(message.ReplyToMessage?.GetTelegramIds() ?? message.GetTelegramIds(), reply.Id, model, admin.Id);
+        // The dialog is keyed by the location prompt, as AskChatLocationAsync registered it: a
+        // location from the request button is no reply to it.
+        await _dialogService.CompleteAsync(new TelegramIds(message.Chat.Id, model.DialogRespondId), reply.Id, model, admin.Id);
         await ShowChatSettingsInternalAsync(admin, chat, translation, cancellationToken);
     }
 

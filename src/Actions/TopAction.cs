@@ -176,9 +176,8 @@ public class TopAction : ActionsBase
             Telegram.Bot.Types.Enums.ParseMode.None,
             replyMarkup: new ReplyKeyboardRemove(), cancellationToken: cancellationToken);
 
-        // The dialog is keyed by the replied-to message when there is one, otherwise by the
-        // location message itself.
-        await _dialog.CompleteAsync((message.ReplyToMessage ?? message).GetTelegramIds(), response.Id, model, player.Id);
+        // The dialog is keyed by the location prompt, as AskPlayerLocationAsync registered it.
+        await _dialog.CompleteAsync(new TelegramIds(player.TelegramUserId!.Value, model.DialogRespondId), response.Id, model, player.Id);
 
         // After saving, the chat list is shown again, now sorted by the new location.
         await AskChatAsync(player, cancellationToken: cancellationToken);

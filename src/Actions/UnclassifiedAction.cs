@@ -126,7 +126,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             // Games are recalculated one at a time in the order the repository returns them.
             foreach (GameModel item in games)
             {
-                GameModel game = item;
+                GameModel game = await _gameRepository.GetGameAsync(item.Id);
                 await _ratingCalculator.RecalculateGameRatingAsync(game);
                 _logger.LogInformation($"Recalculated rating for {game.Id} GameId.", Array.Empty<object>());
             }

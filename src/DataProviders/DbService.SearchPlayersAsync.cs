@@ -107,12 +107,12 @@ namespace ALDENO.DataProviders
             {
                 x.Player,
                 x.SearchMatch,
-                Distance = (int)(searchFrom == null
+                Distance = (int)Math.Floor((searchFrom == null
                     ? int.MaxValue
                     : ((x.Player.Location ?? x.Player.LastGameLocation) != null
                         ? searchFrom.Distance(
                             x.Player.Location ?? x.Player.LastGameLocation)
-                        : int.MaxValue)) / precision,
+                        : int.MaxValue)) / precision),
             })
             .OrderBy(x => x.Distance)
             .ThenByDescending(x => x.SearchMatch)

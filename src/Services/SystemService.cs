@@ -92,7 +92,7 @@ public class SystemService : ISystemService
         {
             // Any database call that succeeds counts as available. The result is discarded, so an
             // empty result for id 1 still reports "Ok".
-            await _database.GetHandAsync(1, false);
+            await _playerService.GetPlayerAsync(1);
             return "Ok";
         }
         catch (Exception ex)

@@ -1,0 +1,70 @@
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using ALDENO.Configuration;
+using ALDENO.DataProviders.Abstractions;
+using ALDENO.Exceptions;
+using ALDENO.Services;
+using ALDENO.Services.Abstractions;
+using ALDENO.Tests.Support;
+
+namespace ALDENO.Tests.Jobs;
+
+/// <summary>Job 15: the bot admin's maintenance commands answer; the rating tools are refused to others.</summary>
+[Collection("Database")]
+public class MaintenanceTests(BotFixture bot)
+{
+    private const long Admin = BotFixture.SuperAdmin;
+
+    [Fact]
+    public async Task MaintenanceCommandsAnswerTheBotAdmin()
+    {
+        var league = await League.CreateAsync(bot, "Maintenance club");
+        // /test reads the administrators of the chat it names.
+        await bot.PostAsync("/control/chats", new { id = -1001551936872L, type = "supergroup", title = "Test chat", bot_status = "administrator" });
+
+        Assert.Contains("Database: Ok", await League.ReplyAsync(bot, Admin, Admin, "/status"));
+        Assert.Equal("Attempt to remove the keyboard.", await League.ReplyAsync(bot, Admin, Admin, "/removekeyboard"));
+        Assert.StartsWith("Список пользователей на удаление:", await League.ReplyAsync(bot, Admin, Admin, "/test"));
+        Assert.Matches(@"^Rating for \d+ games has been recalculated\.$", await League.ReplyAsync(bot, Admin, Admin, "/recalculaterating silent"));
+        Assert.Equal("The command lists and bot descriptions have been refreshed.\nThe default administrator rights have been updated.",
+            await League.ReplyAsync(bot, Admin, Admin, "/refreshcommands"));
+
+        var commands = (await bot.GetAsync("/control/commands")).AsArray();
+        string[] Published(string scope) => commands.Where(c => (string)c!["scope"]!["type"]! == scope && (string)c["language_code"]! == "")
+            .SelectMany(c => c!["commands"]!.AsArray()).Select(c => (string)c!["command"]!).ToArray();
+        Assert.Equal(["new", "top", "whois", "help", "import"], Published("all_group_chats"));
+        Assert.Equal(["myinfo", "top", "settings", "location", "faq", "help", "commands"], Published("all_private_chats"));
+        Assert.Contains("refreshcommands", Published("chat"));
+        Assert.DoesNotContain(await bot.SentAsync(), s => ((string?)s["text"])?.StartsWith("Update ") == true && (long)s["chat_id"]! == Admin);
+    }
+
+    [Fact]
+    public async Task RatingToolsAreRefusedToOthersAndInGroups()
+    {
+        var league = await League.CreateAsync(bot, "Refusal club");
+        var rating = (await league.HandAsync(league.Ann)).Rating;
+
+        foreach (var (chat, from) in new[] { (league.Ann, league.Ann), (league.Group, Admin) })
+        foreach (var command in new[] { "/recalculaterating", "/refreshcommands" })
+            Assert.Equal("You are not allowed to use this command.", await League.ReplyAsync(bot, chat, from, command));
+
+        Assert.Equal(rating, (await league.HandAsync(league.Ann)).Rating);
+    }
+
+    [Fact]
+    public async Task StatusFindsTheDatabaseAvailableBeforeAnyHandExists()
+    {
+        var noHands = DispatchProxy.Create<IDbService, NoHandsDatabase>();
+        var service = new SystemService(noHands, bot.Services.GetRequiredService<IPlayerService>(), bot.Bot,
+            bot.Services.GetRequiredService<AldenoConfiguration>(), bot.Services.GetRequiredService<IHostEnvironment>());
+
+        Assert.Equal("Ok", (await service.GetSystemStatusAsync()).DatabaseStatus);
+    }
+
+    /// <summary>A database with no hands yet: every hand lookup fails as DbService's does.</summary>
+    public class NoHandsDatabase : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => throw new HandNotFoundException(1);
+    }
+}
