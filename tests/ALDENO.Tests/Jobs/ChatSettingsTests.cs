@@ -53,9 +53,8 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         var menu = (int)(await LastFromBotAsync(lena))["message_id"]!;
         await bot.PressAsync(lena, lena, menu, $"SelectChat_{id}");
         await bot.PressAsync(lena, lena, menu, $"AskLocation_{id}");
-        var prompt = (int)(await LastFromBotAsync(lena))["message_id"]!;
-
-        await bot.PostUpdateAsync("message", new { chat_id = lena, from_id = lena, reply_to_message_id = prompt, location = new { latitude = 55.75, longitude = 37.61 } });
+        // The location comes from the prompt's request button: no reply to the prompt.
+        await bot.PostUpdateAsync("message", new { chat_id = lena, from_id = lena, location = new { latitude = 55.75, longitude = 37.61 } });
 
         var location = (await Chats.GetChatInfoAsync(group))!.Location!;
         Assert.Equal((37.61, 55.75), (location.X, location.Y));
@@ -65,6 +64,8 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         Assert.Contains(settings["message"]!["entities"]!.AsArray(), e => ((string?)e!["url"])?.EndsWith($"start=ChatCoordinates_{id}") == true);
 
         var since = await bot.LastSeqAsync();
+        await bot.SendAsync(lena, lena, "thanks");                          // the dialog is over: no new prompt
+        Assert.Empty(await bot.SentAsync(since));
         await bot.SendAsync(mike, mike, $"/start ChatCoordinates_{id}");
         var sentLocation = (await bot.SentAsync(since)).Single(s => (string?)s["method"] == "sendLocation")["location"]!;
         Assert.Equal((55.75, 37.61), ((double)sentLocation["latitude"]!, (double)sentLocation["longitude"]!));
