@@ -25,13 +25,13 @@ public class HistoryTests(BotFixture bot)
 
         Assert.StartsWith("\u200eAnn\u200e (@ann", answers[0]);
         Assert.Contains("1328 TTR, Games: 2 (+40 imported)", answers[0]);
-        Assert.Contains("You 3.0:1.0 \u200e👤\u200e\u200eCid\u200e: 1328 [+12↑] / 1078 [-12↓]", answers[0]);
-        Assert.Contains("You 3.0:1.0 \u200e👤\u200e\u200eBen\u200e: 1316 [+16↑] / 1184 [-16↓]", answers[0]);
+        Assert.Contains("You 3:1 \u200e👤\u200e\u200eCid\u200e: 1328 [+12↑] / 1078 [-12↓]", answers[0]);
+        Assert.Contains("You 3:1 \u200e👤\u200e\u200eBen\u200e: 1316 [+16↑] / 1184 [-16↓]", answers[0]);
         Assert.StartsWith("\u200eBen\u200e", answers[1]);
         Assert.Contains("1 joint game with you", answers[1]);
-        Assert.Contains("You 1.0:3.0 \u200e👤\u200e\u200eAnn\u200e: 1184 [-16↓] / 1316 [+16↑]", answers[1]);
+        Assert.Contains("You 1:3 \u200e👤\u200e\u200eAnn\u200e: 1184 [-16↓] / 1316 [+16↑]", answers[1]);
         Assert.StartsWith("\u200eCid\u200e", answers[2]);
-        Assert.Contains("You 1.0:3.0 \u200e👤\u200e\u200eBen\u200e: 1090 [-10↓] / 1194 [+10↑]", answers[2]);
+        Assert.Contains("You 1:3 \u200e👤\u200e\u200eBen\u200e: 1090 [-10↓] / 1194 [+10↑]", answers[2]);
         Assert.StartsWith("\u200eBen\u200e", answers[3]);
     }
 
@@ -64,12 +64,12 @@ public class HistoryTests(BotFixture bot)
         var second = (string)(await League.MessageAsync(bot, league.Cid, (int)history["message_id"]!))["text"]!;
 
         Assert.Contains("1128 TTR, Games: 12 (+40 imported)", first);
-        Assert.Equal(10, first.Split('\n').Count(l => l.StartsWith("🟢📈 You 3.0:1.0 \u200e👤\u200e\u200ePal")));
+        Assert.Equal(10, first.Split('\n').Count(l => l.StartsWith("🟢📈 You 3:1 \u200e👤\u200e\u200ePal")));
         Assert.EndsWith("Page 1 of 2", first);
         Assert.DoesNotContain("Rating imported", first);
         var lines = second.Split('\n');
-        Assert.Contains("🔴📉 You 1.0:3.0 \u200e👤\u200e\u200eAnn\u200e: 1078 [-12↓] / 1328 [+12↑]", lines);
-        Assert.Contains("🔴📉 You 1.0:3.0 \u200e👤\u200e\u200eBen\u200e: 1090 [-10↓] / 1194 [+10↑]", lines);
+        Assert.Contains("🔴📉 You 1:3 \u200e👤\u200e\u200eAnn\u200e: 1078 [-12↓] / 1328 [+12↑]", lines);
+        Assert.Contains("🔴📉 You 1:3 \u200e👤\u200e\u200eBen\u200e: 1090 [-10↓] / 1194 [+10↑]", lines);
         Assert.Equal("Rating imported from RTTF: 275, new rating 1100 TTR", lines[^3]);
         Assert.EndsWith("Page 2 of 2", second);
     }
@@ -95,7 +95,7 @@ public class HistoryTests(BotFixture bot)
         Assert.Contains("Only games with \u200eBen\u200e.", first);
         Assert.Equal(10, first.Split('\n').Count(l => l.Contains("\u200eBen\u200e: ")));
         Assert.DoesNotContain("Cid", first + second);
-        Assert.Contains("🟢📈 You 3.0:1.0 \u200e👤\u200e\u200eBen\u200e: 1316 [+16↑] / 1184 [-16↓]", second);
+        Assert.Contains("🟢📈 You 3:1 \u200e👤\u200e\u200eBen\u200e: 1316 [+16↑] / 1184 [-16↓]", second);
         Assert.EndsWith("Page 2 of 2", second);
     }
 }
