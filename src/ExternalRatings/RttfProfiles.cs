@@ -331,14 +331,22 @@ namespace ALDENO.ExternalRatings
 
         private static bool TryParseProfileId(string link, out int profileId)
         {
-            // Accepts a bare id, or a profile link to the configured site, rttf.ru or the mobile
-            // site m.rttf.ru; the id alone is kept, so every form loads from the configured site.
+            // Accepts a bare id, a full profile link, or a link to the mobile site.
             if (!int.TryParse(link, out profileId))
             {
-                var regex = Regex.Match(link.Trim(), $@"{AbstractRttfProvider.SiteRootPattern}/players/(\d+)(?:[/?#]|$)", RegexOptions.IgnoreCase);
+                var regex = Regex.Match(link, $@"{AbstractRttfProvider.ProfilesUri}(\d+)");
                 if (regex.Success)
                 {
-                    return int.TryParse(regex.Groups[1].Value, out profileId);
+                    // full link
+                    profileId = int.Parse(regex.Groups[1].Value);
+                    return true;
+                }
+                regex = MobileVersionRegex().Match(link);
+                if (regex.Success)
+                {
+                    // mobile version link
+                    profileId = int.Parse(regex.Groups[2].Value);
+                    return true;
                 }
                 return false;
             }
@@ -366,6 +374,9 @@ namespace ALDENO.ExternalRatings
         {
             return new Uri(AbstractRttfProvider.MessagesUri, $"?userID={profileId}");
         }
+
+        [GeneratedRegex("https://(m.)*rttf.ru/players/(\\d+)$")]
+        private static partial Regex MobileVersionRegex();
 
         [GeneratedRegex("[^\\w ]")]
         private static partial Regex ExceptCharactersRegex();
