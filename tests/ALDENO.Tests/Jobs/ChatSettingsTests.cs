@@ -23,7 +23,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         await bot.SendAsync(group, ann, "/addchat");
         var id = (await Chats.GetChatInfoAsync(group))!.Id;
         await bot.SendAsync(ann, ann, "/settings");
-        var menu = (int)(await LastFromBotAsync(ann))["message_id"]!;
+        var menu = (int)(await bot.LastFromBotAsync(ann))["message_id"]!;
         var since = await bot.LastSeqAsync();
 
         foreach (var data in new[] { $"SelectChat_{id}", $"ShowChatLanguage_{id}", $"SelectChatLanguage_{id}_pl", $"SwitchJoinMessages_{id}",
@@ -38,7 +38,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         Assert.DoesNotContain(await bot.SentAsync(since), s => (long)s["chat_id"]! == BotFixture.SuperAdmin); // no failure reported
 
         await bot.PressAsync(ann, ann, menu, $"ShowChatList_{id}");
-        Assert.Equal([$"SelectChat_{id}"], Buttons(await LastFromBotAsync(ann)));
+        Assert.Equal([$"SelectChat_{id}"], BotFixture.Buttons(await bot.LastFromBotAsync(ann)));
     }
 
     [Fact]
@@ -50,7 +50,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         await bot.SendAsync(group, lena, "/addchat");
         var id = (await Chats.GetChatInfoAsync(group))!.Id;
         await bot.SendAsync(lena, lena, "/settings");
-        var menu = (int)(await LastFromBotAsync(lena))["message_id"]!;
+        var menu = (int)(await bot.LastFromBotAsync(lena))["message_id"]!;
         await bot.PressAsync(lena, lena, menu, $"SelectChat_{id}");
         await bot.PressAsync(lena, lena, menu, $"AskLocation_{id}");
         // The location comes from the prompt's request button: no reply to the prompt.
@@ -58,7 +58,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
 
         var location = (await Chats.GetChatInfoAsync(group))!.Location!;
         Assert.Equal((37.61, 55.75), (location.X, location.Y));
-        var settings = await LastFromBotAsync(lena);
+        var settings = await bot.LastFromBotAsync(lena);
         Assert.Contains("Moscow", (string)settings["text"]!);             // the place name from the geocoding stand-in
         Assert.Contains("Bot admins: 1", (string)settings["text"]!);
         Assert.Contains(settings["message"]!["entities"]!.AsArray(), e => ((string?)e!["url"])?.EndsWith($"start=ChatCoordinates_{id}") == true);
@@ -76,7 +76,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         await db.PlayConfirmedGameAsync(group, hand1, hand2, 3, 1, 10);
         await bot.SendAsync(mike, mike, "/location");
         await bot.PostUpdateAsync("message", new { chat_id = mike, from_id = mike, location = new { latitude = 55.75, longitude = 37.61 } });
-        var list = await LastFromBotAsync(mike);
+        var list = await bot.LastFromBotAsync(mike);
         Assert.Contains("Moscow", (string)list["text"]!);
         Assert.Contains(ButtonTexts(list), t => t.StartsWith("Lena club (0 km"));
     }
@@ -92,20 +92,20 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         await bot.SendAsync(group, olga, "/addchat");
         var id = (await Chats.GetChatInfoAsync(group))!.Id;
         await bot.SendAsync(pete, pete, "/settings");
-        Assert.Empty(Buttons(await LastFromBotAsync(pete)));              // a Telegram admin is no bot admin yet
+        Assert.Empty(BotFixture.Buttons(await bot.LastFromBotAsync(pete)));              // a Telegram admin is no bot admin yet
 
         await bot.SendAsync(olga, olga, "/settings");
-        var menu = (int)(await LastFromBotAsync(olga))["message_id"]!;
+        var menu = (int)(await bot.LastFromBotAsync(olga))["message_id"]!;
         await bot.PressAsync(olga, olga, menu, $"SelectChat_{id}");
         await bot.PressAsync(olga, olga, menu, $"EditChatAdmins_{id}");
-        var admins = await MessageAsync(olga, menu);
-        var add = Buttons(admins).Single(d => d.StartsWith($"AddChatAdmin_{id}_"));
-        var removeOwner = Buttons(admins).Single(d => d.StartsWith($"RemoveChatAdmin_{id}_"));
+        var admins = await bot.MessageAsync(olga, menu);
+        var add = BotFixture.Buttons(admins).Single(d => d.StartsWith($"AddChatAdmin_{id}_"));
+        var removeOwner = BotFixture.Buttons(admins).Single(d => d.StartsWith($"RemoveChatAdmin_{id}_"));
         var peteId = int.Parse(add.Split('_')[2]);
         await bot.PressAsync(olga, olga, menu, add);
         Assert.True(await Chats.IsChatAdminAsync(peteId, group));
         await bot.SendAsync(pete, pete, "/settings");
-        Assert.Equal([$"SelectChat_{id}"], Buttons(await LastFromBotAsync(pete)));
+        Assert.Equal([$"SelectChat_{id}"], BotFixture.Buttons(await bot.LastFromBotAsync(pete)));
 
         await bot.PressAsync(olga, olga, menu, $"RemoveChatAdmin_{id}_{peteId}");
         Assert.False(await Chats.IsChatAdminAsync(peteId, group));
@@ -116,7 +116,7 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         // Quinn is refused even with forged buttons.
         var quinnId = (await db.Db.GetOrCreateUserByTelegramIdAsync(quinn, await bot.UsernameAsync(quinn), "Quinn", null, "en")).Id;
         await bot.SendAsync(quinn, quinn, "/settings");
-        var quinnMenu = (int)(await LastFromBotAsync(quinn))["message_id"]!;
+        var quinnMenu = (int)(await bot.LastFromBotAsync(quinn))["message_id"]!;
         var since = await bot.LastSeqAsync();
         foreach (var data in new[] { $"SelectChat_{id}", $"AddChatAdmin_{id}_{quinnId}", $"SwitchJoinMessages_{id}" })
             await bot.PostUpdateAsync("callback", new { chat_id = quinn, from_id = quinn, message_id = quinnMenu, data, force = true });
@@ -126,14 +126,8 @@ public class ChatSettingsTests(BotFixture bot, DatabaseFixture db)
         Assert.False((await Chats.GetChatInfoAsync(group))!.RemoveJoinMessages);
     }
 
-    private async Task<JsonNode> LastFromBotAsync(long chat) => (await bot.MessagesAsync(chat)).Last(m => (bool)m["by_bot"]! && !(bool)m["deleted"]!);
-
-    private async Task<JsonNode> MessageAsync(long chat, int messageId) => (await bot.MessagesAsync(chat)).Single(m => (int)m["message_id"]! == messageId);
-
     private static IEnumerable<JsonNode> Keys(JsonNode message) =>
         message["reply_markup"]?["inline_keyboard"]?.AsArray().SelectMany(row => row!.AsArray()).Select(b => b!) ?? [];
-
-    private static List<string> Buttons(JsonNode message) => Keys(message).Select(b => (string)b["callback_data"]!).ToList();
 
     private static List<string> ButtonTexts(JsonNode message) => Keys(message).Select(b => (string)b["text"]!).ToList();
 }

@@ -32,16 +32,7 @@ public class GamesTests(BotFixture bot)
 
     private async Task<string> MentionAsync(long user) => "@" + await bot.UsernameAsync(user);
 
-    private async Task<JsonNode> LastBotMessageAsync(long chat)
-        => (await bot.MessagesAsync(chat)).Last(m => (bool)m["by_bot"]! && !(bool)m["deleted"]!);
-
-    private async Task<JsonNode> MessageAsync(long chat, int messageId)
-        => (await bot.MessagesAsync(chat)).Single(m => (int)m["message_id"]! == messageId);
-
     private static int Id(JsonNode message) => (int)message["message_id"]!;
-
-    private static IEnumerable<string> Buttons(JsonNode message)
-        => message["reply_markup"]?["inline_keyboard"]?.AsArray().SelectMany(row => row!.AsArray()).Select(b => (string)b!["callback_data"]!) ?? [];
 
     private async Task<int> RatingAsync(int handId) => (await Db.GetHandAsync(handId)).Rating;
 
@@ -65,8 +56,8 @@ public class GamesTests(BotFixture bot)
 
         // Bob never wrote in the group: he is known by his @username only.
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var confirmation = await LastBotMessageAsync(chat);
-        Assert.Contains("MatchConfirmed", Buttons(confirmation));
+        var confirmation = await bot.LastFromBotAsync(chat);
+        Assert.Contains("MatchConfirmed", BotFixture.Buttons(confirmation));
 
         await bot.PressAsync(chat, bob, Id(confirmation), "MatchConfirmed");
 
@@ -81,10 +72,10 @@ public class GamesTests(BotFixture bot)
 
         // The group message shows the result as HTML (no raw tags) and has no buttons left; the
         // opponent got a title with his rating.
-        var result = await MessageAsync(chat, Id(confirmation));
+        var result = await bot.MessageAsync(chat, Id(confirmation));
         Assert.StartsWith(TranslationBase.New_confirmed_game_Header.Trim(), (string)result["text"]!);
         Assert.DoesNotContain("<a", (string)result["text"]!);
-        Assert.Empty(Buttons(result));
+        Assert.Empty(BotFixture.Buttons(result));
         var members = (await bot.GetAsync($"/control/chats/{chat}"))["members"]!.AsArray();
         Assert.StartsWith(bobRating.ToString(), (string?)members.Single(m => (long)m!["user"]!["id"]! == bob)!["custom_title"]);
     }
@@ -95,7 +86,7 @@ public class GamesTests(BotFixture bot)
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob"), cid = await bot.NewUserAsync("Cid");
         var chat = await LinkedGroupAsync(ann, bob, cid);
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var confirmation = Id(await LastBotMessageAsync(chat));
+        var confirmation = Id(await bot.LastFromBotAsync(chat));
 
         var refused = await bot.PressAsync(chat, cid, confirmation, "MatchConfirmed");
         Assert.Equal(TranslationBase.Confirmation_Wrong_user_to_confirm, (string?)refused["answer"]!["text"]);
@@ -107,7 +98,7 @@ public class GamesTests(BotFixture bot)
         Assert.NotNull(game.DiscardedById);
         Assert.False(game.IsConfirmed2);
         Assert.Equal((1000, 1000), (await RatingAsync(game.PlayerHand1Id), await RatingAsync(game.PlayerHand2Id)));
-        Assert.StartsWith(TranslationBase.New_discarded_match.Trim(), (string)(await MessageAsync(chat, confirmation))["text"]!);
+        Assert.StartsWith(TranslationBase.New_discarded_match.Trim(), (string)(await bot.MessageAsync(chat, confirmation))["text"]!);
     }
 
     [Fact]
@@ -117,19 +108,19 @@ public class GamesTests(BotFixture bot)
         var chat = await LinkedGroupAsync(cid, ann, bob);
 
         await bot.SendAsync(chat, cid, $"/new {await MentionAsync(ann)} {await MentionAsync(bob)} 3:1");
-        var confirmation = Id(await LastBotMessageAsync(chat));
+        var confirmation = Id(await bot.LastFromBotAsync(chat));
         var game = Assert.Single(await GamesOfAsync(chat, confirmation));
         Assert.Equal((await bot.UsernameAsync(ann), await bot.UsernameAsync(bob)), (game.PlayerHand1.TelegramUsername, game.PlayerHand2.TelegramUsername));
 
         await bot.PressAsync(chat, ann, confirmation, "MatchConfirmed");
 
         // Ann has confirmed: the message waits for Bob only and keeps its buttons for him.
-        var message = await MessageAsync(chat, confirmation);
+        var message = await bot.MessageAsync(chat, confirmation);
         var waitingFor = ((string)message["text"]!).Split("\n\n").Last();
         Assert.Contains(await bot.UsernameAsync(bob), waitingFor);
         Assert.DoesNotContain("Ann", waitingFor);
         Assert.DoesNotContain("<a", (string)message["text"]!);
-        Assert.Contains("MatchConfirmed", Buttons(message));
+        Assert.Contains("MatchConfirmed", BotFixture.Buttons(message));
     }
 
     [Fact]
@@ -140,27 +131,27 @@ public class GamesTests(BotFixture bot)
         string atBob = await MentionAsync(bob), atCid = await MentionAsync(cid);
 
         await bot.SendAsync(chat, ann, $"/new {atBob} 3:0 /new {atCid} 1:3 /new {atCid} 3:2");
-        var batch = Id(await LastBotMessageAsync(chat));
+        var batch = Id(await bot.LastFromBotAsync(chat));
         var games = await GamesOfAsync(chat, batch);
         Assert.Equal([(3m, 0m), (1m, 3m), (3m, 2m)], games.Select(g => (g.Score1, g.Score2)));
 
         await bot.PressAsync(chat, bob, batch, "MatchConfirmedAll");
-        Assert.DoesNotContain("<a", (string)(await MessageAsync(chat, batch))["text"]!);
+        Assert.DoesNotContain("<a", (string)(await bot.MessageAsync(chat, batch))["text"]!);
 
         // Cid withdraws his 3:2 through the picker, then confirms what is left to him.
         await bot.PressAsync(chat, cid, batch, "MatchDiscardedAll");
         var picker = (await bot.MessagesAsync(cid)).Concat(await bot.MessagesAsync(chat))
-            .Last(m => (bool)m["by_bot"]! && Buttons(m).Contains("ConfirmDiscard"));
+            .Last(m => (bool)m["by_bot"]! && BotFixture.Buttons(m).Contains("ConfirmDiscard"));
         var pickerChat = (long)picker["message"]!["chat"]!["id"]!;
         await bot.PressAsync(pickerChat, cid, Id(picker), $"SelectGameDiscard_{games[2].Id}");
         await bot.PressAsync(pickerChat, cid, Id(picker), "ConfirmDiscard");
-        Assert.True((bool)(await MessageAsync(pickerChat, Id(picker)))["deleted"]!);
+        Assert.True((bool)(await bot.MessageAsync(pickerChat, Id(picker)))["deleted"]!);
         await bot.PressAsync(chat, cid, batch, "MatchConfirmedAll");
 
         games = await GamesOfAsync(chat, batch);
         Assert.All(games[..2], g => Assert.True(g.IsConfirmed1 && g.IsConfirmed2 && g.RatingDelta1 != 0 && g.DiscardedById == null));
         Assert.True(games[2].DiscardedById != null && !games[2].IsConfirmed2);
-        Assert.Empty(Buttons(await MessageAsync(chat, batch)));
+        Assert.Empty(BotFixture.Buttons(await bot.MessageAsync(chat, batch)));
     }
 
     [Fact]
@@ -170,12 +161,12 @@ public class GamesTests(BotFixture bot)
         var chat = await LinkedGroupAsync(ann, bob);
 
         await bot.SendAsync(chat, ann, "/new");
-        var prompt = await LastBotMessageAsync(chat);
+        var prompt = await bot.LastFromBotAsync(chat);
         Assert.True((bool)prompt["reply_markup"]!["force_reply"]!);
 
         var cancel = await bot.SendAsync(chat, ann, "/cancel", Id(prompt));
-        Assert.True((bool)(await MessageAsync(chat, Id(prompt)))["deleted"]!);
-        Assert.True((bool)(await MessageAsync(chat, Id(cancel)))["deleted"]!);
+        Assert.True((bool)(await bot.MessageAsync(chat, Id(prompt)))["deleted"]!);
+        Assert.True((bool)(await bot.MessageAsync(chat, Id(cancel)))["deleted"]!);
 
         // The dialog is over: Ann's next words are no longer taken up.
         var since = await bot.LastSeqAsync();
@@ -189,14 +180,14 @@ public class GamesTests(BotFixture bot)
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
         var chat = await LinkedGroupAsync(ann, bob);
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var gameMessage = Id(await LastBotMessageAsync(chat));
+        var gameMessage = Id(await bot.LastFromBotAsync(chat));
         await bot.PressAsync(chat, bob, gameMessage, "MatchConfirmed");
         var game = Assert.Single(await GamesOfAsync(chat, gameMessage));
         Assert.NotEqual(1000, await RatingAsync(game.PlayerHand1Id));
 
         // Ann, the chat's creator, linked it and is its admin.
         await bot.SendAsync(chat, ann, "/revert", gameMessage);
-        var picker = await LastBotMessageAsync(chat);
+        var picker = await bot.LastFromBotAsync(chat);
         await bot.PressAsync(chat, ann, Id(picker), $"SelectGameRevert_{game.Id}");
         await bot.PressAsync(chat, ann, Id(picker), "RevertConfirmed");
 
@@ -205,7 +196,7 @@ public class GamesTests(BotFixture bot)
         Assert.False(game.IsConfirmed1 || game.IsConfirmed2);
         Assert.Equal((1000, 1000), (await RatingAsync(game.PlayerHand1Id), await RatingAsync(game.PlayerHand2Id)));
         Assert.Equal(0, (await Db.GetHandAsync(game.PlayerHand2Id)).Games);
-        Assert.StartsWith(TranslationBase.Revert_OK_Header.Trim(), (string)(await LastBotMessageAsync(chat))["text"]!);
+        Assert.StartsWith(TranslationBase.Revert_OK_Header.Trim(), (string)(await bot.LastFromBotAsync(chat))["text"]!);
     }
 
     [Fact]
@@ -217,21 +208,21 @@ public class GamesTests(BotFixture bot)
         await bot.SendAsync(chat, bob, "hello");
         await bot.SendAsync(chat, cid, "hello");
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:0 /new {await MentionAsync(cid)} 1:3");
-        var batch = Id(await LastBotMessageAsync(chat));
+        var batch = Id(await bot.LastFromBotAsync(chat));
 
         // Anyone else is refused; "No" leaves the games pending.
         await bot.SendAsync(chat, ann, "/forceconfirm", batch);
-        Assert.Equal(TranslationBase.Not_allowed_user, (string)(await LastBotMessageAsync(chat))["text"]!);
+        Assert.Equal(TranslationBase.Not_allowed_user, (string)(await bot.LastFromBotAsync(chat))["text"]!);
         await bot.SendAsync(chat, BotFixture.SuperAdmin, "/forceconfirm", batch);
-        await bot.PressAsync(chat, BotFixture.SuperAdmin, Id(await LastBotMessageAsync(chat)), "ForceDiscarded");
+        await bot.PressAsync(chat, BotFixture.SuperAdmin, Id(await bot.LastFromBotAsync(chat)), "ForceDiscarded");
         Assert.All(await GamesOfAsync(chat, batch), g => Assert.False(g.IsConfirmed2));
 
         await bot.SendAsync(chat, BotFixture.SuperAdmin, "/forceconfirm", batch);
-        await bot.PressAsync(chat, BotFixture.SuperAdmin, Id(await LastBotMessageAsync(chat)), "ForceConfirmed");
+        await bot.PressAsync(chat, BotFixture.SuperAdmin, Id(await bot.LastFromBotAsync(chat)), "ForceConfirmed");
 
         var games = await GamesOfAsync(chat, batch);
         Assert.All(games, g => Assert.True(g.IsConfirmed1 && g.IsConfirmed2 && g.RatingDelta1 != 0));
-        Assert.Empty(Buttons(await MessageAsync(chat, batch)));
+        Assert.Empty(BotFixture.Buttons(await bot.MessageAsync(chat, batch)));
     }
 
     // ---- the rules the jobs rest on
@@ -243,16 +234,16 @@ public class GamesTests(BotFixture bot)
         var chat = await LinkedGroupAsync(ann, bob);
 
         await bot.SendAsync(chat, ann, "/new");
-        await bot.SendAsync(chat, ann, await MentionAsync(bob), Id(await LastBotMessageAsync(chat)));
-        var scorePrompt = await LastBotMessageAsync(chat);
+        await bot.SendAsync(chat, ann, await MentionAsync(bob), Id(await bot.LastFromBotAsync(chat)));
+        var scorePrompt = await bot.LastFromBotAsync(chat);
         await bot.SendAsync(chat, ann, "3 1", Id(scorePrompt));
 
-        var confirmation = await LastBotMessageAsync(chat);
-        Assert.Contains("MatchConfirmed", Buttons(confirmation));
+        var confirmation = await bot.LastFromBotAsync(chat);
+        Assert.Contains("MatchConfirmed", BotFixture.Buttons(confirmation));
         var game = Assert.Single(await GamesOfAsync(chat, Id(confirmation)));
         Assert.Equal((3m, 1m), (game.Score1, game.Score2));
         // The prompts are gone, and Ann's next words in the chat are not read as a score.
-        Assert.True((bool)(await MessageAsync(chat, Id(scorePrompt)))["deleted"]!);
+        Assert.True((bool)(await bot.MessageAsync(chat, Id(scorePrompt)))["deleted"]!);
         var since = await bot.LastSeqAsync();
         await bot.SendAsync(chat, ann, "see you");
         Assert.Empty(await bot.SentAsync(since));
@@ -266,12 +257,12 @@ public class GamesTests(BotFixture bot)
         var limit = bot.Services.GetRequiredService<BotSettings>().Configuration.DailyScoreLimit;
 
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var first = Id(await LastBotMessageAsync(chat));
+        var first = Id(await bot.LastFromBotAsync(chat));
         var hand = Assert.Single(await GamesOfAsync(chat, first)).PlayerHand1Id;
         // 4 points played today: one point more than the rest of the limit is refused.
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} {limit - 4 + 1}:0");
 
-        Assert.Contains(TranslationBase.New_game_Daily_limit_has_reached.Split("{0}")[1].Trim(), (string)(await LastBotMessageAsync(chat))["text"]!);
+        Assert.Contains(TranslationBase.New_game_Daily_limit_has_reached.Split("{0}")[1].Trim(), (string)(await bot.LastFromBotAsync(chat))["text"]!);
         Assert.Equal(4m, await Games.GetScoreCountAsync(hand, DateTime.Now.AddDays(-1)));
     }
 
@@ -281,7 +272,7 @@ public class GamesTests(BotFixture bot)
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
         var chat = await LinkedGroupAsync(ann, bob);
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var confirmation = Id(await LastBotMessageAsync(chat));
+        var confirmation = Id(await bot.LastFromBotAsync(chat));
         var timeout = bot.Services.GetRequiredService<BotSettings>().Configuration.ConfirmTimeout;
         using (var context = Context())
         {
@@ -296,8 +287,8 @@ public class GamesTests(BotFixture bot)
         var game = Assert.Single(await GamesOfAsync(chat, confirmation));
         Assert.False(game.IsConfirmed2);
         Assert.Equal(1000, await RatingAsync(game.PlayerHand2Id));
-        var message = await MessageAsync(chat, confirmation);
-        Assert.Empty(Buttons(message));
+        var message = await bot.MessageAsync(chat, confirmation);
+        Assert.Empty(BotFixture.Buttons(message));
         Assert.DoesNotContain("<a", (string)message["text"]!);
     }
 
@@ -310,7 +301,7 @@ public class GamesTests(BotFixture bot)
         foreach (var user in new[] { cid, ann, bob })
             await bot.SendAsync(chat, user, "hello");
         await bot.SendAsync(chat, bob, $"/new {await MentionAsync(ann)} 3:1 /new {await MentionAsync(ann)} 3:1");
-        var batch = Id(await LastBotMessageAsync(chat));
+        var batch = Id(await bot.LastFromBotAsync(chat));
         using (var context = Context())
         {
             // Ann is qualified, Bob is not: the rating goes through the qualification rules.
@@ -334,11 +325,11 @@ public class GamesTests(BotFixture bot)
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
         var chat = await LinkedGroupAsync(ann, bob);
         await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1");
-        var gameMessage = Id(await LastBotMessageAsync(chat));
+        var gameMessage = Id(await bot.LastFromBotAsync(chat));
         await bot.PressAsync(chat, bob, gameMessage, "MatchConfirmed");
 
         await bot.SendAsync(chat, bob, "/revert", gameMessage);
-        Assert.Equal(TranslationBase.Not_allowed_user, (string)(await LastBotMessageAsync(chat))["text"]!);
+        Assert.Equal(TranslationBase.Not_allowed_user, (string)(await bot.LastFromBotAsync(chat))["text"]!);
 
         var configuration = bot.Services.GetRequiredService<BotSettings>().Configuration;
         var days = configuration.RevertTimeoutDays;
@@ -351,7 +342,7 @@ public class GamesTests(BotFixture bot)
         {
             configuration.RevertTimeoutDays = days;
         }
-        Assert.Equal(string.Format(TranslationBase.Revert_timeout, -1), (string)(await LastBotMessageAsync(chat))["text"]!);
+        Assert.Equal(string.Format(TranslationBase.Revert_timeout, -1), (string)(await bot.LastFromBotAsync(chat))["text"]!);
         Assert.True(Assert.Single(await GamesOfAsync(chat, gameMessage)).IsConfirmed2);
     }
 

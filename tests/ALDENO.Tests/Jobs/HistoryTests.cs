@@ -57,11 +57,11 @@ public class HistoryTests(BotFixture bot)
             await league.PlayAsync(league.Cid, await league.ExtraAsync($"Pal{i}", 900), 5);
 
         await bot.SendAsync(league.Cid, league.Cid, "/myinfo");
-        var history = await League.LastFromBotAsync(bot, league.Cid);
+        var history = await bot.LastFromBotAsync(league.Cid);
         var first = (string)history["text"]!;
         var cidHand = (await league.HandAsync(league.Cid)).Id;
         await bot.PressAsync(league.Cid, league.Cid, (int)history["message_id"]!, $"getHistory_{cidHand}_2");
-        var second = (string)(await League.MessageAsync(bot, league.Cid, (int)history["message_id"]!))["text"]!;
+        var second = (string)(await bot.MessageAsync(league.Cid, (int)history["message_id"]!))["text"]!;
 
         Assert.Contains("1128 TTR, Games: 12 (+40 imported)", first);
         Assert.Equal(10, first.Split('\n').Count(l => l.StartsWith("🟢📈 You 3:1 \u200e👤\u200e\u200ePal")));
@@ -86,9 +86,9 @@ public class HistoryTests(BotFixture bot)
         var whois = await League.ReplyAsync(bot, league.Group, league.Ben, $"/whois @{await bot.UsernameAsync(league.Ann)}");
         Assert.Contains("11 joint games with you", whois);
         await bot.SendAsync(league.Ben, league.Ben, $"/start MyInfo_{annHand}_{benPlayer}");
-        var history = await League.LastFromBotAsync(bot, league.Ben);
+        var history = await bot.LastFromBotAsync(league.Ben);
         await bot.PressAsync(league.Ben, league.Ben, (int)history["message_id"]!, $"getFilteredHistory_{annHand}_{benPlayer}_2");
-        var second = (string)(await League.MessageAsync(bot, league.Ben, (int)history["message_id"]!))["text"]!;
+        var second = (string)(await bot.MessageAsync(league.Ben, (int)history["message_id"]!))["text"]!;
 
         var first = (string)history["text"]!;
         Assert.StartsWith("\u200eAnn\u200e", first);

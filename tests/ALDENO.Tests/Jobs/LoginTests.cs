@@ -50,7 +50,7 @@ public class LoginTests(BotFixture bot)
     private async Task<System.Text.Json.Nodes.JsonNode> PromptAsync(long user, Guid token)
     {
         await bot.SendAsync(user, user, $"/start UserToken_{token}");
-        var prompt = await League.LastFromBotAsync(bot, user);
+        var prompt = await bot.LastFromBotAsync(user);
         Assert.Equal([$"ConfirmAuthentication_{token}", "CancelAuthentication"],
             prompt["reply_markup"]!["inline_keyboard"]!.AsArray().Select(row => (string)row![0]!["callback_data"]!));
         return prompt;

@@ -33,7 +33,7 @@ public class SearchInlineTests(BotFixture bot)
         Assert.Equal("2", (string)answer["next_offset"]!);
 
         await bot.SendAsync(league.Ann, league.Ann, "/start " + (string)answer["button"]!["start_parameter"]!);
-        var explanation = await League.LastFromBotAsync(bot, league.Ann);
+        var explanation = await bot.LastFromBotAsync(league.Ann);
         Assert.Contains("Continue search", (string)explanation["text"]!);
         Assert.Equal("quill", (string)explanation["reply_markup"]!["inline_keyboard"]![0]![0]!["switch_inline_query_current_chat"]!);
     }

@@ -32,14 +32,14 @@ public class TopTests(BotFixture bot)
         Assert.Equal(ranking.Take(5), League.Names(await League.ReplyAsync(bot, league.Group, league.Ann, "/top Monthly 5")));
 
         await bot.SendAsync(league.Ann, league.Ann, "/topp");
-        var menu = (int)(await League.LastFromBotAsync(bot, league.Ann))["message_id"]!;
+        var menu = (int)(await bot.LastFromBotAsync(league.Ann))["message_id"]!;
         await bot.PressAsync(league.Ann, league.Ann, menu, $"selectChatTopInterval_{league.ChatId}_1");
         await bot.PressAsync(league.Ann, league.Ann, menu, "GetPagedChats_1");
         await bot.PressAsync(league.Ann, league.Ann, menu, $"selectChatTopInterval_{league.ChatId}_1");
         await bot.PressAsync(league.Ann, league.Ann, menu, $"getPagedTop_{league.ChatId}_Monthly");
-        var first = await League.MessageAsync(bot, league.Ann, menu);
+        var first = await bot.MessageAsync(league.Ann, menu);
         await bot.PressAsync(league.Ann, league.Ann, menu, $"getPagedTop_{league.ChatId}_Monthly_2");
-        var second = await League.MessageAsync(bot, league.Ann, menu);
+        var second = await bot.MessageAsync(league.Ann, menu);
 
         Assert.Equal(ranking.Take(10), League.Names((string)first["text"]!));
         Assert.Contains("👉 1. 1328", (string)first["text"]!);
@@ -86,13 +86,13 @@ public class TopTests(BotFixture bot)
         }
 
         await bot.SendAsync(vera, vera, "/location");
-        var prompt = await League.LastFromBotAsync(bot, vera);
+        var prompt = await bot.LastFromBotAsync(vera);
         Assert.Contains("request_location", prompt["reply_markup"]!.ToJsonString());
         await bot.PostUpdateAsync("message", new { chat_id = vera, from_id = vera, location = new { latitude = 53.9006, longitude = 27.559 } });
 
         var player = await bot.Services.GetRequiredService<IDbService>().GetOrCreateUserByTelegramIdAsync(vera, await bot.UsernameAsync(vera), "Vera", null, "en");
         Assert.Equal((27.559, 53.9006), (player.Location!.X, player.Location.Y));
-        var list = await League.LastFromBotAsync(bot, vera);
+        var list = await bot.LastFromBotAsync(vera);
         Assert.Contains("Chats are sorted by distance from Minsk, BY.", (string)list["text"]!);
         Assert.Equal(names.Take(10), ChatButtons(list).Select(b => b[..b.IndexOf(" (")]));
         Assert.StartsWith("Vera club 1 (1 km, 1/1 game)", ChatButtons(list)[0]);
@@ -103,7 +103,7 @@ public class TopTests(BotFixture bot)
         Assert.Empty(await bot.SentAsync(since));
 
         await bot.PressAsync(vera, vera, (int)list["message_id"]!, "GetPagedChats_2");
-        Assert.Equal("Vera club 11", ChatButtons(await League.MessageAsync(bot, vera, (int)list["message_id"]!))[0].Split(" (")[0]);
+        Assert.Equal("Vera club 11", ChatButtons(await bot.MessageAsync(vera, (int)list["message_id"]!))[0].Split(" (")[0]);
     }
 
     private static List<string> ChatButtons(JsonNode message) => message["reply_markup"]!["inline_keyboard"]!.AsArray()
@@ -182,12 +182,6 @@ internal sealed record League(BotFixture Bot, long Group, int ChatId, long Ann, 
         await bot.SendAsync(chatId, fromId, text);
         return string.Join("\n", (await bot.SentAsync(since)).Where(s => (string?)s["text"] is { Length: > 0 }).Select(s => (string)s["text"]!));
     }
-
-    public static async Task<JsonNode> LastFromBotAsync(BotFixture bot, long chatId)
-        => (await bot.MessagesAsync(chatId)).Last(m => (bool)m["by_bot"]! && !(bool)m["deleted"]!);
-
-    public static async Task<JsonNode> MessageAsync(BotFixture bot, long chatId, int messageId)
-        => (await bot.MessagesAsync(chatId)).Single(m => (int)m["message_id"]! == messageId);
 
     /// <summary>The player names of a ranking's lines ("3. 1128 [+28↑] Cid (Games: 52)"), in order.</summary>
     public static List<string> Names(string ranking) => ranking.Split('\n').Where(line => line.Contains(" (Games"))

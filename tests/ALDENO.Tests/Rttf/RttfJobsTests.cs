@@ -29,7 +29,7 @@ public class RttfJobsTests(BotFixture bot)
         var oleg = await bot.NewUserAsync("Oleg");
         await bot.SendAsync(oleg, oleg, "/settings");
         await PressAsync(oleg, ProfileSettingsAction.LINK_RTTF);
-        await bot.SendAsync(oleg, oleg, "https://rttf.ru/players/2004", (int)(await LastBotMessageAsync(oleg))["message_id"]!);
+        await bot.SendAsync(oleg, oleg, "https://rttf.ru/players/2004", (int)(await bot.LastFromBotAsync(oleg))["message_id"]!);
 
         // No message with the Telegram id on the site yet: only an alert.
         var check = await PressAsync(oleg, ProfileSettingsAction.CHECK_PROFILE);
@@ -39,13 +39,13 @@ public class RttfJobsTests(BotFixture bot)
         await PressAsync(oleg, ProfileSettingsAction.CHECK_PROFILE);
         await bot.SendAsync(oleg, oleg, "/myinfo");
         // 700 on RTTF (12 tournaments) is 1950 here; the confirmed profile shows the RTTF name.
-        var myinfo = (string)(await LastBotMessageAsync(oleg))["text"]!;
+        var myinfo = (string)(await bot.LastFromBotAsync(oleg))["text"]!;
         Assert.Contains("1950 TTR", myinfo);
         Assert.StartsWith("\u200EСмирнов Олег", myinfo);
 
         await PressAsync(oleg, ProfileSettingsAction.USE_RTTF_NAME);
         await bot.SendAsync(oleg, oleg, "/myinfo");
-        Assert.StartsWith("\u200EOleg", (string)(await LastBotMessageAsync(oleg))["text"]!);
+        Assert.StartsWith("\u200EOleg", (string)(await bot.LastFromBotAsync(oleg))["text"]!);
     }
 
     [Fact]
@@ -61,11 +61,11 @@ public class RttfJobsTests(BotFixture bot)
         Assert.NotEqual(before, await RatingAsync(hand));
 
         await bot.SendAsync(group, gleb, "/import https://rttf.ru/games/?tourID=7001");
-        Assert.Equal(Texts.Import_Tournament_exists, (string?)(await LastBotMessageAsync(group))["text"]);
+        Assert.Equal(Texts.Import_Tournament_exists, (string?)(await bot.LastFromBotAsync(group))["text"]);
         // The link asked for by the dialog: no such tournament.
         await bot.SendAsync(group, gleb, "/import");
-        await bot.SendAsync(group, gleb, "https://rttf.ru/tournaments/7999", (int)(await LastBotMessageAsync(group))["message_id"]!);
-        Assert.Equal(Texts.Import_Tournament_exception_argument, (string?)(await LastBotMessageAsync(group))["text"]);
+        await bot.SendAsync(group, gleb, "https://rttf.ru/tournaments/7999", (int)(await bot.LastFromBotAsync(group))["message_id"]!);
+        Assert.Equal(Texts.Import_Tournament_exception_argument, (string?)(await bot.LastFromBotAsync(group))["text"]);
     }
 
     [Fact]
@@ -75,9 +75,9 @@ public class RttfJobsTests(BotFixture bot)
         var before = await RatingAsync(hand);
 
         await bot.SendAsync(group, anna, "/import https://rttf.ru/tournaments/7003");
-        Assert.Equal(Texts.Import_Tournament_NotFinished, (string?)(await LastBotMessageAsync(group))["text"]);
+        Assert.Equal(Texts.Import_Tournament_NotFinished, (string?)(await bot.LastFromBotAsync(group))["text"]);
         await RunTimerAsync<TournamentsTimer>();
-        Assert.Equal(Texts.Import_Tournament_NotFinished, (string?)(await LastBotMessageAsync(group))["text"]);
+        Assert.Equal(Texts.Import_Tournament_NotFinished, (string?)(await bot.LastFromBotAsync(group))["text"]);
 
         _site.FinishTournament(7003);
         await RunTimerAsync<TournamentsTimer>();
@@ -111,16 +111,13 @@ public class RttfJobsTests(BotFixture bot)
 
     /// <summary>The games registered on the bot's latest post in the chat.</summary>
     private async Task<List<DataProviders.Models.GameModel>> GamesPostedAsync(long group) =>
-        await bot.Services.GetRequiredService<IGameRepository>().GetAllGamesAsync(new TelegramIds(group, (int)(await LastBotMessageAsync(group))["message_id"]!));
+        await bot.Services.GetRequiredService<IGameRepository>().GetAllGamesAsync(new TelegramIds(group, (int)(await bot.LastFromBotAsync(group))["message_id"]!));
 
     private async Task RunTimerAsync<T>() where T : TimersBase
     {
         await using var scope = bot.Services.CreateAsyncScope();
         await bot.Services.GetServices<ITimers>().OfType<T>().Single().InvokeInternalAsync(scope.ServiceProvider, CancellationToken.None);
     }
-
-    private async Task<JsonNode> LastBotMessageAsync(long chat) =>
-        (await bot.MessagesAsync(chat)).Last(m => (bool)m["by_bot"]! && !(bool)m["deleted"]!);
 
     /// <summary>Presses the button whose data starts with the prefix on the bot's latest message that has one.</summary>
     private async Task<JsonNode> PressAsync(long user, string prefix)

@@ -174,6 +174,15 @@ public sealed class BotFixture : IDisposable
     /// <summary>The chat's messages as they stand now (edited texts, deleted flags, keyboards).</summary>
     public async Task<List<JsonNode>> MessagesAsync(long chatId) => (await GetAsync($"/control/chats/{chatId}/messages")).AsArray().Select(n => n!).ToList();
 
+    /// <summary>The bot's latest message in the chat that is not deleted.</summary>
+    public async Task<JsonNode> LastFromBotAsync(long chatId) => (await MessagesAsync(chatId)).Last(m => (bool)m["by_bot"]! && !(bool)m["deleted"]!);
+
+    public async Task<JsonNode> MessageAsync(long chatId, int messageId) => (await MessagesAsync(chatId)).Single(m => (int)m["message_id"]! == messageId);
+
+    /// <summary>The callback data of a message's inline buttons, row by row.</summary>
+    public static List<string> Buttons(JsonNode message) =>
+        message["reply_markup"]?["inline_keyboard"]?.AsArray().SelectMany(row => row!.AsArray()).Select(b => (string)b!["callback_data"]!).ToList() ?? [];
+
     public void Dispose()
     {
         _host.Dispose();
