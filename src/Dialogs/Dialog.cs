@@ -19,10 +19,13 @@ public class Dialog(IDbService database)
     internal static readonly JsonSerializerOptions SerializerOptions = new(JsonBotAPI.Options) { IncludeFields = true };
 
     public Task UpdateAsync(TelegramIds ids, int messageId, AbstractCommandModel command, int playerId) =>
-        database.UpdateDialogAsync(ids, messageId, command.GetType().FullName!, JsonSerializer.Serialize(command, command.GetType(), SerializerOptions), playerId);
+        SaveAsync(ids, messageId, command, playerId, completeDialog: false);
 
     public Task CompleteAsync(TelegramIds ids, int messageId, AbstractCommandModel command, int playerId) =>
-        database.UpdateDialogAsync(ids, messageId, command.GetType().FullName!, JsonSerializer.Serialize(command, command.GetType(), SerializerOptions), playerId, completeDialog: true);
+        SaveAsync(ids, messageId, command, playerId, completeDialog: true);
+
+    private Task SaveAsync(TelegramIds ids, int messageId, AbstractCommandModel command, int playerId, bool completeDialog) =>
+        database.UpdateDialogAsync(ids, messageId, command.GetType().FullName!, JsonSerializer.Serialize(command, command.GetType(), SerializerOptions), playerId, completeDialog);
 
     public async Task<AbstractCommandModel?> LoadCommandAsync(TelegramIds ids, int playerId)
     {
