@@ -566,10 +566,10 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
             await _dialog.UpdateAsync(telegramIds, sentMessage.Id, command, command.Hand1.PlayerId);
             return;
         }
-        else if (!chatMessageContainTextMention && IsRemoveDialogAllowed())
+        else if (!chatMessageContainTextMention && IsRemoveDialogAllowed() && command.DialogRespondId != messageId)
         {
-            // DialogRespondId is set before DialogAsync is entered from RegisterNewGameAsync, so
-            // the dereference depends on that ordering for dialog entries.
+            // The previous prompt is removed. On a dialog start DialogRespondId is the /new message
+            // itself (set by RegisterNewGameAsync), which is removed below as the answer.
             AddDeferred(_botClient.TryRemoveMessage(_logger, telegramIds.ChatId, command.DialogRespondId!.Value, cancellationToken));
         }
 

@@ -160,10 +160,11 @@ public class RevertAction(
 		{
 			// A player's total is the sum of their deltas from every reverted game, whichever side
 			// they were on, and it is shown negated because reverting removes it. Example: +12 as
-			// player 1 and -5 as player 2 gives 7, which is displayed as -7.
+			// player 1 and -5 as player 2 gives 7, which is displayed as -7. The rating is the hand's
+			// as it stands after all the reverts.
 			var delta = games.Where(g => g.PlayerHand1Id == player.HandId).Sum(g => g.RatingDelta1)
 				+ games.Where(g => g.PlayerHand2Id == player.HandId).Sum(g => g.RatingDelta2);
-			results += string.Format(translation.Revert_OK_Template, player.ToHistoryLink(BotName), Helper.FormatPlayerRating(player.ToHandModel(), -delta));
+			results += string.Format(translation.Revert_OK_Template, player.ToHistoryLink(BotName), Helper.FormatPlayerRating(await _database.GetHandAsync(player.HandId), -delta));
 			AddDeferred(customTitle.UpdateCustomTitleAsync(message.Chat.Id, player.PlayerId, cancellationToken));
 		}
 		await botClient.RespondInChat(discardingDialog.OriginalIds, results, cancellationToken: cancellationToken);

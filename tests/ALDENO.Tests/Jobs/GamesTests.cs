@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
@@ -200,6 +201,27 @@ public class GamesTests(BotFixture bot)
     }
 
     [Fact]
+    public async Task RevertAll_OfSeveralGames_SummaryShowsTheRatingsAfterAllReverts()
+    {
+        long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob"), cid = await bot.NewUserAsync("Cid");
+        var chat = await LinkedGroupAsync(ann, bob, cid);
+        await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1 /new {await MentionAsync(cid)} 3:0");
+        var batch = Id(await bot.LastFromBotAsync(chat));
+        await bot.PressAsync(chat, bob, batch, "MatchConfirmedAll");
+        await bot.PressAsync(chat, cid, batch, "MatchConfirmedAll");
+
+        await bot.SendAsync(chat, ann, "/revert", batch);
+        await bot.PressAsync(chat, ann, Id(await bot.LastFromBotAsync(chat)), "RevertAll");
+
+        var summary = ((string)(await bot.LastFromBotAsync(chat))["text"]!).Replace("\u200e", "");
+        var games = await GamesOfAsync(chat, batch);
+        Assert.All(games, g => Assert.NotNull(g.DiscardedById));
+        foreach (var (name, hand) in new[] { ("Ann", games[0].PlayerHand1Id), ("Bob", games[0].PlayerHand2Id), ("Cid", games[1].PlayerHand2Id) })
+            Assert.Contains($"{name}: {await RatingAsync(hand)} [", summary);
+        Assert.Equal(1000, await RatingAsync(games[0].PlayerHand1Id));
+    }
+
+    [Fact]
     public async Task ForceConfirm_ByBotAdmin_ConfirmsThePendingBatch()
     {
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob"), cid = await bot.NewUserAsync("Cid");
@@ -233,7 +255,9 @@ public class GamesTests(BotFixture bot)
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
         var chat = await LinkedGroupAsync(ann, bob);
 
-        await bot.SendAsync(chat, ann, "/new");
+        var errors = bot.Services.GetFakeLogCollector();
+        errors.Clear();
+        var start = await bot.SendAsync(chat, ann, "/new");
         await bot.SendAsync(chat, ann, await MentionAsync(bob), Id(await bot.LastFromBotAsync(chat)));
         var scorePrompt = await bot.LastFromBotAsync(chat);
         await bot.SendAsync(chat, ann, "3 1", Id(scorePrompt));
@@ -244,6 +268,9 @@ public class GamesTests(BotFixture bot)
         Assert.Equal((3m, 1m), (game.Score1, game.Score2));
         // The prompts are gone, and Ann's next words in the chat are not read as a score.
         Assert.True((bool)(await bot.MessageAsync(chat, Id(scorePrompt)))["deleted"]!);
+        // The /new message is deleted once, and no deletion is refused.
+        Assert.Single(await bot.SentAsync(), s => (string)s["method"]! == "deleteMessage" && (long)s["chat_id"]! == chat && (int)s["message_id"]! == Id(start));
+        Assert.DoesNotContain(errors.GetSnapshot(), r => r.Level >= LogLevel.Error);
         var since = await bot.LastSeqAsync();
         await bot.SendAsync(chat, ann, "see you");
         Assert.Empty(await bot.SentAsync(since));

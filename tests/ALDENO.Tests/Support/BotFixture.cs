@@ -78,6 +78,7 @@ public sealed class BotFixture : IDisposable
             ["RTTF:Password"] = "secret",
         });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Logging.AddFakeLogging();
         builder.Services.AddActions(builder.Configuration);
         builder.Services.AddTelegramBotEngine(builder.Configuration);
         builder.Services.AddHostServices();
