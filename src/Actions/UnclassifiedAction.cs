@@ -123,7 +123,9 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         // can be combined.
         if (!message.Text.EndsWith("chatonly", StringComparison.InvariantCultureIgnoreCase))
         {
-            // Games are recalculated one at a time in the order the repository returns them.
+            // The hands are put back before the replay; games are then recalculated one at a time in
+            // the order the repository returns them.
+            await _gameRepository.ResetConfirmedGamesRatingAsync();
             foreach (GameModel item in games)
             {
                 GameModel game = await _gameRepository.GetGameAsync(item.Id);

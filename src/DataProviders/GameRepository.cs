@@ -561,6 +561,25 @@ internal class GameRepository : SqlServicesBase, IGameRepository
             .ToListAsync();
     }
 
+    public async Task ResetConfirmedGamesRatingAsync()
+    {
+        using var context = GetContext();
+        var games = await context.Games
+            .Include(g => g.PlayerHand1)
+            .Include(g => g.PlayerHand2)
+            .Where(g => g.IsConfirmed1 && g.IsConfirmed2)
+            .OrderByDescending(g => g.ConfirmDate)
+            .ToListAsync();
+        // Latest first, so each hand ends where it stood before its first confirmed game.
+        foreach (var game in games)
+        {
+            game.IsQualifyingMultiplierApplied = false;
+            (game.PlayerHand1.Rating, game.PlayerHand1.Games, game.PlayerHand1.QualificationPoints) = (game.StartRatingPlayer1, 0, 0);
+            (game.PlayerHand2.Rating, game.PlayerHand2.Games, game.PlayerHand2.QualificationPoints) = (game.StartRatingPlayer2, 0, 0);
+        }
+        await context.SaveChangesAsync();
+    }
+
     /// <summary>
     /// The default zero time span includes games submitted up to now. The default number of
     /// attempts includes every game.
@@ -630,8 +649,8 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     }
 
     /// <summary>
-    /// Meant to run once per game after confirmation. Calling it twice adds the delta and the game
-    /// count twice.
+    /// Adds the delta, the game and the qualification points to the hands' current values, once per
+    /// game after confirmation; a recalculation resets the hands first (ResetConfirmedGamesRatingAsync).
     /// </summary>
     private async Task UpdateGameRatingAsync(int rating1, int rating2, int ratingDelta1, int ratingDelta2, GameModel game, TTRatingDB context)
     {

@@ -97,6 +97,11 @@ namespace ALDENO.DataProviders.Abstractions
 
         Task<List<GameModel>> GetAllConfirmedGamesAsync();
         /// <summary>
+        /// Puts the hands of the confirmed games back to their ratings before their first confirmed
+        /// game, with no games or qualification points, and clears the games' qualification bonus marks.
+        /// </summary>
+        Task ResetConfirmedGamesRatingAsync();
+        /// <summary>
         /// The defaults are a zero TimeSpan and short.MaxValue for reminderAttempts.
         /// </summary>
         Task<List<GameModel>> GetAllUnconfirmedGamesAsync(

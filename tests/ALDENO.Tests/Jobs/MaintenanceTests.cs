@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ALDENO.Configuration;
@@ -26,7 +27,35 @@ public class MaintenanceTests(BotFixture bot)
         Assert.Contains("Database: Ok", await League.ReplyAsync(bot, Admin, Admin, "/status"));
         Assert.Equal("Attempt to remove the keyboard.", await League.ReplyAsync(bot, Admin, Admin, "/removekeyboard"));
         Assert.StartsWith("Список пользователей на удаление:", await League.ReplyAsync(bot, Admin, Admin, "/test"));
+        // Two games confirmed in a group of new players, then one rating spoilt: a recalculation
+        // replays the games from the hands' starting ratings, and a second run changes nothing.
+        long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob"), cid = await bot.NewUserAsync("Cid");
+        var players = new League(bot, await bot.NewGroupAsync("Recalculation club", ann, bob, cid), 0, ann, bob, cid);
+        await bot.SendAsync(players.Group, ann, "/addchat");
+        foreach (var (winner, loser, score) in new[] { (ann, bob, "3:1"), (cid, ann, "3:0") })
+        {
+            await bot.SendAsync(players.Group, winner, $"/new @{await bot.UsernameAsync(loser)} {score}");
+            await bot.PressAsync(players.Group, loser, (int)(await bot.LastFromBotAsync(players.Group))["message_id"]!, "MatchConfirmed");
+        }
+        async Task<List<(int, int, int)>> StandingsAsync()
+        {
+            var standings = new List<(int, int, int)>();
+            foreach (var user in new[] { ann, bob, cid })
+            {
+                var hand = await players.HandAsync(user);
+                standings.Add((hand.Rating, hand.Games, hand.QualificationPoints));
+            }
+            return standings;
+        }
+        var confirmed = await StandingsAsync();
+        var annHand = (await players.HandAsync(ann)).Id;
+        await using (var context = League.Context(bot))
+            await context.Hands.Where(h => h.Id == annHand).ExecuteUpdateAsync(s => s.SetProperty(h => h.Rating, 1500));
+
         Assert.Matches(@"^Rating for \d+ games has been recalculated\.$", await League.ReplyAsync(bot, Admin, Admin, "/recalculaterating silent"));
+        Assert.Equal(confirmed, await StandingsAsync());
+        await League.ReplyAsync(bot, Admin, Admin, "/recalculaterating");
+        Assert.Equal(confirmed, await StandingsAsync());
         Assert.Equal("The command lists and bot descriptions have been refreshed.\nThe default administrator rights have been updated.",
             await League.ReplyAsync(bot, Admin, Admin, "/refreshcommands"));
 
