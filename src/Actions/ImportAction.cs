@@ -1,4 +1,5 @@
 #nullable enable
+using System.Net;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
@@ -264,7 +265,7 @@ public partial class ImportAction (
     else
     {
       // When the text is not a valid link, the prompt is repeated and the dialog stays open.
-      string replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), message.Text) + translation.Dialog_cancel_advice;
+      string replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), WebUtility.HtmlEncode(message.Text)) + translation.Dialog_cancel_advice;
 
       Message response = await _client.SendMessage(message.Chat.Id, replyText, parseMode: ParseMode.Html, messageThreadId: message.GetTopicId(),
         replyMarkup: new ForceReplyMarkup { InputFieldPlaceholder = TOURNAMET_LINK_SAMPLE, Selective = true }, cancellationToken: cancellationToken);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -303,7 +304,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
             var userMessage = Translation().New_unrecognizable_Header;
             foreach (var failedCommandName in failedCommands)
             {
-                userMessage += string.Format(Translation().New_unrecognizable_Template, failedCommandName);
+                userMessage += string.Format(Translation().New_unrecognizable_Template, WebUtility.HtmlEncode(failedCommandName));
             }
 
             AddDeferred(_botClient.RespondInChat(message, userMessage, cancellationToken: cancellationToken));
@@ -612,7 +613,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
             }
             else
             {
-                var errorMessage = string.Format(translation.Dialog_New_failed_parse_Player2, message.Text);
+                var errorMessage = string.Format(translation.Dialog_New_failed_parse_Player2, WebUtility.HtmlEncode(message.Text));
                 errorMessage += string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
                 errorMessage += DialogFooter(command);
                 if (!chatMessageContainTextMention && IsRemoveDialogAllowed())
@@ -640,7 +641,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                     if (IsInvalidScore(command))
                     {
                         // User provided score but it was improbable
-                        userMessage = string.Format(translation.Dialog_New_improbable_score, message.Text);
+                        userMessage = string.Format(translation.Dialog_New_improbable_score, WebUtility.HtmlEncode(message.Text));
                     }
                     else if (_playerEntityParser.TrySwitchRatingType(message.Text, command.Hand2.HandType, HandTypeSwitches, out var newHandType))
                     {
@@ -650,7 +651,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                     }
                     else
                     {
-                        userMessage = string.Format(translation.Dialog_New_failed_parse_score, message.Text);
+                        userMessage = string.Format(translation.Dialog_New_failed_parse_score, WebUtility.HtmlEncode(message.Text));
                     }
 
                     userMessage += string.Format(translation.Dialog_New_ask_score, initialMessageFromUser.ToUserLink(), command.Hand1.ToHistoryLink(BotName), command.Hand2.ToHistoryLink(BotName));

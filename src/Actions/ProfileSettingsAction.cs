@@ -1,3 +1,4 @@
+using System.Net;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
@@ -199,7 +200,7 @@ public class ProfileSettingsAction : ActionsBase
         {
             LoadProfileError.IncorrectUri => translation.Settings_profile_RTTF_Error_IncorrectUri,
             LoadProfileError.UnavailableUri => translation.Settings_profile_RTTF_Error_UnavailableUri,
-            LoadProfileError.IncorrectId => string.Format(translation.Settings_profile_RTTF_Error_IncorrectId, link),
+            LoadProfileError.IncorrectId => string.Format(translation.Settings_profile_RTTF_Error_IncorrectId, WebUtility.HtmlEncode(link)),
             LoadProfileError.ParsingError => $"{translation.Settings_profile_RTTF_parsing_error} {translation.Contact_support}",
             _ => throw new NotImplementedException(),
         };

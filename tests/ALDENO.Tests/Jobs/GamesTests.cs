@@ -277,6 +277,24 @@ public class GamesTests(BotFixture bot)
     }
 
     [Fact]
+    public async Task TextThatIsNoPlayer_IsQuotedAsWritten_InTheDialogAndInABatch()
+    {
+        long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
+        var chat = await LinkedGroupAsync(ann, bob);
+
+        await bot.SendAsync(chat, ann, "/new");
+        await bot.SendAsync(chat, ann, "Tom & Jerry <3", Id(await bot.LastFromBotAsync(chat)));
+        var prompt = await bot.LastFromBotAsync(chat);
+        Assert.StartsWith(string.Format(TranslationBase.Dialog_New_failed_parse_Player2, "Tom & Jerry <3"), (string)prompt["text"]!);
+        Assert.True((bool)prompt["reply_markup"]!["force_reply"]!);
+
+        var since = await bot.LastSeqAsync();
+        await bot.SendAsync(chat, ann, $"/new {await MentionAsync(bob)} 3:1 /new Tom & Jerry <3");
+        var failed = string.Format(TranslationBase.New_unrecognizable_Template, "/new Tom & Jerry <3").Trim();
+        Assert.Contains(await bot.SentAsync(since), s => (long)s["chat_id"]! == chat && ((string?)s["text"])?.Contains(failed) == true);
+    }
+
+    [Fact]
     public async Task DailyScoreLimit_RefusesTheGameThatGoesOverIt()
     {
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");

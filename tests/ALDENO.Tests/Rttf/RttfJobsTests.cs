@@ -69,6 +69,27 @@ public class RttfJobsTests(BotFixture bot)
     }
 
     [Fact]
+    public async Task DialogAnswers_QuoteTheUsersTextAsWritten()
+    {
+        var vera = await bot.NewUserAsync("Vera");
+        var group = await bot.NewGroupAsync("Vera's club", vera, await bot.NewUserAsync("Mate"));
+        await bot.SendAsync(group, vera, "/addchat");
+
+        await bot.SendAsync(group, vera, "/import");
+        await bot.SendAsync(group, vera, "Tom & Jerry <3", (int)(await bot.LastFromBotAsync(group))["message_id"]!);
+        var prompt = await bot.LastFromBotAsync(group);
+        Assert.StartsWith(string.Format(Texts.Import_Not_link, "Vera", "Tom & Jerry <3"), ((string)prompt["text"]!).Replace("\u200e", ""));
+        Assert.True((bool)prompt["reply_markup"]!["force_reply"]!);
+
+        // A profile link with words around it whose player the site does not know.
+        await bot.SendAsync(vera, vera, "/settings");
+        await PressAsync(vera, ProfileSettingsAction.LINK_RTTF);
+        await bot.SendAsync(vera, vera, "Tom & Jerry <3 https://rttf.ru/players/9999", (int)(await bot.LastFromBotAsync(vera))["message_id"]!);
+        Assert.Contains((await bot.MessagesAsync(vera)).Where(m => (bool)m["by_bot"]!),
+            m => (string?)m["text"] == string.Format(Texts.Settings_profile_RTTF_Error_IncorrectId, "Tom & Jerry <3 https://rttf.ru/players/9999"));
+    }
+
+    [Fact]
     public async Task RunningTournament_IsImportedByTheTimerOnceFinished()
     {
         var (anna, group, hand) = await LinkedMemberAsync("Anna", 2005);
