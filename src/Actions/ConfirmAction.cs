@@ -522,6 +522,13 @@ public class ConfirmAction(
 
                     foreach (var game in games)
                     {
+                        // A game this user has already confirmed is passed over, so that side is
+                        // not confirmed again and the opponent is not told twice.
+                        if ((game.IsConfirmed1 && game.PlayerCard1.TelegramUserId == fromId) || (game.IsConfirmed2 && game.PlayerCard2.TelegramUserId == fromId))
+                        {
+                            continue;
+                        }
+
                         GameModel? confirmedGame;
                         try
                         {

@@ -156,6 +156,32 @@ public class GamesTests(BotFixture bot)
     }
 
     [Fact]
+    public async Task ConfirmAll_PassesOverTheGameTheUserHasConfirmedAlready()
+    {
+        long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob"), cid = await bot.NewUserAsync("Cid");
+        var chat = await LinkedGroupAsync(cid, ann, bob);
+        foreach (var user in new[] { ann, bob })
+            await bot.SendAsync(chat, user, "hello");
+        string atAnn = await MentionAsync(ann), atBob = await MentionAsync(bob);
+        await bot.SendAsync(chat, cid, $"/new {atAnn} {atBob} 3:1 /new {atAnn} {atBob} 3:2");
+        var batch = Id(await bot.LastFromBotAsync(chat));
+        using (var context = Context())
+        {
+            // Bob has confirmed the first game already; the second still waits for him.
+            var first = await context.Games.Where(g => g.TelegramMessageId == batch && g.Chat!.TelegramChatId == chat).OrderBy(g => g.Id).FirstAsync();
+            first.IsConfirmed2 = true;
+            await context.SaveChangesAsync();
+        }
+
+        var since = await bot.LastSeqAsync();
+        await bot.PressAsync(chat, bob, batch, "MatchConfirmedAll");
+
+        Assert.All(await GamesOfAsync(chat, batch), g => Assert.True(g.IsConfirmed2 && !g.IsConfirmed1));
+        var notice = TranslationBase.Player_confirmed_match.Split("{0}")[1].Trim();
+        Assert.Single(await bot.SentAsync(since), s => (long)s["chat_id"]! == ann && ((string?)s["text"])!.Contains(notice));
+    }
+
+    [Fact]
     public async Task NewAlone_StartsADialog_ThatCancelEnds()
     {
         long ann = await bot.NewUserAsync("Ann"), bob = await bot.NewUserAsync("Bob");
