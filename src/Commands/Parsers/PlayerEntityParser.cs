@@ -70,7 +70,7 @@ public class PlayerEntityParser : IPlayerEntityParser
 
             return new PlayerHand(model);
         }
-        catch (ArgumentOutOfRangeException e)
+        catch (Exception e) when (e is ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             _logger.LogWarning(e, "Unable to parse a player.");
             return null;
@@ -95,7 +95,7 @@ public class PlayerEntityParser : IPlayerEntityParser
             handType = GetHandType(message, entityNumber);
             return true;
         }
-        catch (ArgumentOutOfRangeException e)
+        catch (Exception e) when (e is ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             _logger.LogWarning(e, "Unable to parse a player's hand type.");
             return false;

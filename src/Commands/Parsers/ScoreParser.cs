@@ -17,8 +17,8 @@ public static class ScoreParser
     public static bool TryParseScoreValue(string score, bool onlyInt, out decimal score1, out decimal score2)
     {
         // Weak-hand markers are removed anywhere in the text, not only at the start, before
-        // splitting.
-        score = TrimStart(score, Indicators.WeakHand);
+        // splitting. A message without text is read as empty text, which is refused below.
+        score = TrimStart(score ?? string.Empty, Indicators.WeakHand);
 
         try
         {

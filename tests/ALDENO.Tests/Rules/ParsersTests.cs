@@ -32,6 +32,13 @@ public class ParsersTests
         Assert.Equal((0m, 0m), (score1, score2));
     }
 
+    [Fact]
+    public void Score_OfAMessageWithoutText_IsRefused()
+    {
+        Assert.False(ScoreParser.TryParseScore(new Message { Chat = new Chat { Id = -1 } }, true, out var score1, out var score2));
+        Assert.Equal((0m, 0m), (score1, score2));
+    }
+
     private static PlayerEntityParser Parser() =>
         new(NullLogger<PlayerEntityParser>.Instance, null!, new BotSettings(new AldenoConfiguration(), BotType.tt_rating_dev_bot));
 
@@ -55,6 +62,16 @@ public class ParsersTests
         Assert.True(Parser().TryParseHandType(message, out var first, 0));
         Assert.True(Parser().TryParseHandType(message, out var second, 1));
         Assert.Equal((HandType.Weak, HandType.Main), (first, second));
+    }
+
+    [Fact]
+    public async Task EntityNumberPastTheEntities_GivesNoPlayer_AndTheDefaultHand()
+    {
+        var message = Mentions("@alice 3:1");
+
+        Assert.Null(await Parser().ParsePlayerAsync(message, 1));
+        Assert.False(Parser().TryParseHandType(message, out var hand, 1));
+        Assert.Equal(HandType.Main, hand);
     }
 
     [Fact]
