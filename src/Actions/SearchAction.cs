@@ -96,7 +96,8 @@ public class SearchAction(
 				LinkPreviewOptions = true,
 				ParseMode = ParseMode.Html,
 #pragma warning restore CS0618 // Type or member is obsolete
-				Entities = new []{commandEntity, userEntity}
+				// A player with a public username gets no text mention, so only the command entity is sent.
+				Entities = userEntity == null ? [commandEntity] : [commandEntity, userEntity]
 			};
 			// The player id is used as the result id, which keeps the results unique within one
 			// answer.

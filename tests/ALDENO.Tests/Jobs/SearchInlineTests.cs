@@ -30,6 +30,8 @@ public class SearchInlineTests(BotFixture bot)
         Assert.Equal($"Wanda Quill (@{await bot.UsernameAsync(wanda)})", (string)result["title"]!);
         Assert.Equal("1000 TTR, Games: 40", (string)result["description"]!);
         Assert.Equal($"/whois @{await bot.UsernameAsync(wanda)} ~{wandaPlayer}~", (string)result["input_message_content"]!["message_text"]!);
+        // Wanda has a public username: the command is the only entity.
+        Assert.Equal("bot_command", (string)Assert.Single(result["input_message_content"]!["entities"]!.AsArray())!["type"]!);
         Assert.Equal("2", (string)answer["next_offset"]!);
 
         await bot.SendAsync(league.Ann, league.Ann, "/start " + (string)answer["button"]!["start_parameter"]!);
