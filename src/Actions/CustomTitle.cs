@@ -57,8 +57,20 @@ namespace ALDENO.Actions
 
             // One semaphore per chat serializes promotion and title changes, so concurrent updates
             // in the same chat do not race on the admin count or on the cached title.
-            SemaphoreSlim semaphore = _locks.GetOrAdd(chatId, (long k) => new SemaphoreSlim(1, 1));
-            await semaphore.WaitAsync(cancellationToken);
+            SemaphoreSlim semaphore;
+            while (true)
+            {
+                semaphore = _locks.GetOrAdd(chatId, (long k) => new SemaphoreSlim(1, 1));
+                await semaphore.WaitAsync(cancellationToken);
+                // A semaphore dropped from the dictionary after this caller fetched it no longer
+                // guards the chat, so it is given back and the chat's current one is taken.
+                lock (_locks)
+                {
+                    if (_locks.TryGetValue(chatId, out var current) && current == semaphore)
+                        break;
+                }
+                semaphore.Release();
+            }
             try
             {
                 var rating = player.Hands.Where(r => _botSettings.RatingSet.Contains(r.HandType));
@@ -106,9 +118,13 @@ namespace ALDENO.Actions
                 semaphore.Release();
                 // A count of 1 after release means no other caller holds or awaits this semaphore,
                 // so the entry is dropped to keep the dictionary from growing with every chat
-                // seen.
-                if (semaphore.CurrentCount == 1)
-                    _locks.TryRemove(chatId, out _);
+                // seen. The check and the removal hold the lock of the check above, so a caller that
+                // took this semaphore in between finds it gone and takes a new one.
+                lock (_locks)
+                {
+                    if (semaphore.CurrentCount == 1)
+                        _locks.TryRemove(chatId, out _);
+                }
             }
         }
 
