@@ -148,7 +148,7 @@ public class BroadcastAction : ActionsBase
         // and ignored.
         if (fromId != command.InitiatorId)
         {
-            logger.LogWarning("Unexpected broadcaster: {message.From.Id}.", message?.From?.Id);
+            logger.LogWarning("Unexpected broadcaster: {fromId}.", fromId);
             return;
         }
         command.IsConfirmed = true;

@@ -88,7 +88,7 @@ public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBot
         // anyone else are ignored without a callback answer.
         if (fromId != command.InitiatorId)
         {
-            logger.LogWarning("Unexpected confirming person: {message.From.Id}.", message.From.Id);
+            logger.LogWarning("Unexpected confirming person: {fromId}.", fromId);
             return;
         }
 

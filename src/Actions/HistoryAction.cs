@@ -299,7 +299,7 @@ public class HistoryAction : ActionsBase
         try
         {
             return int.TryParse(value, out var handId) &&
-                   (hand = _database.GetHandAsync(handId, true).Result) is not null;
+                   (hand = _database.GetHandAsync(handId, true).GetAwaiter().GetResult()) is not null;
         }
         catch (HandNotFoundException)
         {

@@ -553,7 +553,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
         }
 
         // A message with a text mention but no second player restarts the request for player 2;
-        // the dialog is keyed by the same message ids.
+        // the dialog moves to the new prompt, as in the steps below.
         if (chatMessageContainTextMention && command.Hand2 == null)
         {
             var askScoreMessage = string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
@@ -564,7 +564,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
             }
 
             var sentMessage = await _botClient.RespondInChat(message, askScoreMessage, "@username", cancellationToken);
-            await _dialog.UpdateAsync(telegramIds, sentMessage.Id, command, command.Hand1.PlayerId);
+            command.DialogRespondId = sentMessage.Id;
+            await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             return;
         }
         else if (!chatMessageContainTextMention && IsRemoveDialogAllowed() && command.DialogRespondId != messageId)

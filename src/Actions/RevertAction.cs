@@ -236,11 +236,11 @@ public class RevertAction(
 		}
 		// Super admins may revert games of any age; everyone else is limited to the configured
 		// number of days.
-		if (DateTime.Now - source.Date > TimeSpan.FromDays(_botSettings.Configuration.RevertTimeoutDays)
+		if (DateTime.UtcNow - source.Date > TimeSpan.FromDays(_botSettings.Configuration.RevertTimeoutDays)
 			&& !IsSuperAdmin(from))
 		{
-			// The timeout text uses the default culture, not the caller's translation.
-			return string.Format(Translation(cultureInfo: null).Revert_timeout, _botSettings.Configuration.RevertTimeoutDays);
+			// The timeout text uses the caller's translation, like the other refusals.
+			return string.Format(translation.Revert_timeout, _botSettings.Configuration.RevertTimeoutDays);
 		}
 
 		return null;

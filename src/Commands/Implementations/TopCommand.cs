@@ -77,8 +77,8 @@ public class TopCommand : AbstractCommand
         }
         else //fallback to default configuration
         {
-            // The group-chat fallback takes the limit set for private messages.
-            Model.Limit = BotSettings.Configuration.TopLimitInPM;
+            // The group-chat fallback takes the in-chat limit, like the interval above.
+            Model.Limit = BotSettings.Configuration.TopLimitInChat;
         }
 
         return this;
