@@ -173,7 +173,8 @@ public class ProfileSettingsAction : ActionsBase
         var translation = Translation();
         await _botClient.SendChatAction(message.Chat, ChatAction.Typing, cancellationToken: cancellationToken);
 
-        var link = message.Text!;
+        // A reply without text (a location, a photo) is read as empty text, which is no link.
+        var link = message.Text ?? string.Empty;
         var ids = new TelegramIds(message.Chat.Id, model.DialogRespondId);
         var (profile, error) = await _externalProfileProvider.TryLoadProfileAsync(link, cancellationToken);
         if (profile != null && error == LoadProfileError.None)

@@ -69,7 +69,7 @@ public class RttfJobsTests(BotFixture bot)
     }
 
     [Fact]
-    public async Task DialogAnswers_QuoteTheUsersTextAsWritten()
+    public async Task DialogAnswers_QuoteTheUsersTextAsWritten_AndALocationIsNoProfileLink()
     {
         var vera = await bot.NewUserAsync("Vera");
         var group = await bot.NewGroupAsync("Vera's club", vera, await bot.NewUserAsync("Mate"));
@@ -87,6 +87,10 @@ public class RttfJobsTests(BotFixture bot)
         await bot.SendAsync(vera, vera, "Tom & Jerry <3 https://rttf.ru/players/9999", (int)(await bot.LastFromBotAsync(vera))["message_id"]!);
         Assert.Contains((await bot.MessagesAsync(vera)).Where(m => (bool)m["by_bot"]!),
             m => (string?)m["text"] == string.Format(Texts.Settings_profile_RTTF_Error_IncorrectId, "Tom & Jerry <3 https://rttf.ru/players/9999"));
+
+        var since = await bot.LastSeqAsync();
+        await bot.PostUpdateAsync("message", new { chat_id = vera, from_id = vera, reply_to_message_id = (int)(await bot.LastFromBotAsync(vera))["message_id"]!, location = new { latitude = 55.75, longitude = 37.6 } });
+        Assert.Contains(await bot.SentAsync(since), s => (string?)s["text"] == Texts.Settings_profile_RTTF_Error_IncorrectUri);
     }
 
     [Fact]
