@@ -60,14 +60,14 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
 
                 if (!game.IsConfirmed1)
                 {
-                    // SendReminder is async void and not awaited; the attempt count below is saved
-                    // before the sends finish, and their exceptions do not reach this loop.
-                    SendReminder(logger, database, botClient, pushService, game, game.PlayerHand1, game.PlayerHand2, remainingHours, botName, cancellationToken);
+                    // The sends are awaited, so their exceptions reach the timer's error reporting and
+                    // the attempt count below is saved only after them.
+                    await SendReminder(logger, database, botClient, pushService, game, game.PlayerHand1, game.PlayerHand2, remainingHours, botName, cancellationToken);
                 }
 
                 if (!game.IsConfirmed2)
                 {
-                    SendReminder(logger, database, botClient, pushService, game, game.PlayerHand2, game.PlayerHand1, remainingHours, botName, cancellationToken);
+                    await SendReminder(logger, database, botClient, pushService, game, game.PlayerHand2, game.PlayerHand1, remainingHours, botName, cancellationToken);
                 }
 
                 await database.UpdateReminderAttemptsAsync(game.Id, CalculateAttemptCount(game.SubmitDate, botSettings));
@@ -91,16 +91,16 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
     /// opponent asking them to prompt the player; the push notification is always sent to the
     /// player.
     /// </summary>
-    private static async void SendReminder(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient, IFcmNotificationService pushService,
+    private static async Task SendReminder(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient, IFcmNotificationService pushService,
         GameModel game, HandModel hand, HandModel opponent, int hours, string botName, CancellationToken cancellationToken)
     {
         if (hand.IsPMAllowed && hand.TelegramUserId != null)
         {
-            SendReminderToPlayer(logger, database, botClient, game, hand, hours, cancellationToken);
+            await SendReminderToPlayer(logger, database, botClient, game, hand, hours, cancellationToken);
         }
         else if (opponent.IsPMAllowed && opponent.TelegramUserId != null)
         {
-            SendReminderToOpponent(logger, database, botClient, game, opponent, hours, botName, cancellationToken);
+            await SendReminderToOpponent(logger, database, botClient, game, opponent, hours, botName, cancellationToken);
         }
         else
         {
@@ -115,7 +115,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
         await pushService.SendConfirmReminderAsync(hand.Player, game, title, text, cancellationToken);
     }
 
-    private static async void SendReminderToOpponent(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
+    private static async Task SendReminderToOpponent(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
         GameModel game, HandModel opponent, int hours, string botName, CancellationToken cancellationToken)
     {
         var translation = Helper.GetTranslation(opponent.GetCultureInfo(AldenoConfiguration.LanguageCode));
@@ -154,7 +154,7 @@ public class ReminderTimer(IServiceScopeFactory serviceScopeFactory) : TimersBas
         await botClient.SafeRespondPersonalMessage(logger, database, opponent.TelegramUserId!.Value, text, cancellationToken, replyToMessageId: replyToMessageId);
     }
 
-    private static async void SendReminderToPlayer(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
+    private static async Task SendReminderToPlayer(ILogger<ReminderTimer> logger, IDbService database, ITelegramBotClient botClient,
         GameModel game, HandModel player, int hours, CancellationToken cancellationToken)
     {
         var translation = Helper.GetTranslation(player.GetCultureInfo(AldenoConfiguration.LanguageCode));

@@ -15,18 +15,22 @@ public sealed class TimersDispatcher(ILogger<TimersDispatcher> _logger, IService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // Loops until shutdown, rebuilding the timer set after each failure.
+        var timers = _serviceProvider.GetRequiredService<IEnumerable<ITimers>>().ToArray();
+        var runs = new Task[timers.Length];
+
+        // Loops until shutdown, restarting the timers that ended after each failure.
         while (!stoppingToken.IsCancellationRequested) // Restart endless task any way if it fails
         {
             _logger.LogInformation("Start {service} execution.", nameof(TimersDispatcher));
 
             try
             {
-                // All timers share one wait; a critical error from any timer ends WhenAll and,
-                // after the delay, every timer is restarted.
-                await Task.WhenAll(_serviceProvider
-                    .GetRequiredService<IEnumerable<ITimers>>()
-                    .Select(timer => timer.InvokeAsync(stoppingToken)).ToArray());
+                // Each timer runs on its own; a critical error from one timer ends the wait and,
+                // after the delay, that timer is restarted while the others keep running.
+                for (var i = 0; i < timers.Length; i++)
+                    if (runs[i] is null or { IsCompleted: true })
+                        runs[i] = timers[i].InvokeAsync(stoppingToken);
+                await await Task.WhenAny(runs);
             }
             catch (Exception ex)
             {

@@ -3,10 +3,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.Exceptions;
 using ALDENO.Notifications;
 using ALDENO.PushNotifications;
 using ALDENO.Tests.Support;
@@ -31,7 +33,7 @@ public class TimersTests(BotFixture bot)
         await timer.InvokeInternalAsync(scope.ServiceProvider, CancellationToken.None);
     }
 
-    /// <summary>The reminder is sent by a fire-and-forget call: wait for it.</summary>
+    /// <summary>What the bot sent to the chat, waiting a little for it.</summary>
     private async Task<List<JsonNode>> SentToAsync(long chatId, long since)
     {
         for (var i = 0; i < 50; i++, await Task.Delay(100))
@@ -85,6 +87,43 @@ public class TimersTests(BotFixture bot)
         await RunAsync<ReminderTimer>();
         await Task.Delay(500);
         Assert.Empty(await bot.SentAsync(since));
+    }
+
+    /// <summary>A reminder whose push fails: the failure reaches the timer, which reports it.</summary>
+    [Fact]
+    public async Task FailingReminderPush_ReachesTheTimer()
+    {
+        HandModel[] hands = [await NewHandAsync("Paul"), await NewHandAsync("Pia")];
+        var chat = -Database.DatabaseFixture.NewId();
+        await bot.Services.GetRequiredService<IChatService>().AddChatAsync(chat, "Push club", null!);
+        var game = await bot.Services.GetRequiredService<IGameRepository>().RegisterNewUnconfirmedGameAsync(hands[0], hands[1], 3, 1, true, false,
+            new TelegramIds(chat, (int)Database.DatabaseFixture.NewId()));
+        await using var db = Context();
+        await db.Games.Where(g => g.Id == game.Id).ExecuteUpdateAsync(s => s.SetProperty(g => g.SubmitDate, DateTime.Now.AddMinutes(-12 * 60 - 30)));
+        db.FcmTokens.Add(new FcmTokenModel { Token = "failing-" + hands[1].Id, Created = DateTime.Now, Player = await db.Players.FindAsync(hands[1].PlayerId) });
+        await db.SaveChangesAsync();
+        await using var scope = bot.Services.CreateAsyncScope();
+        var timer = (TimersBase)bot.Services.GetServices<ITimers>().Single(t => t is ReminderTimer);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => timer.InvokeInternalAsync(new WithFcm(scope.ServiceProvider, new FailingPush(bot.Services)), CancellationToken.None));
+    }
+
+    /// <summary>One timer ends with a critical error while another keeps running: the failed one is started again.</summary>
+    [Fact]
+    public async Task TimerEndedByACriticalError_IsRestartedWhileTheOthersRun()
+    {
+        var steady = new FakeTimer((_, token) => Task.Delay(Timeout.Infinite, token));
+        var failing = new FakeTimer((run, token) => run == 1
+            ? Task.FromException(new ScopeRecreationRequiredException("Critical error in timer", new ObjectDisposedException("scope")))
+            : Task.Delay(Timeout.Infinite, token));
+        using var services = new ServiceCollection().AddSingleton<ITimers>(steady).AddSingleton<ITimers>(failing).BuildServiceProvider();
+        var dispatcher = new TimersDispatcher(NullLogger<TimersDispatcher>.Instance, services);
+
+        await dispatcher.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && failing.Runs < 2; i++) await Task.Delay(100);
+        await dispatcher.StopAsync(CancellationToken.None);
+
+        Assert.Equal((1, 2), (steady.Runs, failing.Runs));
     }
 
     [Fact]
@@ -193,6 +232,30 @@ public class TimersTests(BotFixture bot)
             Titles.Add((targetToken, title));
             return Task.FromResult("sent");
         }
+    }
+
+    /// <summary>The program's FCM service with the send to Google failing.</summary>
+    private sealed class FailingPush(IServiceProvider services) : FcmNotificationService(
+        services.GetRequiredService<ILogger<FcmNotificationService>>(), services.GetRequiredService<IPlayerRepository>())
+    {
+        public override Task<string> SendNotificationAsync(string targetToken, string title, string text, PushType pushType = PushType.Information, CancellationToken cancellationToken = default)
+            => throw new HttpRequestException("The push service cannot be reached.");
+    }
+
+    /// <summary>The scope's services, with the given FCM service.</summary>
+    private sealed class WithFcm(IServiceProvider inner, IFcmNotificationService fcm) : IServiceProvider
+    {
+        public object? GetService(Type type) => type == typeof(IFcmNotificationService) ? fcm : inner.GetService(type);
+    }
+
+    /// <summary>A timer whose runs (counted from 1) do what the test says.</summary>
+    private sealed class FakeTimer(Func<int, CancellationToken, Task> run) : ITimers
+    {
+        public int Runs;
+        public int Interval => 1;
+        public bool RunOnStart => false;
+        public Task InvokeAsync(CancellationToken cancellationToken) => run(Interlocked.Increment(ref Runs), cancellationToken);
+        public void Dispose() { }
     }
 
     /// <summary>The scope's services, with the push channel as the only notification service.</summary>
