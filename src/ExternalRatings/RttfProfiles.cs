@@ -102,6 +102,7 @@ namespace ALDENO.ExternalRatings
             {
                 _logger.LogWarning("Unable to get {url}: {error}", uri, ex.Message);
                 error = LoadProfileError.ParsingError;
+                document.Dispose();
                 return (profile, error);
             }
 
@@ -148,7 +149,7 @@ namespace ALDENO.ExternalRatings
 
             var rttfUserId = ExtractRttfUserId(uri);
 
-            var chatDocument = await _rttfProvider.GetAuthenticatedPageAsync(uri, cancellationToken);
+            using var chatDocument = await _rttfProvider.GetAuthenticatedPageAsync(uri, cancellationToken);
             // Only incoming messages are checked; ":not(.out)" skips the ones this account sent.
             var messages = chatDocument.QuerySelectorAll(@"#messages > div:not(.out)");
                         

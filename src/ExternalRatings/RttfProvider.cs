@@ -122,10 +122,12 @@ namespace ALDENO.ExternalRatings
 
             if (response.IsSuccessStatusCode)
             {
-                // A successful login without Set-Cookie keeps the previous cookies.
+                // A successful login without Set-Cookie keeps the previous cookies. New cookies
+                // replace the ones the site no longer accepts, on the client too.
                 if (response.Headers.TryGetValues("Set-Cookie", out System.Collections.Generic.IEnumerable<string>? cookies))
                 {
                     _cookies = cookies;
+                    httpClient.DefaultRequestHeaders.Remove("cookie");
                     httpClient.DefaultRequestHeaders.Add("cookie", _cookies);
                 }
             }

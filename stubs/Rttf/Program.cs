@@ -21,11 +21,11 @@ _ = store.Current; // a broken data file fails at the start, not on the first pa
 var sessions = new ConcurrentDictionary<string, string>();
 app.Logger.LogInformation("RTTF stand-in serving {Path}", store.Path);
 
-// The logged-in account of a request, from any "sid=" value among its Cookie headers (the bot may
-// send stale ones alongside the current one, and Set-Cookie attributes such as "path=/").
+// The logged-in account of a request, from the first "sid=" value among its Cookie headers, as the
+// site reads a repeated cookie (the bot sends Set-Cookie attributes such as "path=/" too).
 string? User(HttpRequest request) =>
     request.Headers.Cookie.SelectMany(h => (h ?? "").Split([';', ','], StringSplitOptions.TrimEntries))
-        .Where(c => c.StartsWith("sid=")).Select(c => sessions.GetValueOrDefault(c[4..])).FirstOrDefault(u => u != null);
+        .Where(c => c.StartsWith("sid=")).Select(c => sessions.GetValueOrDefault(c[4..])).FirstOrDefault();
 
 IResult Page(HttpRequest request, string title, string main, int status = 200) =>
     Results.Content(Pages.Layout(title, User(request), main), "text/html; charset=utf-8", null, status);

@@ -1,4 +1,6 @@
+using System.Reflection;
 using Xunit;
+using ALDENO.ExternalRatings;
 using ALDENO.DataProviders.Models;
 using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.ExternalRatings.Models;
@@ -50,6 +52,17 @@ public class RttfParsersTests
         // Only the main hand has more than five tournaments: 600 on RTTF is 1850 here.
         var import = Assert.Single(fake.RatingImports);
         Assert.Equal(new object?[] { 10, 1850, 1500, "RTTF", 600 }, import.Take(5));
+    }
+
+    /// <summary>The site has forgotten the session (e.g. it restarted): the bot logs in again and reads its private messages.</summary>
+    [Fact]
+    public async Task Session_ForgottenByTheSite_IsReplacedByTheNewLogin()
+    {
+        typeof(RttfProvider).GetField("_cookies", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new[] { "sid=0123456789abcdef; path=/; httponly" });
+
+        using var page = await RttfSite.Provider().GetAuthenticatedPageAsync(AbstractRttfProvider.MessagesUri, default);
+
+        Assert.NotEmpty(page.QuerySelectorAll("#messages > div"));
     }
 
     [Fact]
