@@ -288,7 +288,8 @@ namespace ALDENO.Helpers
 
         public static string CreateChatLink(string url, string? title)
         {
-            title ??= "[UNTITLED]";
+            // The title is set by the chat's members, so it is HTML-encoded like user names.
+            title = HttpUtility.HtmlEncode(title ?? "[UNTITLED]");
             // When there is no URL only the title is returned, with no link.
             if (url is null) return title;
             return $"<a href=\"{url}\">{title}</a>";

@@ -34,6 +34,17 @@ public class ChatLinkTests(BotFixture bot, DatabaseFixture db)
     }
 
     [Fact]
+    public async Task AddChatInAGroupWhoseTitleHasMarkupCharacters_ShowsTheTitle()
+    {
+        var tom = await bot.NewUserAsync("Tom");
+        var group = await bot.NewGroupAsync("Tom & Jerry <3", tom);
+
+        await bot.SendAsync(group, tom, "/addchat");
+
+        Assert.Contains(await bot.MessagesAsync(group), m => (bool)m["by_bot"]! && ((string)m["text"]!).Contains("Tom & Jerry <3"));
+    }
+
+    [Fact]
     public async Task BotAddedToANewGroupLinksItAndIsReported_RemovedIsReported()
     {
         var tina = await bot.NewUserAsync("Tina");
