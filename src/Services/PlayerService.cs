@@ -88,8 +88,9 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 		var lastGames1 = lastGames1Task.Item1;
 		var lastGames2 = lastGames2Task.Item1;
 
-		var lastGames1Avg = (long)lastGames1.Average(g => g.SubmitDate.Ticks);
-		var lastGames2Avg = (long)lastGames2.Average(g => g.SubmitDate.Ticks);
+		// A main hand without games counts as the oldest, so its player is the one merged away.
+		var lastGames1Avg = (long)(lastGames1.Average(g => (long?)g.SubmitDate.Ticks) ?? 0);
+		var lastGames2Avg = (long)(lastGames2.Average(g => (long?)g.SubmitDate.Ticks) ?? 0);
 		if (lastGames1Avg > lastGames2Avg)
 			return (player2, player1);
 

@@ -36,10 +36,13 @@ public class SystemService : ISystemService
     private static readonly TimeSpan _repeatWindow = TimeSpan.FromMinutes(1);
     /// <summary>
     /// These fields are static, so the repeat tracking is shared by every instance of the service,
-    /// not kept per request. They are read and written from background tasks without any lock.
+    /// not kept per request. The background tasks read and write them one at a time, under
+    /// _reportLock.
     /// </summary>
     private static string? _lastErrorKey = null;
+    private static string? _lastErrorMessage = null;
     private static int _repeatCount = 0;
+    private static readonly SemaphoreSlim _reportLock = new(1, 1);
     /// <summary>
     /// DateTime.MinValue means no repeat is currently being timed. It is reset to this whenever a
     /// new error key arrives.
@@ -145,7 +148,15 @@ public class SystemService : ISystemService
             };
             await _database.SaveExceptionLogAsync(log);
 
-            await ReportToTelegramAdminAsync(playerName, playerLink, message, stackTrace, deviceInfo, appVersion, additionalInfo);
+            await _reportLock.WaitAsync();
+            try
+            {
+                await ReportToTelegramAdminAsync(playerName, playerLink, message, stackTrace, deviceInfo, appVersion, additionalInfo);
+            }
+            finally
+            {
+                _reportLock.Release();
+            }
         });
     }
 
@@ -188,11 +199,12 @@ public class SystemService : ISystemService
             // Если прошлый, не уведомлённый о повторности, тоже сообщим его
             if (_repeatCount > 1 && now - _firstRepeatTime <= _repeatWindow)
             {
-                string alertText = string.Format(translation.Exception_repeatable_log, _repeatCount, WebUtility.HtmlEncode(message));
+                string alertText = string.Format(translation.Exception_repeatable_log, _repeatCount, WebUtility.HtmlEncode(_lastErrorMessage));
                 await _botClient.SendMessage(_configuration.SuperAdmin, alertText, ParseMode.Html);
             }
 
             _lastErrorKey = errorKey;
+            _lastErrorMessage = message;
             _repeatCount = 0;
             _firstRepeatTime = DateTime.MinValue;
 
@@ -229,12 +241,12 @@ public class SystemService : ISystemService
     /// Retrieves the display name and a formatted link for the player associated with the specified user ID.
     /// </summary>
     /// <remarks>If the specified user ID is 0 or no player is found, the returned name and link will be
-    /// "N/A". For Telegram users, the link will be a formatted Telegram profile link; otherwise, the name is returned
-    /// as the link.</remarks>
+    /// "N/A". For Telegram users, the link will be a formatted Telegram profile link; otherwise, the HTML-encoded name
+    /// is returned as the link.</remarks>
     /// <param name="userId">The unique identifier of the player. Must be non-negative.</param>
     /// <returns>A tuple containing the player's display name and a formatted link to their profile. If the player is not found,
-    /// both values are set to "N/A". For Telegram users, the link is a Telegram profile URL; otherwise, the name is
-    /// returned as the link.</returns>
+    /// both values are set to "N/A". For Telegram users, the link is a Telegram profile URL; otherwise, the HTML-encoded
+    /// name is returned as the link.</returns>
     private async Task<(string playerName, string playerLink)> GetPlayerNameAndLinkAsync(int userId)
     {
         string playerName = "N/A";
@@ -245,10 +257,10 @@ public class SystemService : ISystemService
             var playerModel = await _playerService.GetPlayerAsync(userId);
             playerName = playerModel?.GetDisplayName() ?? "N/A";
             // Only Telegram users get a profile link. Other players show their plain name in the
-            // link slot.
+            // link slot, HTML-encoded as the link's name is.
             playerLink = playerModel != null && playerModel.IsTelegramUser()
                 ? Helper.CreateUserLink(playerModel.TelegramUserId!.Value, playerName)
-                : playerName;
+                : WebUtility.HtmlEncode(playerName);
         }
         return (playerName, playerLink);
     }

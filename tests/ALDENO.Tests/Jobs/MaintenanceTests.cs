@@ -4,10 +4,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ALDENO.Configuration;
 using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;
+using ALDENO.Extensions;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
+using ALDENO.Tests.Database;
 using ALDENO.Tests.Support;
+using ALDENO.Types;
 
 namespace ALDENO.Tests.Jobs;
 
@@ -89,6 +93,53 @@ public class MaintenanceTests(BotFixture bot)
             bot.Services.GetRequiredService<AldenoConfiguration>(), bot.Services.GetRequiredService<IHostEnvironment>());
 
         Assert.Equal("Ok", (await service.GetSystemStatusAsync()).DatabaseStatus);
+    }
+
+    /// <summary>An app error of a player known from RTTF only, whose name has markup characters, reaches the bot admin.</summary>
+    [Fact]
+    public async Task AppErrorOfAPlayerWithMarkupInTheName_IsReportedToTheBotAdmin()
+    {
+        var hand = await bot.Services.GetRequiredService<IRttfRepository>().GetOrCreateRttfPlayerHandAsync((int)DatabaseFixture.NewId(), HandType.Main, "Tom & Jerry <3");
+        var since = await bot.LastSeqAsync();
+        await using var scope = bot.Services.CreateAsyncScope();
+
+        scope.ServiceProvider.GetRequiredService<ISystemService>().LogException(hand.PlayerId, "Sync failed", null, "Pixel 7", new Version(2, 1), null);
+
+        for (var i = 0; i < 50 && (await bot.SentAsync(since)).Count == 0; i++) await Task.Delay(100);
+        var name = (await scope.ServiceProvider.GetRequiredService<IPlayerService>().GetPlayerAsync(hand.PlayerId))!.GetDisplayName();
+        Assert.Contains($"Player: {name} ({name})", (string?)Assert.Single(await bot.SentAsync(since))["text"]);
+    }
+
+    /// <summary>Two accounts whose players have games only on their weak hands are merged into one.</summary>
+    [Fact]
+    public async Task AccountsWithGamesOnlyOnTheWeakHand_AreMerged()
+    {
+        var database = bot.Services.GetRequiredService<IDbService>();
+        var games = bot.Services.GetRequiredService<IGameRepository>();
+        var group = -DatabaseFixture.NewId();
+        await bot.Services.GetRequiredService<IChatService>().AddChatAsync(group, "Merge club", null!);
+        async Task<HandModel> HandAsync(string name, HandType handType)
+        {
+            var user = await bot.NewUserAsync(name);
+            return await database.GetOrCreatePlayerHandAsync(user, await bot.UsernameAsync(user), name, group, "en", handType);
+        }
+        var nina = await HandAsync("Nina", HandType.Main);
+        var ids = new List<int>();
+        foreach (var name in new[] { "Mila", "Mira" })
+        {
+            var weak = await HandAsync(name, HandType.Weak);
+            var game = await games.RegisterNewUnconfirmedGameAsync(weak, nina, 3, 1, true, false, new TelegramIds(group, (int)DatabaseFixture.NewId()));
+            await games.ConfirmGameAsync(game.Id, nina.PlayerId);
+            await games.UpdateGameRatingAsync(game.Id, weak.Rating, nina.Rating, 10, -10);
+            await database.GetOrCreatePlayerHandAsync(weak.PlayerId, HandType.Main);
+            ids.Add(weak.PlayerId);
+        }
+        await using var scope = bot.Services.CreateAsyncScope();
+        var players = scope.ServiceProvider.GetRequiredService<IPlayerService>();
+
+        var merged = await players.MergePlayersAsync(ids[0], (await players.GetPlayerAsync(ids[1], true))!, CancellationToken.None);
+
+        Assert.Contains(merged.Id, ids);
     }
 
     /// <summary>A database with no hands yet: every hand lookup fails as DbService's does.</summary>
