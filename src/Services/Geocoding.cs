@@ -36,7 +36,8 @@ public class Geocoding : IGeocoding
 
     internal async Task<string?> GetShortAddressInternalAsync(double latitude, double longitude, string language)
     {
-        var geocodeResult = await _client.GeocodeAddress($"{latitude}, {longitude}", null, null, language);
+        // The coordinates are written with a decimal point whatever the server's culture.
+        var geocodeResult = await _client.GeocodeAddress(FormattableString.Invariant($"{latitude}, {longitude}"), null, null, language);
 
         if (geocodeResult.Status != GeocodeStatus.Ok)
             return null;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -104,6 +105,20 @@ public class TopTests(BotFixture bot)
 
         await bot.PressAsync(vera, vera, (int)list["message_id"]!, "GetPagedChats_2");
         Assert.Equal("Vera club 11", ChatButtons(await bot.MessageAsync(vera, (int)list["message_id"]!))[0].Split(" (")[0]);
+    }
+
+    [Fact]
+    public async Task LocationOnAServerWritingDecimalCommas_NamesThePlace()
+    {
+        var ira = await bot.NewUserAsync("Ira");
+        await bot.SendAsync(ira, ira, "/location");
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+        await bot.PostUpdateAsync("message", new { chat_id = ira, from_id = ira, location = new { latitude = 55.7961, longitude = 49.1064 } });
+        CultureInfo.CurrentCulture = culture;
+
+        Assert.Contains("Chats are sorted by distance from Kazan, RU.", (string)(await bot.LastFromBotAsync(ira))["text"]!);
     }
 
     private static List<string> ChatButtons(JsonNode message) => message["reply_markup"]!["inline_keyboard"]!.AsArray()
