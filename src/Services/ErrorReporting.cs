@@ -101,7 +101,8 @@ public class ErrorReporting : IErrorReporting
 
     public async Task ReportErrorToAdminAsync(string errorMessage, Exception? exception, bool encodeMessage = true)
     {
-        var errorMessageEncoded = HttpUtility.HtmlEncode(errorMessage);
+        // Callers that pass markup of their own have encoded the message and pass encodeMessage false.
+        var errorMessageEncoded = encodeMessage ? HttpUtility.HtmlEncode(errorMessage) : errorMessage;
         // The exception's full text, including its stack trace, is encoded so HTML parse mode
         // cannot misread it.
         var exceptionEncoded = exception is null ? null : HttpUtility.HtmlEncode(exception);

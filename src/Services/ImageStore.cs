@@ -79,10 +79,12 @@ public class ImageStore(HttpClient _httpClient, IPlayerService _playerService, A
 			var player = await _playerService.GetPlayerAsync(playerId, includeImages: true, cancellationToken: cancellationToken) ?? throw new PlayerNotFoundException(playerId);
 			var existingAvatar = player.Images.FirstOrDefault(i => i.Type == ImageType.Avatar);
 
+			await _playerService.SetAvatarImageAsync(player, imageName, telegramFileId, cancellationToken);
+
+			// The old file goes only once the player refers to the new one.
 			if (existingAvatar is not null)
 				RemoveAvatarFile(Guid.Parse(existingAvatar.Name));
 
-			await _playerService.SetAvatarImageAsync(player, imageName, telegramFileId, cancellationToken);
 			return imageName;
 		}
 		finally

@@ -22,11 +22,12 @@ public class TimersHelper(ILogger<TimersHelper> _logger, IErrorReporting _errorR
 
         _logger.LogCritical("Unhandled exception in {className}: {error}. \nLocation: {location}", callerName, exception.Message, tracePrefix);
 
-        // The message is HTML-encoded because the text is sent with HTML bold tags.
+        // The message and the stack frame are HTML-encoded because the text is sent with HTML bold
+        // tags and is not encoded again.
         var text = $"Unhandled exception in {callerName}: <b>{WebUtility.HtmlEncode(exception.Message)}</b>";
 
         if (tracePrefix is not null)
-            text += "\n\nLocation: " + tracePrefix;
+            text += "\n\nLocation: " + WebUtility.HtmlEncode(tracePrefix);
 
         await _errorReporting.ReportErrorToAdminAsync(text, exception, false);
     }
