@@ -131,7 +131,7 @@ namespace ALDENO.DataProviders.Abstractions
                 (await context.Chats.Where(ch => ch.LastMessagePlayerId == removingPlayer.Id)
                     .ToListAsync(cancellationToken)).ForEach(ch =>
                     ch.LastMessagePlayerId = replacement.Id);
-                (await context.Chats.Where(c => c.Admins.Contains(removingPlayer)).ToListAsync(cancellationToken))
+                (await context.Chats.Where(c => c.Admins.Contains(removingPlayer) && !c.Admins.Contains(replacement)).ToListAsync(cancellationToken))
                     .ForEach(s => replacement.AdminChats.Add(s));
                 (await context.RefreshTokens.Where(rt => rt.Player == removingPlayer).ToListAsync(cancellationToken))
                     .ForEach(rt => rt.Player = replacement);
@@ -174,11 +174,11 @@ namespace ALDENO.DataProviders.Abstractions
                     .Where(pc => pc.PlayersId == removingPlayer.Id).ToListAsync(cancellationToken);
                 // Chat membership rows are always removed and re-added under the replacement only
                 // when it is not already a member, so a chat both players belonged to does not get
-                // a duplicate membership row.
+                // a duplicate membership row. Find also sees a row added for an earlier duplicate
+                // and not saved yet.
                 foreach (var pc in playersChats)
                 {
-                    if (!await context.Set<PlayersChatsModel>().AnyAsync(
-                            x => x.PlayersId == replacement.Id && x.ChatsId == pc.ChatsId, cancellationToken))
+                    if (await context.Set<PlayersChatsModel>().FindAsync([replacement.Id, pc.ChatsId], cancellationToken) == null)
                     {
                         context.Set<PlayersChatsModel>().Add(new PlayersChatsModel
                         {

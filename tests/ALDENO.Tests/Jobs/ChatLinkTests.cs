@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Models;
 using ALDENO.Helpers;
 using ALDENO.Tests.Database;
 using ALDENO.Tests.Support;
@@ -100,6 +101,8 @@ public class ChatLinkTests(BotFixture bot, DatabaseFixture db)
         await bot.PostAsync($"/control/chats/{group}/members", new { user_id = xena, status = "creator" });
         await bot.SendAsync(group, xena, "/addchat");
         await Chats.AddChatAsync(supergroup, "Xena club", null);             // the supergroup is linked too
+        var zoe = await bot.NewUserAsync("Zoe");                               // a member of the supergroup only
+        await db.Db.GetOrCreatePlayerHandAsync(zoe, await bot.UsernameAsync(zoe), "Zoe", supergroup, "en", HandType.Main);
         var xenaHand = await db.Db.GetOrCreatePlayerHandAsync(xena, await bot.UsernameAsync(xena), "Xena", group, "en", HandType.Main);
         var yuriHand = await db.Db.GetOrCreatePlayerHandAsync(yuri, await bot.UsernameAsync(yuri), "Yuri", group, "en", HandType.Main);
         await db.PlayConfirmedGameAsync(group, xenaHand, yuriHand, 3, 2, 8);
@@ -115,5 +118,35 @@ public class ChatLinkTests(BotFixture bot, DatabaseFixture db)
             bot.Services.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection")!, false);
         Assert.Equal(target.Id, (await context.Tournaments.SingleAsync(x => x.Id == tournament!.Id)).ChatId);
         Assert.Equal([target.Id], await context.Games.Where(g => g.PlayerHand1.PlayerId == xenaPlayer.Id).Select(g => g.ChatId).ToListAsync());
+        Assert.Equal([xena, yuri, zoe], await context.Set<PlayersChatsModel>().Where(pc => pc.ChatsId == target.Id)
+            .Select(pc => pc.Player!.TelegramUserId!.Value).OrderBy(id => id).ToListAsync());
+    }
+
+    [Fact]
+    public async Task MergedDuplicatesLeaveTheReplacementOneAdminAndOneMemberRowPerChat()
+    {
+        var adminChat = await db.NewChatAsync("Merge admins");
+        var memberChat = await db.NewChatAsync("Merge members");
+        async Task<int> NewPlayerAsync(string name, long chat)
+        {
+            var id = DatabaseFixture.NewId();
+            return (await db.Db.GetOrCreatePlayerHandAsync(id, name.ToLowerInvariant() + id, name, chat, "en", HandType.Main)).PlayerId;
+        }
+        var kept = await NewPlayerAsync("Kim", DatabaseFixture.NewId());
+        List<int> duplicates = [await NewPlayerAsync("Kim", memberChat), await NewPlayerAsync("Kim", memberChat)];
+        foreach (var admin in new[] { kept, duplicates[0] })
+            await Chats.AddChatAdministratorAsync(adminChat, admin);
+
+        var service = (DbService)db.Db;
+        using (var context = service.GetContext())
+        {
+            var players = await context.Players.Include(p => p.Hands).Where(p => p.Id == kept || duplicates.Contains(p.Id)).ToListAsync();
+            await service.ReplacePlayersAsync(context, players.Where(p => p.Id != kept).ToList(), players.Single(p => p.Id == kept));
+        }
+
+        Assert.Equal([kept], (await Chats.GetChatInfoAsync(adminChat))!.Admins.Select(a => a.Id));
+        using var check = service.GetContext();
+        var memberChatId = (await Chats.GetChatInfoAsync(memberChat))!.Id;
+        Assert.Equal([kept], await check.Set<PlayersChatsModel>().Where(pc => pc.ChatsId == memberChatId).Select(pc => pc.PlayersId).ToListAsync());
     }
 }
