@@ -26,6 +26,7 @@ public partial class DbService
         CancellationToken cancellationToken = default)
     {
         using var context = GetContext();
+        pageInfo ??= new PageInfo();
         DateTime fromDate = _now() - TimeSpan.FromDays(days);
 
         // Each game appears twice, once per seat, so every hand's games in the period line up with

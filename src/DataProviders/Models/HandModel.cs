@@ -55,16 +55,17 @@ namespace ALDENO.DataProviders.Models
         public string? Comment { get; set; }
 
         /// <summary>
-        /// Reads Player, which defaults to a new empty PlayerModel. Without the player loaded this
-        /// returns an empty list rather than null.
+        /// Reads Player, which has no default: queries of hands load it, and a hand made in code
+        /// must set it before this is read.
         /// </summary>
         [NotMapped]
         public IList<ImageModel> Images => Player.Images;
 
         /// <summary>
-        /// Gets associated <see cref="PlayerModel"/>
+        /// Gets associated <see cref="PlayerModel"/>. Null until loaded or set, so a new hand with
+        /// only PlayerId set is saved against that player.
         /// </summary>
-        public PlayerModel Player { get; set; } = new();
+        public PlayerModel Player { get; set; } = null!;
 
         /// <summary>
         /// Gets or sets the associated <see cref="ImportModel"/> object
@@ -78,8 +79,7 @@ namespace ALDENO.DataProviders.Models
         public string Name => Player.GetDisplayName();
 
         /// <summary>
-        /// These pass-through properties read Player. If it was not loaded, they return the empty
-        /// placeholder's values (null or false) without failing.
+        /// These pass-through properties read Player, so it must be loaded or set, as for Images.
         /// </summary>
         [NotMapped]
         public long? TelegramUserId => Player.TelegramUserId;

@@ -15,10 +15,10 @@ namespace ALDENO.DataProviders.Models
 
         public int SenderId { get; set; }
         /// <summary>
-        /// Defaults to a new empty PlayerModel, so it is never null. When not loaded it is a blank
-        /// placeholder with Id 0.
+        /// Null until loaded or set, so a new message with only SenderId set is saved against that
+        /// player.
         /// </summary>
-        public PlayerModel Sender { get; set; } = new();
+        public PlayerModel Sender { get; set; } = null!;
 
         public int RecipientId { get; set; }
         public PlayerModel? Recipient { get; set; }
