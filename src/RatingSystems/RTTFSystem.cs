@@ -40,8 +40,7 @@ public class RTTFSystem : IRatingSystem
         // Ratings from Database are in external format == multiplied by 100,
         // but calculation formulas are based on a real rating, i.e. they have to be divided by 100
         var rating1 = FromExternalRating(player1.Rating);
-        // Integer division drops the hundredths. Example: 45678 becomes 456, so the result loses
-        // any fraction below one point.
+        // The hundredths are kept. Example: 45678 becomes 456.78.
         var rating2 = FromExternalRating(player2.Rating);
 
         var delta = CalculateDelta(rating1, rating2, score1, score2);
@@ -61,14 +60,15 @@ public class RTTFSystem : IRatingSystem
     }
 
     /// <summary>
-    /// Converts a rating value to its external representation by scaling and truncating.
+    /// Converts a rating value to its external representation by scaling and truncating; the
+    /// decimal keeps 512.05 from becoming 51204.999... on the way.
     /// </summary>
-    static int ToExternalRating(double rating) => (int)Math.Truncate(rating * 100);
+    static int ToExternalRating(double rating) => (int)Math.Truncate((decimal)rating * 100);
 
     /// <summary>
     /// Converts an external rating value to its internal representation by dividing by 100.
     /// </summary>
-    static int FromExternalRating(int rating) => (rating / 100);
+    static double FromExternalRating(int rating) => (rating / 100d);
 
     /// <summary>
     /// Ensures the specified rating is not less than the minimum allowed value.
@@ -138,8 +138,8 @@ public class RTTFSystem : IRatingSystem
     /// </summary>
     internal virtual double GetTournamentFactor(double rating1, double rating2)
     {
-        // The average is taken from the whole-point ratings. Each bracket is inclusive of its
-        // lower bound.
+        // The average is taken from the ratings in points, hundredths included. Each bracket is
+        // inclusive of its lower bound.
         var avgRating = (rating1 + rating2) / 2;
 
         if (avgRating < 250)

@@ -53,6 +53,17 @@ public class RatingSystemsTests
     }
 
     [Fact]
+    public void Rttf_KeepsTheHundredthsOfStoredRatings()
+    {
+        // 500.50 and 450: (100 - 50.5) / 10 * 0.35 = 1.7325, the loser drops half of it.
+        new RTTFSystem().CalculateNewRating(Hand(50050), Hand(45000), 3, 1, out var rating1, out var rating2);
+        Assert.Equal((50223, 44913), (rating1, rating2));
+
+        new RTTFSystem().CalculateNewRating(Hand(70000), Hand(51205), 3, 0, out var far1, out var far2);
+        Assert.Equal((70000, 51205), (far1, far2));
+    }
+
+    [Fact]
     public void Ttw_FactorIsTheAverageOver2000()
     {
         // Average 500 gives 0.25, rounded to 0.3; the score margin does not count: 100 / 10 * 0.3 = 3.
