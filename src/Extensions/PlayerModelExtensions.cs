@@ -10,13 +10,13 @@ public static class PlayerModelExtensions
 
     
     /// <summary>
-    /// Returns the player's hand of that type, or a fresh unsaved hand with Id 0 when none exists;
-    /// its HandType is left at the default, not set to the requested type.
+    /// Returns the player's hand of that type, or a fresh unsaved hand of that type with Id 0 when
+    /// none exists.
     /// </summary>
     public static HandModel Hand(this PlayerModel player,  HandType handType)
     {
         var existingHand = player.Hands.FirstOrDefault(h => h.HandType == handType);
-        return existingHand ?? new HandModel { Player = player, PlayerId = player.Id, Id = 0 };
+        return existingHand ?? new HandModel { Player = player, PlayerId = player.Id, HandType = handType, Id = 0 };
     }
 
     /// <summary>

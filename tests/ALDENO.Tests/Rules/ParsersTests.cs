@@ -4,6 +4,8 @@ using Telegram.Bot.Types.Enums;
 using ALDENO.Commands.Parsers;
 using ALDENO.Configuration;
 using ALDENO.Core;
+using ALDENO.DataProviders.Models;
+using ALDENO.Extensions;
 using ALDENO.Types;
 
 namespace ALDENO.Tests.Rules;
@@ -81,5 +83,14 @@ public class ParsersTests
         Assert.True(Parser().TrySwitchRatingType("*", HandType.Weak, Indicators.WeakHand, out var main));
         Assert.False(Parser().TrySwitchRatingType("x", HandType.Main, Indicators.WeakHand, out var unchanged));
         Assert.Equal((HandType.Weak, HandType.Main, HandType.Main), (weak, main, unchanged));
+    }
+
+    [Fact]
+    public void AHandThePlayerHasNotYetIsOfTheAskedType()
+    {
+        var player = new PlayerModel { Id = 7 };
+
+        var hand = player.Hand(HandType.Weak);
+        Assert.Equal((HandType.Weak, 7, 0), (hand.HandType, hand.PlayerId, hand.Id));
     }
 }
