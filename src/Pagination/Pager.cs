@@ -38,7 +38,7 @@ public static class Pager
         // The footer is added only when there is more than one page.
         if (pageInfo.TotalPages > 1)
         {
-            text += string.Format(translation.Pagination, pageInfo.CurrentPage, pageInfo.TotalPages);
+            text += string.Format(translation.Pagination, pageInfo.CurrentPageNormalized, pageInfo.TotalPages);
         }
 
         return text;
