@@ -1,3 +1,4 @@
+using System.Net;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
 using Telegram.Bot;
@@ -137,7 +138,7 @@ public class ChatSettingsAction : ActionsBase
                     chatExtended.Type,
                     chatExtended.CreateChatLink(),
                     playerLink,
-                    chatExtended.Description,
+                    WebUtility.HtmlEncode(chatExtended.Description),
                     chatExtended.InviteLink);
                 // LinkBotWithChatAsync refuses private chats, so adding the bot elsewhere still
                 // produces a report but no link.

@@ -107,9 +107,9 @@ public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBot
 
         var originalIds = command.OriginalIds;
 
-        // The query is deferred, so each enumeration below reloads the games; this filter keeps
-        // only games that still need confirming, and already confirmed or discarded ones in the
-        // batch are left untouched.
+        // The games are loaded once, as detached copies that confirming does not change, so each
+        // enumeration below sees the same games; this filter keeps only games that still need
+        // confirming, and already confirmed or discarded ones in the batch are left untouched.
         var unconfirmedGames =
             (await gameRepository.GetAllGamesAsync(originalIds))
             .Where(g => !g.IsConfirmed() && !g.IsDiscarded());

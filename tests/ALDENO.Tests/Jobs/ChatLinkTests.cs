@@ -51,7 +51,7 @@ public class ChatLinkTests(BotFixture bot, DatabaseFixture db)
         var tina = await bot.NewUserAsync("Tina");
         var created = -DatabaseFixture.NewId();
         var joined = -DatabaseFixture.NewId();
-        await bot.PostAsync("/control/chats", new { id = created, type = "group", title = "Tina new group" });
+        await bot.PostAsync("/control/chats", new { id = created, type = "group", title = "Tina new group", description = "Ping & pong <3" });
         await bot.PostAsync("/control/chats", new { id = joined, type = "supergroup", title = "Tina old group", bot_status = "left" });
         foreach (var chat in new[] { created, joined })
             await bot.PostAsync($"/control/chats/{chat}/members", new { user_id = tina, status = "creator" });
@@ -65,6 +65,7 @@ public class ChatLinkTests(BotFixture bot, DatabaseFixture db)
             Assert.Equal([tina], (await Chats.GetChatInfoAsync(chat))!.Admins.Select(a => a.TelegramUserId!.Value));
         var reports = (await bot.SentAsync(since)).Where(s => (long)s["chat_id"]! == BotFixture.SuperAdmin).Select(s => (string)s["text"]!).ToList();
         Assert.Equal(2, reports.Count(r => r.StartsWith(t.Chat_added_report.Split("{0}")[0])));
+        Assert.Contains(reports, r => r.Contains("Ping & pong <3"));
         Assert.DoesNotContain(reports, r => r.StartsWith(t.Chat_removed_report.Split("{0}")[0]));
 
         since = await bot.LastSeqAsync();
