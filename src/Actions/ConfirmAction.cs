@@ -488,14 +488,15 @@ public class ConfirmAction(
         {
             case MATCH_CONFIRMED_ALL:
                 {
-                    // Rejects the click only when every remaining game is already confirmed by
-                    // this user. A batch with any game still awaiting this user goes ahead.
-                    if (games.All(game =>
+                    Func<GameModel, bool> isConfirmedByUser = game =>
                     {
                         if (game.IsConfirmed1 && game.PlayerCard1.TelegramUserId == fromId) return true;
                         if (game.IsConfirmed2 && game.PlayerCard2.TelegramUserId == fromId) return true;
                         return false;
-                    }))
+                    };
+                    // Rejects the click only when every remaining game is already confirmed by
+                    // this user. A batch with any game still awaiting this user goes ahead.
+                    if (games.All(isConfirmedByUser))
                     {
                         _logger.LogWarning($"All games from batch {ids} were already confirmed by {fromId} ({fromUsername}).");
 
@@ -524,7 +525,7 @@ public class ConfirmAction(
                     {
                         // A game this user has already confirmed is passed over, so that side is
                         // not confirmed again and the opponent is not told twice.
-                        if ((game.IsConfirmed1 && game.PlayerCard1.TelegramUserId == fromId) || (game.IsConfirmed2 && game.PlayerCard2.TelegramUserId == fromId))
+                        if (isConfirmedByUser(game))
                         {
                             continue;
                         }

@@ -17,7 +17,7 @@ namespace ALDENO.Tests.Jobs;
 
 /// <summary>Job 15: the bot admin's maintenance commands answer; the rating tools are refused to others.</summary>
 [Collection("Database")]
-public class MaintenanceTests(BotFixture bot)
+public class MaintenanceTests(BotFixture bot, DatabaseFixture db)
 {
     private const long Admin = BotFixture.SuperAdmin;
 
@@ -115,9 +115,7 @@ public class MaintenanceTests(BotFixture bot)
     public async Task AccountsWithGamesOnlyOnTheWeakHand_AreMerged()
     {
         var database = bot.Services.GetRequiredService<IDbService>();
-        var games = bot.Services.GetRequiredService<IGameRepository>();
-        var group = -DatabaseFixture.NewId();
-        await bot.Services.GetRequiredService<IChatService>().AddChatAsync(group, "Merge club", null!);
+        var group = await db.NewChatAsync("Merge club");
         async Task<HandModel> HandAsync(string name, HandType handType)
         {
             var user = await bot.NewUserAsync(name);
@@ -128,9 +126,7 @@ public class MaintenanceTests(BotFixture bot)
         foreach (var name in new[] { "Mila", "Mira" })
         {
             var weak = await HandAsync(name, HandType.Weak);
-            var game = await games.RegisterNewUnconfirmedGameAsync(weak, nina, 3, 1, true, false, new TelegramIds(group, (int)DatabaseFixture.NewId()));
-            await games.ConfirmGameAsync(game.Id, nina.PlayerId);
-            await games.UpdateGameRatingAsync(game.Id, weak.Rating, nina.Rating, 10, -10);
+            await db.PlayConfirmedGameAsync(group, weak, nina, 3, 1, 10);
             await database.GetOrCreatePlayerHandAsync(weak.PlayerId, HandType.Main);
             ids.Add(weak.PlayerId);
         }
