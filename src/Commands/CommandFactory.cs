@@ -132,8 +132,7 @@ public class CommandFactory : ICommandBuilder
             return command;
         }
 
-        command = await CreateCommandFromDialogAsync(message, player, botSettings);
-        return command;
+        return await CreateCommandFromDialogAsync(message, player, botSettings);
     }
 
     /// <summary>

@@ -94,10 +94,8 @@ public abstract class AbstractCommand
     /// Returns the same instance it was given after stamping the command's culture on it, so
     /// translations follow the current player.
     /// </summary>
-    internal T InitializeAction<T>(T _serviceResolver) where T : IAldenoAction
+    internal T InitializeAction<T>(T action) where T : IAldenoAction
     {
-        var action = _serviceResolver;
-
         action.CurrentCultureInfo = _cultureInfo;
 
         return action;
