@@ -95,7 +95,7 @@ public class MultipleNewCommand : AbstractCommand
     public override async Task ExecuteAsync(CancellationToken cancellationToken)
     {
         var commands = ParseCommands(out var failedCommands);
-        await this.InitializeAction((NewGameAction)_newGameSR)
+        await this.InitializeAction(_newGameSR)
             .RegisterNewGamesAsync(Message!, commands, failedCommands, cancellationToken);
     }
 

@@ -27,7 +27,7 @@ public class NewDialogCommand : AbstractCommand
     public async override Task ExecuteAsync(CancellationToken cancellationToken)
     {
         //executing result about action
-        await InitializeAction<NewGameAction>((NewGameAction)_newGameSR).DialogAsync(Message, Model, cancellationToken);
+        await InitializeAction(_newGameSR).DialogAsync(Message, Model, cancellationToken);
 
         LogChatLastMessage = !ActionsBase.IsRemoveCommandAllowed();
     }
