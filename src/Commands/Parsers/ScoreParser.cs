@@ -18,7 +18,7 @@ public static class ScoreParser
     {
         // Weak-hand markers are removed anywhere in the text, not only at the start, before
         // splitting. A message without text is read as empty text, which is refused below.
-        score = TrimStart(score ?? string.Empty, Indicators.WeakHand);
+        score = RemoveIndicators(score ?? string.Empty, Indicators.WeakHand);
 
         try
         {
@@ -65,7 +65,7 @@ public static class ScoreParser
         }
     }
 
-    private static string TrimStart(string score, List<string> indicators)
+    private static string RemoveIndicators(string score, List<string> indicators)
     {
         var result = score;
 

@@ -57,10 +57,10 @@ namespace ALDENO.Commands.Implementations.HelpCommands
             var _paramRAW = Message.Text[(Message.Entities[0].Offset + Message.Entities[0].Length)..].Trim();
             // Parts are split on underscores with empty ones dropped, so "myinfo__12345" still
             // gives two parts.
-            var _prameters = _paramRAW.Split('_', StringSplitOptions.RemoveEmptyEntries);
+            var _parameters = _paramRAW.Split('_', StringSplitOptions.RemoveEmptyEntries);
 
             //примеры: /start, /start myinfo, /start myinfo_12345, /start qual, etc
-            if (_prameters.Length > 0 && Enum.TryParse(typeof(StartCommandData.StartType), _prameters[0], true,
+            if (_parameters.Length > 0 && Enum.TryParse(typeof(StartCommandData.StartType), _parameters[0], true,
                     out var _startParam) && Enum.IsDefined(typeof(StartCommandData.StartType), _startParam))
             {
                 // Enum.TryParse also accepts numeric strings, so the IsDefined check above keeps
@@ -70,13 +70,13 @@ namespace ALDENO.Commands.Implementations.HelpCommands
                     case StartCommandData.StartType.MyInfo:
                         // A MyInfo link without a valid hand id falls back to the welcome screen
                         // instead of failing.
-                        if (_prameters.Length > 1 && int.TryParse(_prameters[1], out var _handId))
+                        if (_parameters.Length > 1 && int.TryParse(_parameters[1], out var _handId))
                         {
                             Model.TargetHandId = _handId;
                             Model.Type = (StartCommandData.StartType)_startParam;
                             // The third part is optional; if it is missing or not a number, the
                             // full hand history is shown without a player filter.
-                            if (_prameters.Length > 2 && int.TryParse(_prameters[2], out var _filterplayerId))
+                            if (_parameters.Length > 2 && int.TryParse(_parameters[2], out var _filterplayerId))
                             {
                                 Model.FilterPlayerId = _filterplayerId;
                             }
@@ -90,7 +90,7 @@ namespace ALDENO.Commands.Implementations.HelpCommands
                     case StartCommandData.StartType.ChatCoordinates:
                         // A chat id that does not fit in an int also fails here and falls back to
                         // Default.
-                        if (_prameters.Length > 1 && int.TryParse(_prameters[1], out var _chatId))
+                        if (_parameters.Length > 1 && int.TryParse(_parameters[1], out var _chatId))
                         {
                             Model.ChatId = _chatId;
                             Model.Type = (StartCommandData.StartType)_startParam;
@@ -110,7 +110,7 @@ namespace ALDENO.Commands.Implementations.HelpCommands
                     // Unlike the other types, a bad or missing token throws, so the message is
                     // rejected rather than shown as a welcome.
                     case StartCommandData.StartType.UserToken:
-                        if (_prameters.Length < 2 || Guid.TryParse(_prameters[1], out var _guid) == false)
+                        if (_parameters.Length < 2 || Guid.TryParse(_parameters[1], out var _guid) == false)
                         {
                             var _error = "User token not exists or invalid.";
                             _logger.LogError(_error);
