@@ -108,11 +108,9 @@ internal class ChatService : SqlServicesBase, IChatService
 
         var query = context.Chats.AsNoTracking().Include(ch => ch.Admins).Include(ch => ch.LastMessagePlayer);
         // The Telegram id takes precedence when both ids are given.
-        var chat = telegramChatId is not null
+        return telegramChatId is not null
             ? await query.FirstOrDefaultAsync(c => c.TelegramChatId == telegramChatId)
             : await query.FirstOrDefaultAsync(c => c.Id == chatId);
-
-        return chat;
     }
 
     public async Task MigrateChatAsync(long fromTelegramChatId, long toTelegramChatId, CancellationToken cancellationToken = default)

@@ -177,10 +177,7 @@ public partial class DbService : SqlServicesBase, IDbService
 
         if (dialog != null)
         {
-            var commandType = dialog.CommandType;
-            var telegramMessageId = dialog.TelegramMessageId;
-
-            return new LoadDialogData(dialog.ICommandClass, commandType, telegramMessageId);
+            return new LoadDialogData(dialog.ICommandClass, dialog.CommandType, dialog.TelegramMessageId);
         }
 
         return null;

@@ -63,9 +63,8 @@ public partial class DbService
         // A hand that played several games shows up once per game, so Distinct leaves one id per
         // hand.
         var activeHandIdsQuery = activeHands.Select(h => h.Id).Distinct();
-        var hands = context.Hands;
         
-        IQueryable<HandModel> handsQuery = hands
+        IQueryable<HandModel> handsQuery = context.Hands
             .Where(h => activeHandIdsQuery.Contains(h.Id));
 
         if (includeImages)

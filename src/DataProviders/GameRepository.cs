@@ -508,7 +508,7 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     {
         using var context = GetContext();
 
-        var games = await QueryAllGamesForBoth(context, hand1Id, hand2Id, untilDate: untilDate)
+        return await QueryAllGamesForBoth(context, hand1Id, hand2Id, untilDate: untilDate)
             .Take(limit)
             .Include(g => g.PlayerHand1)
                 .ThenInclude(r => r.Player)
@@ -516,8 +516,6 @@ internal class GameRepository : SqlServicesBase, IGameRepository
                 .ThenInclude(r => r.Player)
             .AsNoTracking()
             .ToListAsync();
-        
-        return games;
     }
 
     public async Task<List<GameModel>> GetGamesForBothAsync(int rating1Id, PlayerModel player2, PageInfo pageInfo)
@@ -882,10 +880,9 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     /// </summary>
     internal virtual async Task<decimal> GetScoreCountAsync(TTRatingDB context, int ratingId, DateTime fromDate)
     {
-        var result = await context.Games.AsNoTracking()
+        return await context.Games.AsNoTracking()
             .Where(g => g.SubmitDate > fromDate && g.DiscardedById == null && (g.PlayerHand1Id == ratingId || g.PlayerHand2Id == ratingId))
             .SumAsync(g => g.Score1 + g.Score2);
-        return result;
     }
 
     /// <summary>

@@ -40,9 +40,8 @@ public class RatingCalculator : IRatingCalculator
             throw new ArgumentException($"Unable to parse input score value: {score}.");
         }
 
-        var confirmedGame = await _gameRepository.RegisterNewUnconfirmedGameAsync(
+        return await _gameRepository.RegisterNewUnconfirmedGameAsync(
             player1, player2, score1, score2, isConfirmed1, isConfirmed2, confirmationIds);
-        return confirmedGame;
     }
 
     /// <summary>
