@@ -518,10 +518,10 @@ internal class GameRepository : SqlServicesBase, IGameRepository
             .ToListAsync();
     }
 
-    public async Task<List<GameModel>> GetGamesForBothAsync(int rating1Id, PlayerModel player2, PageInfo pageInfo)
+    public async Task<List<GameModel>> GetGamesForBothAsync(int hand1Id, PlayerModel player2, PageInfo pageInfo)
     {
         using var context = GetContext();
-        var games = QueryGamesForBoth(context, player2, rating1Id);
+        var games = QueryGamesForBoth(context, player2, hand1Id);
         var total = await games.CountAsync();
         var result = await games
             .Include(g => g.PlayerHand1)
@@ -777,10 +777,10 @@ internal class GameRepository : SqlServicesBase, IGameRepository
             g.PlayerHand2Id == hand1Id && g.Score1 > 0);
     }
 
-    public async Task<int> GetGamesCountForBothAsync(int rating1Id, PlayerModel player2)
+    public async Task<int> GetGamesCountForBothAsync(int hand1Id, PlayerModel player2)
     {
         using var context = GetContext();
-        var games = QueryGamesForBoth(context, player2, rating1Id);
+        var games = QueryGamesForBoth(context, player2, hand1Id);
         return await games.CountAsync();
     }
 
@@ -868,20 +868,20 @@ internal class GameRepository : SqlServicesBase, IGameRepository
         context.SaveChanges();
     }
 
-    public async Task<decimal> GetScoreCountAsync(int ratingId, DateTime fromDate)
+    public async Task<decimal> GetScoreCountAsync(int handId, DateTime fromDate)
     {
         using var context = GetContext();
-        return await GetScoreCountAsync(context, ratingId, fromDate);
+        return await GetScoreCountAsync(context, handId, fromDate);
     }
 
     /// <summary>
     /// Sums points from every non-discarded game, confirmed or not, submitted strictly after
     /// fromDate. The result is 0 when there are none.
     /// </summary>
-    internal virtual async Task<decimal> GetScoreCountAsync(TTRatingDB context, int ratingId, DateTime fromDate)
+    internal virtual async Task<decimal> GetScoreCountAsync(TTRatingDB context, int handId, DateTime fromDate)
     {
         return await context.Games.AsNoTracking()
-            .Where(g => g.SubmitDate > fromDate && g.DiscardedById == null && (g.PlayerHand1Id == ratingId || g.PlayerHand2Id == ratingId))
+            .Where(g => g.SubmitDate > fromDate && g.DiscardedById == null && (g.PlayerHand1Id == handId || g.PlayerHand2Id == handId))
             .SumAsync(g => g.Score1 + g.Score2);
     }
 

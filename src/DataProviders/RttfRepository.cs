@@ -32,10 +32,10 @@ namespace ALDENO.DataProviders
             // Only a confirmed link counts as a match. A player who has this RttfUserId but is not
             // confirmed is ignored, and a separate external player is created.
             var player = await GetOrCreateUserByRttfIdAsync(context, rttfUserId, name, cancellationToken);
-            var rating = await GetOrCreatePlayerHandAsync(context, player.Id, handType, cancellationToken);
+            var hand = await GetOrCreatePlayerHandAsync(context, player.Id, handType, cancellationToken);
 
             await transaction.CommitAsync(cancellationToken);
-            return rating;
+            return hand;
         }
 
         /// <summary>

@@ -57,9 +57,9 @@ public class RatingCalculator : IRatingCalculator
     /// ratings for both players.</returns>
     public async Task<GameModel> ConfirmGameAndUpdateRatingAsync(int gameId, int playerId)
     {
-        var registeredGame = await _gameRepository.ConfirmGameAsync(gameId, playerId);
+        var confirmedGame = await _gameRepository.ConfirmGameAsync(gameId, playerId);
 
-        return await CalculateAndUpdateRatingAsync(registeredGame);
+        return await CalculateAndUpdateRatingAsync(confirmedGame);
     }
 
     async Task<GameModel> CalculateAndUpdateRatingAsync(GameModel game)

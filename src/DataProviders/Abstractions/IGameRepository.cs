@@ -85,13 +85,13 @@ namespace ALDENO.DataProviders.Abstractions
         /// At most limit games are returned, 100 unless the caller passes another value.
         /// </summary>
         Task<List<GameModel>> GetGamesForBothAsync(
-            int rating1Id,
-            int rating2Id,
+            int hand1Id,
+            int hand2Id,
             DateTime untilDate,
             int limit = 100);
 
         Task<List<GameModel>> GetGamesForBothAsync(
-            int rating1Id,
+            int hand1Id,
             PlayerModel player2,
             PageInfo pageInfo);
 
@@ -132,7 +132,7 @@ namespace ALDENO.DataProviders.Abstractions
             int ratingDelta2);
 
         Task<int> GetGamesCountForBothAsync(
-            int rating1Id,
+            int hand1Id,
             PlayerModel player2);
 
         Task UpdateGameMessageIdAsync(int gameId, int messageId);
@@ -155,7 +155,7 @@ namespace ALDENO.DataProviders.Abstractions
         /// <summary>
         /// Gets the sum of all unconfirmed game scores for a specific hand since the given date.
         /// </summary>
-        Task<decimal> GetScoreCountAsync(int ratingId, DateTime fromDate);
+        Task<decimal> GetScoreCountAsync(int handId, DateTime fromDate);
 
         /// <summary>
         /// Validates if a new game can be registered without exceeding the daily limit.
