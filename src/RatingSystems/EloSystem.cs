@@ -9,7 +9,7 @@ namespace ALDENO.RatingSystems;
 public class EloSystem : IRatingSystem
 {
     /// <summary>
-    /// Ratings never fall below this value. GetNormalizedRating clamps to the literal 1.
+    /// Ratings never fall below this value. GetNormalizedRating clamps to it.
     /// </summary>
     private const int MIN_RATING = 1;
     private readonly int _divider;
@@ -83,9 +83,9 @@ public class EloSystem : IRatingSystem
     private static decimal GetNormalizedRating(decimal rating, decimal delta, decimal multiplier = 1)
     {
         var result = rating + delta * multiplier;
-        if (result < 1)
+        if (result < MIN_RATING)
         {
-            result = 1;
+            result = MIN_RATING;
         }
         return result;
     }

@@ -77,7 +77,7 @@ public class RTTFSystem : IRatingSystem
     /// <returns>The original rating if it is greater than or equal to 1; otherwise, returns the minimum allowed rating.</returns>
     private static double NormalizeRating(double rating)
     {
-        return rating < 1 ? 1 : rating;
+        return rating < MIN_RATING ? MIN_RATING : rating;
     }
 
     /// <summary>
