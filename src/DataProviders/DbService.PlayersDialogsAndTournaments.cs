@@ -37,7 +37,7 @@ public partial class DbService : SqlServicesBase, IDbService
         using var context = GetContext();
         // Serializable isolation keeps both player rows and their hands stable while hands are
         // moved and fields merged, so a concurrent merge or update cannot interleave.
-        using var transaction = await RelationalDatabaseFacadeExtensions.BeginTransactionAsync(context.Database, IsolationLevel.Serializable, cancellationToken);
+        using var transaction = await context.Database.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
 
         var sourcePlayer = await context.Players.Include(p => p.Hands).FirstOrDefaultAsync(p => p.Id == sourcePlayerId, cancellationToken)
                            ?? throw new PlayerNotFoundException(sourcePlayerId);
