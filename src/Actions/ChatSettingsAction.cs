@@ -446,17 +446,16 @@ public class ChatSettingsAction : ActionsBase
     /// </summary>
     private static InlineKeyboardMarkup GenerateLanguagesKeyboard(ChatModel settings, Translation translation)
     {
-        var selectedLanguage = settings;
         var languageSettings = SupportedLanguages.GetNames(translation);
         List<InlineKeyboardButton[]> buttons = new(languageSettings.Count + 1);
         foreach (var value in languageSettings)
         {
             string name = string.Format(translation.Settings_Language_button, settings.LanguageCode == value.Key.ToString() ? translation.IconSelected : string.Empty , value.Value, value.Key);
-            buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(name) { CallbackData = GetSelectLanguagesLink(selectedLanguage, value.Key) } });
+            buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(name) { CallbackData = GetSelectLanguagesLink(settings, value.Key) } });
         }
 
         string back = translation.Settings_Action_Back_to_settings;
-        buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(selectedLanguage) } });
+        buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(settings) } });
         return new InlineKeyboardMarkup(buttons);
     }
 
@@ -503,7 +502,6 @@ public class ChatSettingsAction : ActionsBase
     /// </summary>
     private InlineKeyboardMarkup GenerateTopSettingsKeyboard(ChatModel settings, Translation translation)
     {
-        var selectedChat = settings;
         var intervals = Enum.GetNames<TopInterval>();
         List<InlineKeyboardButton[]> buttons = new();
         List<InlineKeyboardButton> rows = new (2);
@@ -513,7 +511,7 @@ public class ChatSettingsAction : ActionsBase
             // callback. The parse back into TopInterval therefore relies on Enum names staying
             // stable.
             var name = string.Format(translation.Settings_Action_Top_interval, settings.TopInterval.ToString() == intervals[i] ? translation.IconSelected : string.Empty, intervals[i]);
-            rows.Add(new InlineKeyboardButton(name) { CallbackData = GetEditTopIntervalLink(selectedChat, intervals[i]) });
+            rows.Add(new InlineKeyboardButton(name) { CallbackData = GetEditTopIntervalLink(settings, intervals[i]) });
             if (rows.Count % 2 == 0)
             {
                 buttons.Add([.. rows]);
@@ -532,7 +530,7 @@ public class ChatSettingsAction : ActionsBase
         for (int i = 0; i < _preselectedTopLimits.Length; i++)
         {
             var name = string.Format(translation.Settings_Action_Top_limit, settings.TopLimit == _preselectedTopLimits[i] ? translation.IconSelected : string.Empty, _preselectedTopLimits[i]);
-            rows.Add(new InlineKeyboardButton(name) { CallbackData = GetEditTopLimitLink(selectedChat, _preselectedTopLimits[i]) });
+            rows.Add(new InlineKeyboardButton(name) { CallbackData = GetEditTopLimitLink(settings, _preselectedTopLimits[i]) });
             if (rows.Count % 2 == 0)
             {
                 buttons.Add([.. rows]);
@@ -541,7 +539,7 @@ public class ChatSettingsAction : ActionsBase
         }
 
         string back = translation.Settings_Action_Back_to_settings;
-        buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(selectedChat) } });
+        buttons.Add(new InlineKeyboardButton[] { new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(settings) } });
         return new InlineKeyboardMarkup(buttons);
     }
 
@@ -668,12 +666,11 @@ public class ChatSettingsAction : ActionsBase
     /// </summary>
     private async Task<InlineKeyboardMarkup> GenerateAdminListKeyboardAsync(ChatMember[] admins, ChatModel settings, CancellationToken cancellationToken = default)
     {
-        var chat = settings;
         List<InlineKeyboardButton[]> buttons = new(admins.Length + 2);
         foreach (var admin in settings.Admins)
         {
             string telegramName = Translation().IconSettingsPassed + " " + admin.ToString(hideTelegramUserId: true);
-            buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetRemoveAdminLink(chat, admin) }]);
+            buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetRemoveAdminLink(settings, admin) }]);
         }
 
         foreach (var admin in admins
@@ -684,14 +681,14 @@ public class ChatSettingsAction : ActionsBase
             {
                 // A player record is created on demand so that the add button can carry an
                 // internal player id.
-                var member = await admin.User.GetOrCreatePlayerAsync(_database, chat.TelegramChatId, cancellationToken);
+                var member = await admin.User.GetOrCreatePlayerAsync(_database, settings.TelegramChatId, cancellationToken);
                 string telegramName = Translation().IconSettingsFailed + " " + member.ToString(hideTelegramUserId: true);
-                buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetAddAdminLink(chat, member) }]);
+                buttons.Add([new InlineKeyboardButton(telegramName) { CallbackData = GetAddAdminLink(settings, member) }]);
             }
         }
 
         string back = Translation().Settings_Action_Back_to_settings;
-        buttons.Add([new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(chat) }]);
+        buttons.Add([new InlineKeyboardButton(back) { CallbackData = GetChatSettingsLink(settings) }]);
         return new InlineKeyboardMarkup(buttons);
     }
 
