@@ -203,8 +203,8 @@ public class ChatSettingsAction : ActionsBase
             return;
         }
 
-        var first = admins.First(u => u.Status == ChatMemberStatus.Creator).User;
-        var owner = await first.GetOrCreatePlayerAsync(_database, telegramChatId, cancellationToken);
+        var creator = admins.First(u => u.Status == ChatMemberStatus.Creator).User;
+        var owner = await creator.GetOrCreatePlayerAsync(_database, telegramChatId, cancellationToken);
 
         await _chatService.AddChatAdministratorAsync(telegramChatId, owner.Id);
         if (owner.TelegramUserId != player.TelegramUserId)
@@ -698,8 +698,8 @@ public class ChatSettingsAction : ActionsBase
     /// </summary>
     internal async Task AddChatOwnerIfMissingAsync(ChatMember[] admins, ChatModel settings, CancellationToken cancellationToken = default)
     {
-        var me = admins.First(m => m.Status == ChatMemberStatus.Creator);
-        if (me is ChatMemberOwner owner && !settings.Admins.Any(a => a.TelegramUserId == owner.User.Id))
+        var creator = admins.First(m => m.Status == ChatMemberStatus.Creator);
+        if (creator is ChatMemberOwner owner && !settings.Admins.Any(a => a.TelegramUserId == owner.User.Id))
         {
             var player = await owner.User.GetOrCreatePlayerAsync(_database, settings.TelegramChatId, cancellationToken);
             await _chatService.AddChatAdministratorAsync(settings.TelegramChatId, player.Id);
@@ -937,9 +937,9 @@ public class ChatSettingsAction : ActionsBase
             cancellationToken: cancellationToken);
     }
 
-    private static string ValidationIcon(bool isAdmin, Translation translation)
+    private static string ValidationIcon(bool passed, Translation translation)
     {
-        return isAdmin ? translation.IconSettingsPassed : translation.IconSettingsFailed;
+        return passed ? translation.IconSettingsPassed : translation.IconSettingsFailed;
     }
 
     #region Button names
@@ -968,12 +968,12 @@ public class ChatSettingsAction : ActionsBase
 
     /// <summary>
     /// Parses "&lt;prefix&gt;_&lt;chat id&gt;_&lt;value&gt;". The second output is a player id,
-    /// TopInterval, limit or LanguageCode, depending on the caller, whatever its parameter name.
+    /// TopInterval, limit or LanguageCode, depending on the caller.
     /// Bad data throws instead of returning false.
     /// </summary>
-    private static void ParseChatIdAny<TResult>(CallbackQuery callbackQuery, string prefix, out int chatId, out TResult languageCode) where TResult : struct
+    private static void ParseChatIdAny<TResult>(CallbackQuery callbackQuery, string prefix, out int chatId, out TResult value) where TResult : struct
     {
-        if (!Helper.TryParseCallbackLink(callbackQuery.Data, prefix, out chatId, out languageCode))
+        if (!Helper.TryParseCallbackLink(callbackQuery.Data, prefix, out chatId, out value))
         {
             throw new ArgumentException("Unable to parse callback data: " + callbackQuery.Data, nameof(callbackQuery));
         }
