@@ -271,7 +271,7 @@ public class ChatSettingsAction : ActionsBase
     public async Task ShowChatSettingsAsync(CallbackQuery callbackQuery, PlayerModel admin, CancellationToken cancellationToken)
     {
         var translation = Translation();
-        int chatId = ParseChatId(callbackQuery, SELECT_CHAT); ;
+        int chatId = ParseChatId(callbackQuery, SELECT_CHAT);
         var chat = await GetSettingsAsync(admin, chatId);
         if (chat is null)
         {

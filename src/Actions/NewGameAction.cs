@@ -59,7 +59,7 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
         this._pushService = _pushService;
     }
 
-    public virtual System.Collections.Generic.List<string> HandTypeSwitches => RatingTypeMappings.TT[Types.HandType.Weak];
+    public virtual List<string> HandTypeSwitches => RatingTypeMappings.TT[HandType.Weak];
 
     public string GenerateChangeRatingTypeInstruction() => Translation().Dialog_Change_Hand_Hint;
 

@@ -192,7 +192,7 @@ public class TopAction : ActionsBase
         var geometry = player.Location ?? player.LastGameLocation;
         if (geometry != null)
         {
-            var shortAddress = await _geocoding.GetShortAddressAsync(((Geometry)geometry).Coordinate,
+            var shortAddress = await _geocoding.GetShortAddressAsync(geometry.Coordinate,
                                                                      player.LanguageCode ?? AldenoConfiguration.LanguageCode);
             resultText += string.Format(translation.Top_Ask_chat_Show_location, shortAddress);
         }
@@ -284,7 +284,7 @@ public class TopAction : ActionsBase
         
         // The pager link reuses the chat and interval, so each page button adds the page number as
         // the third segment.
-        var resultMarkup = Pager.CreatePagination(pageInfo, GetChatIntervalLink((int?)command.TargetChatId, command.Type));
+        var resultMarkup = Pager.CreatePagination(pageInfo, GetChatIntervalLink(command.TargetChatId, command.Type));
         
         var translation = Translation();
         resultText = Pager.AppendNavigationInfo(translation, resultText, pageInfo);
