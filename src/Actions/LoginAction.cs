@@ -58,8 +58,7 @@ public class LoginAction
         PlayerModel player,
         Translation translation)
     {
-        string message = string.Format(translation.Login_message, player.GetDisplayName());
-        return message;
+        return string.Format(translation.Login_message, player.GetDisplayName());
     }
 
     private static InlineKeyboardMarkup GenerateAuthenticationKeyboard(
@@ -83,8 +82,7 @@ public class LoginAction
             ]
         ];
 
-        InlineKeyboardMarkup keyboard = new(buttons);
-        return keyboard;
+        return new InlineKeyboardMarkup(buttons);
     }
 
     public async Task ConfirmAuthenticationAsync(

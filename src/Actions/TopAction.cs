@@ -218,8 +218,7 @@ public class TopAction : ActionsBase
         
         resultText = Pager.AppendNavigationInfo(translation, resultText + "\n", pageInfo);
 
-        var resultMarkup = buttons;
-        return (resultText, resultMarkup);
+        return (resultText, buttons);
     }
 
     public async Task AskIntervalAsync(CallbackQuery callbackQuery, CancellationToken cancellationToken)
