@@ -384,12 +384,12 @@ public class ConfirmAction(
         AddDeferred(_botClient.RespondInChat(chatId.Value, topicId, msg, forceReplyTemplate: null, cancellationToken));
     }
 
-    private void SendConfirmationPMtoOpponent(GameModel game, int fromId, string chatLanguage, CancellationToken cancellationToken)
+    private void SendConfirmationPMtoOpponent(GameModel game, int confirmerId, string chatLanguage, CancellationToken cancellationToken)
     {
         // The confirmer is matched by internal player id, not Telegram id. If it matches neither
         // hand, hand 2 is taken as the sender and hand 1 as the recipient.
-        var from = fromId == game.PlayerHand1.PlayerId ? game.PlayerHand1 : game.PlayerHand2;
-        var to = fromId == game.PlayerHand1.PlayerId ? game.PlayerHand2 : game.PlayerHand1;
+        var from = confirmerId == game.PlayerHand1.PlayerId ? game.PlayerHand1 : game.PlayerHand2;
+        var to = confirmerId == game.PlayerHand1.PlayerId ? game.PlayerHand2 : game.PlayerHand1;
 
         AddDeferred(SafeRespondPersonalMessage(
             _botClient,
@@ -539,7 +539,7 @@ public class ConfirmAction(
                         {
                             // An expired game ends the whole batch. Games after it in the sequence
                             // are left unconfirmed, and the final message refresh still runs.
-                            ProcessExpiredGames(callbackQuery, game, cancellationToken);
+                            ProcessExpiredGame(callbackQuery, game, cancellationToken);
                             break;
                         }
 
@@ -621,7 +621,7 @@ public class ConfirmAction(
             cancellationToken: cancellationToken));
     }
 
-    private void ProcessExpiredGames(CallbackQuery callbackQuery, GameModel game, CancellationToken cancellationToken)
+    private void ProcessExpiredGame(CallbackQuery callbackQuery, GameModel game, CancellationToken cancellationToken)
     {
         AddDeferred(_botClient.AnswerCallbackQuery(
                 callbackQuery.Id,

@@ -556,14 +556,14 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
         // the dialog moves to the new prompt, as in the steps below.
         if (chatMessageContainTextMention && command.Hand2 == null)
         {
-            var askScoreMessage = string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
-            askScoreMessage += DialogFooter(command);
+            var askPlayer2Message = string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
+            askPlayer2Message += DialogFooter(command);
             if (IsRemoveCommandAllowed())
             {
                 await _botClient.TryRemoveMessage(_logger, telegramIds.ChatId, messageId, cancellationToken);
             }
 
-            var sentMessage = await _botClient.RespondInChat(message, askScoreMessage, "@username", cancellationToken);
+            var sentMessage = await _botClient.RespondInChat(message, askPlayer2Message, "@username", cancellationToken);
             command.DialogRespondId = sentMessage.Id;
             await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             return;
@@ -600,15 +600,15 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
             {
                 // Hand type is switched
                 command.Hand1.HandType = newHandType;
-                var askScoreMessage = string.Format(Translation().Dialog_hand_type_changed, command.Hand1.GetDisplayNameRTL());
-                askScoreMessage += string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
-                askScoreMessage += DialogFooter(command);
+                var askPlayer2Message = string.Format(Translation().Dialog_hand_type_changed, command.Hand1.GetDisplayNameRTL());
+                askPlayer2Message += string.Format(translation.Dialog_New_ask_Player2, initialMessageFromUser.ToUserLink(), GenerateChangeRatingTypeInstruction(), command.Hand1.ToHistoryLink(BotName));
+                askPlayer2Message += DialogFooter(command);
                 if (!chatMessageContainTextMention && IsRemoveDialogAllowed())
                 {
                     AddDeferred(_botClient.TryRemoveMessage(_logger, telegramIds.ChatId, messageId, cancellationToken));
                 }
 
-                var sentMessage = await _botClient.RespondInChat(message, askScoreMessage, "@username", cancellationToken);
+                var sentMessage = await _botClient.RespondInChat(message, askPlayer2Message, "@username", cancellationToken);
                 command.DialogRespondId = sentMessage.Id;
                 await _dialog.UpdateAsync(dialogIds, sentMessage.Id, command, command.Hand1.PlayerId);
             }
@@ -679,8 +679,8 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
                 }
             }
 
-            var (limitCheckPasssed, dailyLimitPlayers) = await ValidateDailyLimitAsync(command);
-            if (!limitCheckPasssed)
+            var (limitCheckPassed, dailyLimitPlayers) = await ValidateDailyLimitAsync(command);
+            if (!limitCheckPassed)
             {
                 var userMessage = string.Empty;
                 foreach (var hand in dailyLimitPlayers)
