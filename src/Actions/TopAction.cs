@@ -30,19 +30,19 @@ public class TopAction : ActionsBase
 {
     private readonly ILogger<TopAction>  _logger;
     private readonly ITelegramBotClient _botClient;
-    private readonly IChatService _chat;
+    private readonly IChatService _chatService;
     private readonly IPlayerService _playerService;
     private readonly IGeocoding _geocoding;
     private readonly Dialog _dialog;
     private readonly GameMessageGenerator _messageGenerator;
 
-    public TopAction(ILogger<TopAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient, IChatService chat,
+    public TopAction(ILogger<TopAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient, IChatService chatService,
         IPlayerService playerService, IGeocoding geocoding, Dialog dialog, GameMessageGenerator messageGenerator)
         : base(logger, database, botSettings)
     {
         _logger = logger;
         _botClient = botClient;
-        _chat = chat;
+        _chatService = chatService;
         _playerService = playerService;
         _geocoding = geocoding;
         _dialog = dialog;
@@ -244,7 +244,7 @@ public class TopAction : ActionsBase
             return translation.Top_Ask_interval;
         }
 
-        var chatInfo = await _chat.GetChatInfoAsync(null, chatId);
+        var chatInfo = await _chatService.GetChatInfoAsync(null, chatId);
         
         // Cached title and link are refreshed only once they are older than ChatUpdateInterval, to
         // avoid a Telegram call on every menu open.
@@ -254,14 +254,14 @@ public class TopAction : ActionsBase
             try
             {
                 var chat = await _botClient.GetChat(chatInfo.TelegramChatId, cancellationToken);
-                chatInfo = await _chat.UpdateChatAsync(chatId, chat.Title, chat.GetChatUrl());
+                chatInfo = await _chatService.UpdateChatAsync(chatId, chat.Title, chat.GetChatUrl());
             }
             catch (Exception e)
             {
                 _logger.LogError($"Unable to resolve chat {chatInfo}: {e.Message}");
                 // Called without a title or link when the fetch fails. The menu text still uses
                 // the chatInfo read before the refresh.
-                await _chat.UpdateChatAsync(chatId, null, null);
+                await _chatService.UpdateChatAsync(chatId, null, null);
             }
         }
 
@@ -441,7 +441,7 @@ public class TopAction : ActionsBase
         TopFull topFull;
         if (isPersonalMode)
         {
-            chat = await _chat.GetChatInfoAsync(null, command.TargetChatId);
+            chat = await _chatService.GetChatInfoAsync(null, command.TargetChatId);
             // A null chat means chat id -1 or an unknown chat, so the data layer gets a null
             // Telegram id and builds the all-chats board. player is passed in to mark the player's
             // positions.
@@ -540,7 +540,7 @@ public class TopAction : ActionsBase
         IEnumerable<int> playerPositions;
         if (isPersonalMode)
         {
-            var chat = await _chat.GetChatInfoAsync(null, command.TargetChatId);
+            var chat = await _chatService.GetChatInfoAsync(null, command.TargetChatId);
             (topActive, playerPositions, pageInfo) = await _database.GetTopActiveAsync(chat?.TelegramChatId, days, pageInfo, targetPlayer: player,
                                                                  cancellationToken: cancellationToken);
             result = chat == null
