@@ -25,18 +25,18 @@ public class HistoryAction : ActionsBase
     private readonly ILogger<HistoryAction> _logger;
 
     private readonly ITelegramBotClient _client;
-    private readonly IGameRepository _handRepository;
+    private readonly IGameRepository _gameRepository;
     private readonly IPlayerEntityParser _playerEntityParser;
     private readonly IPlayerService _playerService;
     private readonly IChatService _chatService;
 
     public HistoryAction(ILogger<HistoryAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient client,
-        IGameRepository handRepository, IPlayerEntityParser playerEntityParser, IPlayerService playerService, IChatService chatService)
+        IGameRepository gameRepository, IPlayerEntityParser playerEntityParser, IPlayerService playerService, IChatService chatService)
         : base(logger, database, botSettings)
     {
         _logger = logger;
         _client = client;
-        _handRepository = handRepository;
+        _gameRepository = gameRepository;
         _playerEntityParser = playerEntityParser;
         _playerService = playerService;
         _chatService = chatService;
@@ -68,7 +68,7 @@ public class HistoryAction : ActionsBase
         var pageInfo = new PageInfo();
 
         var (games, import) =
-            await _handRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
+            await _gameRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
 
         // The header is built after the games query, because it relies on pageInfo.TotalItems
         // being filled in by the repository call.
@@ -103,7 +103,7 @@ public class HistoryAction : ActionsBase
         var pageInfo = new PageInfo();
 
         var (games, import) =
-            await _handRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
+            await _gameRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
 
         var text = await GenerateHeaderAsync(player, hand, null, pageInfo);
 
@@ -151,7 +151,7 @@ public class HistoryAction : ActionsBase
         }
 
         var pageInfo = new PageInfo();
-        var games = await _handRepository.GetGamesForBothAsync(hand.Id, player!, pageInfo);
+        var games = await _gameRepository.GetGamesForBothAsync(hand.Id, player!, pageInfo);
 
         var text = await GenerateHeaderAsync(player!, hand, player, pageInfo);
         text += GenerateGamesListMessage(games, hand, null, null);
@@ -191,7 +191,7 @@ public class HistoryAction : ActionsBase
         var hand = whoisTarget.Hand(DefaultRatingType);
 
         var (games, import) =
-            await _handRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
+            await _gameRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
 
         var text = await GenerateHeaderAsync(asker, hand, null, pageInfo);
         text += GenerateGamesListMessage(games, hand, 
@@ -222,7 +222,7 @@ public class HistoryAction : ActionsBase
         var ids = callbackQuery.Message.GetTelegramIds();
 
         var (games, import) =
-            await _handRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
+            await _gameRepository.GetLatestGamesAsync(hand.Id, pageInfo, cancellationToken: cancellationToken);
 
         var chatLanguage = await _chatService.GetChatLanguage(ids.ChatId);
         
@@ -248,7 +248,7 @@ public class HistoryAction : ActionsBase
 
         var ids = callbackQuery.Message.GetTelegramIds();
 
-        var games = await _handRepository.GetGamesForBothAsync(hand.Id, filteredPlayer, pageInfo);
+        var games = await _gameRepository.GetGamesForBothAsync(hand.Id, filteredPlayer, pageInfo);
 
         var chatLanguage = await _chatService.GetChatLanguage(ids.ChatId);
         
@@ -371,8 +371,8 @@ public class HistoryAction : ActionsBase
 
     private bool TryParsePlayer(ref PlayerModel? filteredPlayer, string[] parts, CancellationToken cancellationToken = default)
     {
-        return int.TryParse(parts[2], out var filteredPLayerId) &&
-               (filteredPlayer = _playerService.GetPlayerAsync(filteredPLayerId, cancellationToken: cancellationToken).Result) is
+        return int.TryParse(parts[2], out var filteredPlayerId) &&
+               (filteredPlayer = _playerService.GetPlayerAsync(filteredPlayerId, cancellationToken: cancellationToken).Result) is
                    not null;
     }
 
@@ -622,7 +622,7 @@ public class HistoryAction : ActionsBase
         // someone else's hand.
         if (pageInfo.CurrentPage == 1 && !player.SimilarTo(targetHand.Player))
         {
-            var count = await _handRepository.GetGamesCountForBothAsync(targetHand.Id, player);
+            var count = await _gameRepository.GetGamesCountForBothAsync(targetHand.Id, player);
             if (count > 0)
             {
                 result += string.Format(translation.MyInfo_Joint_games,
