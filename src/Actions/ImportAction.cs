@@ -24,13 +24,13 @@ using ALDENO.Types;
 namespace ALDENO.Actions;
 
 public partial class ImportAction (
-  ILogger<ImportAction> logger, IRttfRepository profileProvider, ITelegramBotClient client,
+  ILogger<ImportAction> logger, IRttfRepository rttfRepository, ITelegramBotClient client,
   IGameRepository gameRepository, IChatService chatService, Dialog dialog, CustomTitle customTitle, GameMessageGenerator gameMessageGenerator,
-  IExternalTournamentProvider tournamentProvider, IExternalProfileProvider profileProvider2, IRatingCalculator ratingCalculator,
+  IExternalTournamentProvider tournamentProvider, IExternalProfileProvider profileProvider, IRatingCalculator ratingCalculator,
   IDbService database, BotSettings botSettings) : ActionsBase(logger, database, botSettings), Abstractions.IImportAction
 {
   private ILogger<ImportAction> _logger = logger;
-  private IRttfRepository _rttfRepository = profileProvider;
+  private IRttfRepository _rttfRepository = rttfRepository;
   private ITelegramBotClient _client = client;
   private IGameRepository _gameRepository = gameRepository;
   private IChatService _chatService = chatService;
@@ -38,9 +38,9 @@ public partial class ImportAction (
   private CustomTitle _customTitle = customTitle;
   private GameMessageGenerator _gameMessageGenerator = gameMessageGenerator;
   private IExternalTournamentProvider _tournamentProvider = tournamentProvider;
-  private IExternalProfileProvider _profileProvider = profileProvider2;
+  private IExternalProfileProvider _profileProvider = profileProvider;
   private IRatingCalculator _ratingCalculator = ratingCalculator;
-  private const string TOURNAMET_LINK_SAMPLE = "https://rttf.ru/tournaments/98275";
+  private const string TOURNAMENT_LINK_SAMPLE = "https://rttf.ru/tournaments/98275";
 
   public async Task RegisterTournamentGamesAsync (ExternalTournament tournament, TelegramIds idsWithoutMessageId, PlayerModel owner, CancellationToken cancellationToken)
   {
@@ -268,7 +268,7 @@ public partial class ImportAction (
       string replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), WebUtility.HtmlEncode(message.Text)) + translation.Dialog_cancel_advice;
 
       Message response = await _client.SendMessage(message.Chat.Id, replyText, parseMode: ParseMode.Html, messageThreadId: message.GetTopicId(),
-        replyMarkup: new ForceReplyMarkup { InputFieldPlaceholder = TOURNAMET_LINK_SAMPLE, Selective = true }, cancellationToken: cancellationToken);
+        replyMarkup: new ForceReplyMarkup { InputFieldPlaceholder = TOURNAMENT_LINK_SAMPLE, Selective = true }, cancellationToken: cancellationToken);
       // The new prompt id is stored so the next reply is matched to this dialog.
       model.DialogRespondId = response.Id;
       await _dialog.UpdateAsync(ids, response.Id, model, player.Id);
@@ -296,11 +296,11 @@ public partial class ImportAction (
 
   private async Task<ImportCommandData> AskUrlAsync (Message message, PlayerModel owner, ImportCommandData model, Translation translation, CancellationToken cancellationToken)
   {
-    string message2 = string.Format(translation.Import_Tournament_Ask_link, owner.ToUserLink()) + translation.Dialog_cancel_advice;
+    string text = string.Format(translation.Import_Tournament_Ask_link, owner.ToUserLink()) + translation.Dialog_cancel_advice;
 
     // Asks for the link with a sample URL as the placeholder, and keeps the prompt id for matching
     // the reply.
-    Message replyMessage = await _client.RespondInChat(message.GetTelegramIds(true), message2, TOURNAMET_LINK_SAMPLE, cancellationToken);
+    Message replyMessage = await _client.RespondInChat(message.GetTelegramIds(true), text, TOURNAMENT_LINK_SAMPLE, cancellationToken);
     model.DialogRespondId = replyMessage.Id;
 
     await _dialog.UpdateAsync(message.GetTelegramIds(), replyMessage.Id, model, owner.Id);
@@ -353,9 +353,9 @@ public partial class ImportAction (
         continue;
       }
       
-      GameModel game2 = await _gameRepository.RegisterNewUnconfirmedGameAsync(hand1, hand2, (decimal)game.Score1, (decimal)game.Score2, ids, tournament.DbId);
+      GameModel unratedGame = await _gameRepository.RegisterNewUnconfirmedGameAsync(hand1, hand2, (decimal)game.Score1, (decimal)game.Score2, ids, tournament.DbId);
       
-      unratedGames.Add(game2);
+      unratedGames.Add(unratedGame);
       importedGamesCount++;
 
       // Only chat members count toward the imported players.
