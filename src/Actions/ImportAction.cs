@@ -209,7 +209,7 @@ public partial class ImportAction (
     if (tournament.PlayerTournamentsCount.TryGetValue(rttfId, out int value))
     {
       // More than five tournaments gives full qualification (10); five or fewer gives 0.
-      hand.QualificationPoints = value <= 5 ? 0 : 10;
+      hand.QualificationPoints = value <= 5 ? 0 : AldenoConfiguration.EloQualificationPoints;
     }
     else
     {
@@ -219,7 +219,7 @@ public partial class ImportAction (
       {
         // Counts only tournaments for this hand type; a missing entry counts as 0.
         int tours = profile.RatingInfo.TryGetValue(hand.HandType, out var info) ? info.Tournaments : 0;
-        hand.QualificationPoints = tours <= 5 ? 0 : 10;
+        hand.QualificationPoints = tours <= 5 ? 0 : AldenoConfiguration.EloQualificationPoints;
         // Cached so later games with the same player in this import do not reload the profile.
         tournament.PlayerTournamentsCount[rttfId] = tours;
         await _rttfRepository.UpdateHandAsync(hand, tours);
@@ -229,7 +229,7 @@ public partial class ImportAction (
         _logger.LogError("Failed to load RTTF player profile {rttfId}: {error}, force setting qualification passed.", rttfId, error);
         /* there was a problem parsing profile; this can possibly happen when RTTF changes the site
          * ignore this profile with an error and force set tournament qualification */
-        hand.QualificationPoints = 10;
+        hand.QualificationPoints = AldenoConfiguration.EloQualificationPoints;
       }
     }
 
