@@ -140,9 +140,8 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         {
             // Only the last 15 confirmed games have their chat messages re-rendered. Each game is
             // reloaded first, so the text reflects the ratings just recalculated.
-            foreach (GameModel item2 in games.TakeLast(15))
+            foreach (GameModel game in games.TakeLast(15))
             {
-                GameModel game = item2;
                 GameModel gameModel = await _gameRepository.GetGameAsync(new TelegramIds(game));
                 string convertedText = _messageGenerator.NewConfirmedGame(gameModel, CultureInfoHelper.GetCultureInfo(gameModel, LanguageCode.en.ToString()));
                 long? telegramChatId = game.Chat?.TelegramChatId;
@@ -431,7 +430,6 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         // A null result means another update for the same player holds the lock. That call is
         // skipped, not queued, so two concurrent updates never download the same avatar twice.
         IDisposable updateLock = await _avatarUpdateCoordinator.TryAcquireLockAsync(player.Id, cancellationToken);
-        IDisposable disposable = updateLock;
         // The outer try/finally releases the lock on every exit path: the early returns, the
         // timeout and a rethrown exception.
         try
@@ -518,17 +516,17 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             {
                 _logger.LogWarning("Timeout after 30s - PlayerId: {PlayerId}, TelegramUserId: {TelegramUserId}", player.Id, player.TelegramUserId.Value);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _logger.LogError(ex2, "Failed to update avatar - PlayerId: {PlayerId}, TelegramUserId: {TelegramUserId}", player.Id, player.TelegramUserId.Value);
+                _logger.LogError(ex, "Failed to update avatar - PlayerId: {PlayerId}, TelegramUserId: {TelegramUserId}", player.Id, player.TelegramUserId.Value);
                 throw;
             }
         }
         finally
         {
-            if (disposable != null)
+            if (updateLock != null)
             {
-                disposable.Dispose();
+                updateLock.Dispose();
             }
         }
     }
