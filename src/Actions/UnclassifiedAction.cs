@@ -115,7 +115,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             return;
         }
 
-        AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), (string)null, cancellationToken));
+        AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), null, cancellationToken));
         List<GameModel> games = await _gameRepository.GetAllConfirmedGamesAsync();
         _logger.LogInformation($"{games.Count} games to process.", Array.Empty<object>());
         // The suffix check is on the whole command text. "chatonly" skips the recalculation and
@@ -133,7 +133,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
                 _logger.LogInformation($"Recalculated rating for {game.Id} GameId.", Array.Empty<object>());
             }
 
-            AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), (string)null, cancellationToken));
+            AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), null, cancellationToken));
         }
 
         if (!message.Text.EndsWith("silent", StringComparison.InvariantCultureIgnoreCase))
@@ -147,7 +147,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
                 long? telegramChatId = game.Chat?.TelegramChatId;
                 // TelegramMessageId.Value throws if a game has no stored message id. A null chat
                 // id is passed through to SafeEditMessageText as null.
-                AddDeferred(_botClient.SafeEditMessageText(_logger, telegramChatId.HasValue ? (ChatId)telegramChatId.Value : null, game.TelegramMessageId.Value, convertedText, ParseMode.Html, (IEnumerable<MessageEntity>)null, (LinkPreviewOptions)true, null, cancellationToken: cancellationToken));
+                AddDeferred(_botClient.SafeEditMessageText(_logger, telegramChatId.HasValue ? (ChatId)telegramChatId.Value : null, game.TelegramMessageId.Value, convertedText, ParseMode.Html, null, true, null, cancellationToken: cancellationToken));
             }
         }
 
@@ -289,7 +289,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
                 Command = "removekeyboard",
                 Description = CommandDescription.RemoveKeyboard_description
             });
-            await _botClient.SetMyCommands(commands, BotCommandScope.Chat((ChatId)_botSettings.Configuration.SuperAdmin), lng, cancellationToken);
+            await _botClient.SetMyCommands(commands, BotCommandScope.Chat(_botSettings.Configuration.SuperAdmin), lng, cancellationToken);
             // Name and descriptions are read first and written only when they differ, to skip
             // needless set calls.
             if ((string)await _botClient.GetMyName(lng, cancellationToken) != CommandDescription.Bot_Name)
@@ -345,20 +345,20 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             textToSend = textToSend + "\n" + item.User.ToUserLink();
         }
 
-        await _botClient.SendMessage(message.From.Id, textToSend, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, (int?)null, (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken);
+        await _botClient.SendMessage(message.From.Id, textToSend, ParseMode.Html, null, null, null, null, null, false, false, null, null, false, null, null, cancellationToken: cancellationToken);
     }
 
     public async Task SystemStatusAsync(Message message, CancellationToken cancellationToken)
     {
         SystemStatusResponse status = await _systemService.GetSystemStatusAsync();
-        string unformattedText = Translation(message.From.GetCultureInfo((string)null)).SystemStatus_text;
+        string unformattedText = Translation(message.From.GetCultureInfo(null)).SystemStatus_text;
         string text = string.Format(unformattedText, status.EnvironmentName, status.Version, status.DatabaseStatus, status.UseRttfProxy, status.Timestamp);
-        await _botClient.SendMessage(message.Chat, text, ParseMode.Html, (ReplyParameters)null, (ReplyMarkup)null, (LinkPreviewOptions)null, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken);
+        await _botClient.SendMessage(message.Chat, text, ParseMode.Html, null, null, null, message.GetTopicId(), null, false, false, null, null, false, null, null, cancellationToken: cancellationToken);
     }
 
     public void RemoveKeyboard(Message message, CancellationToken cancellationToken)
     {
-        AddDeferred(_botClient.SendMessage(message.Chat.Id, "Attempt to remove the keyboard.", ParseMode.None, (ReplyParameters)null, new ReplyKeyboardRemove(), (LinkPreviewOptions)true, message.GetTopicId(), (IEnumerable<MessageEntity>)null, false, false, (string)null, (string)null, false, (long?)null, (SuggestedPostParameters)null, cancellationToken: cancellationToken));
+        AddDeferred(_botClient.SendMessage(message.Chat.Id, "Attempt to remove the keyboard.", ParseMode.None, null, new ReplyKeyboardRemove(), true, message.GetTopicId(), null, false, false, null, null, false, null, null, cancellationToken: cancellationToken));
     }
 
     public async Task CancelCurrentDialogAsync(Message message, PlayerModel player, CancellationToken cancellationToken)
