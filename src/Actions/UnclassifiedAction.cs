@@ -117,7 +117,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
 
         AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), null, cancellationToken));
         List<GameModel> games = await _gameRepository.GetAllConfirmedGamesAsync();
-        _logger.LogInformation($"{games.Count} games to process.", Array.Empty<object>());
+        _logger.LogInformation($"{games.Count} games to process.");
         // The suffix check is on the whole command text. "chatonly" skips the recalculation and
         // only re-renders chat messages. "silent" recalculates without editing chat messages. Both
         // can be combined.
@@ -130,7 +130,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
             {
                 GameModel game = await _gameRepository.GetGameAsync(item.Id);
                 await _ratingCalculator.RecalculateGameRatingAsync(game);
-                _logger.LogInformation($"Recalculated rating for {game.Id} GameId.", Array.Empty<object>());
+                _logger.LogInformation($"Recalculated rating for {game.Id} GameId.");
             }
 
             AddDeferred(_botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), null, cancellationToken));
@@ -309,7 +309,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         }
 
         await _botClient.RespondInChat(message, Translation().Refresh_command_confirm, (string)null, cancellationToken);
-        _logger.LogInformation("Commands list has been successfully refreshed.", Array.Empty<object>());
+        _logger.LogInformation("Commands list has been successfully refreshed.");
         // These are the rights suggested when the bot is added as an administrator. Only deleting,
         // promoting and restricting members are requested.
         ChatAdministratorRights rights = new ChatAdministratorRights
@@ -328,7 +328,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         };
         await _botClient.SetMyDefaultAdministratorRights(rights, false, cancellationToken);
         await _botClient.RespondInChat(message, Translation().Refresh_rights_confirm, (string)null, cancellationToken);
-        _logger.LogInformation("Default administrator rights have been successfully refreshed.", Array.Empty<object>());
+        _logger.LogInformation("Default administrator rights have been successfully refreshed.");
     }
 
     public async Task TestAsync(Message message, CancellationToken cancellationToken)
@@ -370,7 +370,7 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
         AbstractCommandModel dialogCommand = await _dialog.LoadCommandAsync(new TelegramIds(chatId, message.GetReplyOrCurrentMessageId(), topicId), player.Id);
         if (dialogCommand != null)
         {
-            _logger.LogInformation("The dialog was canceled.", Array.Empty<object>());
+            _logger.LogInformation("The dialog was canceled.");
             await _dialog.CompleteAsync(new TelegramIds(chatId, dialogCommand.DialogRespondId, topicId), message.Id, dialogCommand, player.Id);
             AddDeferred(_botClient.TryRemoveMessage(_logger, chatId, dialogCommand.DialogRespondId.Value, cancellationToken));
         }
@@ -392,13 +392,13 @@ public class UnclassifiedAction : ActionsBase, IUnclassifiedAction, IAldenoActio
 
     public async Task RemoveJoinMessageAsync(Message message, CancellationToken cancellationToken)
     {
-        ChatModel chatInfo = await _chatService.GetChatInfoAsync(message.Chat.Id, default(int?));
+        ChatModel chatInfo = await _chatService.GetChatInfoAsync(message.Chat.Id);
         // Join messages are removed only in chats known to the chat service that have
         // RemoveJoinMessages turned on. An unknown chat (null) is left alone.
         if (chatInfo != null && chatInfo.RemoveJoinMessages)
         {
             AddDeferred(_botClient.TryRemoveMessage(_logger, message, cancellationToken));
-            _logger.LogInformation(BotName + ": Removing join message in chat \"" + message.Chat.Title + "\"", Array.Empty<object>());
+            _logger.LogInformation(BotName + ": Removing join message in chat \"" + message.Chat.Title + "\"");
         }
     }
 
