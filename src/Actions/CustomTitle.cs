@@ -25,10 +25,10 @@ namespace ALDENO.Actions
         private readonly Random _random;
         private readonly ConcurrentDictionary<long, SemaphoreSlim> _locks;
 
-        public CustomTitle(ILogger<CustomTitle> logger, ITelegramBotClient _botClient, ICacheProvider cache, IPlayerService _playerService, BotSettings botSettings)
+        public CustomTitle(ILogger<CustomTitle> logger, ITelegramBotClient botClient, ICacheProvider cache, IPlayerService playerService, BotSettings botSettings)
         {
-            client = _botClient;
-            playerService = _playerService;
+            client = botClient;
+            this.playerService = playerService;
             _logger = logger;
             _cache = cache;
             _botSettings = botSettings;

@@ -140,14 +140,14 @@ public class ProfileSettingsAction : ActionsBase
         return new InlineKeyboardMarkup(rows);
     }
 
-    public async Task AskLinkWithRTTFAsync(CallbackQuery? _callbackQuery, PlayerModel player, CancellationToken cancellationToken)
+    public async Task AskLinkWithRTTFAsync(CallbackQuery? callbackQuery, PlayerModel player, CancellationToken cancellationToken)
     {
         var translation = Translation();
-        if (_callbackQuery is not null)
+        if (callbackQuery is not null)
         {
             //Suppress Warning assuming that RemoveMessage should never throw exception
-            AddDeferred(_botClient.TryRemoveMessage(_logger, _callbackQuery.Message!, cancellationToken));
-            await _botClient.AnswerCallbackQuery(_callbackQuery.Id, cancellationToken: cancellationToken);
+            AddDeferred(_botClient.TryRemoveMessage(_logger, callbackQuery.Message!, cancellationToken));
+            await _botClient.AnswerCallbackQuery(callbackQuery.Id, cancellationToken: cancellationToken);
         }
 
         var text = $"{translation.Settings_profile_Ask_RTTF}{translation.Dialog_cancel_advice}";
