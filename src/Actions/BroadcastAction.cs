@@ -56,11 +56,11 @@ public class BroadcastAction : ActionsBase
             return;
         }
 
-        var responce = await botClient.RespondInChat(message, translation.Broadcast_ask_message, translation.Broadcast_sample_message, cancellationToken);
-        command.DialogRespondId = responce.Id;
+        var response = await botClient.RespondInChat(message, translation.Broadcast_ask_message, translation.Broadcast_sample_message, cancellationToken);
+        command.DialogRespondId = response.Id;
         // The dialog is keyed by the user's Telegram id and the command message id, and it points
         // at the bot's prompt for the next step.
-        await dialog.UpdateAsync(new TelegramIds(player.TelegramUserId!.Value, message.Id), responce.Id, command, player.Id);
+        await dialog.UpdateAsync(new TelegramIds(player.TelegramUserId!.Value, message.Id), response.Id, command, player.Id);
     }
 
     public async Task BroadcastDialogAsync(Message message, BroadcastCommandData command, PlayerModel player, CancellationToken cancellationToken)
@@ -188,9 +188,9 @@ public class BroadcastAction : ActionsBase
             }
             catch (Exception ex)
             {
-                var message1 = $"Unable send the message to chat \"{setting.Name}\" ({setting.TelegramChatId}): {ex.Message}";
-                logger.LogError(ex, "{error}", message1);
-                AddDeferred(SafeRespondPersonalMessage(botClient, fromId, message1, cancellationToken));
+                var errorText = $"Unable send the message to chat \"{setting.Name}\" ({setting.TelegramChatId}): {ex.Message}";
+                logger.LogError(ex, "{error}", errorText);
+                AddDeferred(SafeRespondPersonalMessage(botClient, fromId, errorText, cancellationToken));
             }
         }
 

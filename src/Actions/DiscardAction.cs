@@ -207,9 +207,9 @@ public class DiscardAction : ActionsBase, IDiscardAction
             }
             if (discardedGame.Player1ChatId is not null && discardedGame.Player1MessageId is not null)
             {
-                var newMessage1 = CreateDiscardMessage(discardedGame, CultureInfoHelper.GetCultureInfo(discardedGame.PlayerCard1, chatLanguage));
+                newMessage = CreateDiscardMessage(discardedGame, CultureInfoHelper.GetCultureInfo(discardedGame.PlayerCard1, chatLanguage));
                 AddDeferred(client.SafeEditMessageText(logger, discardedGame.Player1ChatId, discardedGame.Player1MessageId!.Value,
-                    newMessage1, ParseMode.Html, linkPreviewOptions: true, cancellationToken: cancellationToken));
+                    newMessage, ParseMode.Html, linkPreviewOptions: true, cancellationToken: cancellationToken));
             }
             if (discardedGame.Player2ChatId is not null && discardedGame.Player2MessageId is not null)
             {

@@ -62,10 +62,10 @@ public class ForceConfirmAction(ILogger<ForceConfirmAction> logger, ITelegramBot
         ]);
         // The yes/no prompt replies to the results message, and the dialog is stored under that
         // prompt's id so the button callbacks can find it.
-        var message4Save = await bot.RespondInChat(message.GetReplyToMessage()!, //Reply to original message
+        var prompt = await bot.RespondInChat(message.GetReplyToMessage()!, //Reply to original message
             preloadedTranslation.ForceConfirm_ask_confirmation, markup, cancellationToken);
 
-        await dialog.UpdateAsync(ids, message4Save.Id, data, player.Id);
+        await dialog.UpdateAsync(ids, prompt.Id, data, player.Id);
     }
 
     public async Task ForceConfirmAsync(CallbackQuery callbackQuery, PlayerModel admin, CancellationToken cancellationToken)

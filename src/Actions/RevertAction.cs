@@ -99,8 +99,8 @@ public class RevertAction(
 		var translation = Translation(CultureInfoHelper.GetCultureInfo(player, chatLanguage));
 		// A missing or mismatched dialog yields null here. The check below then rejects it, and so
 		// does a press by anyone other than the admin who opened the dialog.
-		var dialog = await aldenoDialog.LoadCommandAsync(ids, player.Id);
-		var discardingDialog = (DiscardCommandData)dialog;
+		var commandModel = await aldenoDialog.LoadCommandAsync(ids, player.Id);
+		var discardingDialog = (DiscardCommandData)commandModel;
 		if (discardingDialog == null || fromId != discardingDialog.InitiatorId)
 		{
 			logger.LogWarning("Unexpected user for reverting dialog {telegramIds}: {userId}.", ids, fromId);

@@ -88,11 +88,11 @@ public class SearchAction(
 			var userEntity = CreateUserEntity(player, username, commandText);
 			// The marker after the name carries the player id, so the /whois command can identify
 			// the player even when the name is ambiguous.
-			var playerUrl = $"~{player.Id}~";
+			var playerIdMarker = $"~{player.Id}~";
 			var title = GeneratePlayerTitle(player, username);
 			var description = GeneratePlayerDescription(player, translation);
 			// The username is HTML-encoded because the message is sent with HTML parse mode.
-			var replyMessage = new InputTextMessageContent($"{commandText} {HttpUtility.HtmlEncode(username)} {playerUrl}"){
+			var replyMessage = new InputTextMessageContent($"{commandText} {HttpUtility.HtmlEncode(username)} {playerIdMarker}"){
 				LinkPreviewOptions = true,
 				ParseMode = ParseMode.Html,
 #pragma warning restore CS0618 // Type or member is obsolete
@@ -115,10 +115,10 @@ public class SearchAction(
 	private string GeneratePlayerDescription(PlayerModel player, Translation translation)
 	{
 		var hand = player.Hand(DefaultRatingType);
-		var backfillInfo = hand.IsNotQualified()
+		var qualificationNote = hand.IsNotQualified()
 			? string.Format(translation.Search_qualification_note, hand.QualificationPoints, AldenoConfiguration.EloQualificationPoints)
 			: string.Empty;
-		var description = $"{hand.Rating} {RatingName}{backfillInfo}, {translation.Top_games}: {hand.Games}";
+		var description = $"{hand.Rating} {RatingName}{qualificationNote}, {translation.Top_games}: {hand.Games}";
 		// The weak hand is shown only when it has games. Its label comes from the default
 		// translation, not the searching user's.
 		var topWeak = player.Hands.FirstOrDefault(h => h.HandType == HandType.Weak && h.Games > 0);
