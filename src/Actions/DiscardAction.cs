@@ -255,10 +255,9 @@ public class DiscardAction : ActionsBase, IDiscardAction
         var translation = Translation(cultureInfo);
         // The heading is joined directly in front of the formatted template; the template receives
         // both players' history links and then the two scores, in that order.
-        string message = translation.New_discarded_match + string.Format(translation.New_discarded_game_Template,
+        return translation.New_discarded_match + string.Format(translation.New_discarded_game_Template,
             game.PlayerHand1.ToHistoryLink(BotName),
             game.PlayerHand2.ToHistoryLink(BotName),
             game.Score1, game.Score2);
-        return message;
     }
 }

@@ -119,12 +119,10 @@ public class HistoryAction : ActionsBase
     private static string GenerateErrorDetails(string error, Message message)
     {
         var ids = message.GetTelegramIds().ToString();
-        var text = $"{error}" +
-                   $"\n\nSource message ids: {ids}" +
-                   $"\nMessage date: {message.Date}" +
-                   $"\n\nMessage content:\n\n{message.Text}";
-
-        return text;
+        return $"{error}" +
+               $"\n\nSource message ids: {ids}" +
+               $"\nMessage date: {message.Date}" +
+               $"\n\nMessage content:\n\n{message.Text}";
     }
 
     public async Task ShowHandHistoryFilteredAsync(int targetHandId,
