@@ -670,14 +670,14 @@ public class HistoryAction : ActionsBase
         // or Weak.
         var otherHandType = currentRatingType == HandType.Main ? HandType.Weak : HandType.Main;
         // A link to the other hand is added only when that hand has played at least one game.
-        var otherType = player.Hands.FirstOrDefault(h => h.HandType == otherHandType && h.Games > 0);
+        var otherHand = player.Hands.FirstOrDefault(h => h.HandType == otherHandType && h.Games > 0);
 
         var additionalNote = "";
-        if (otherType != null)
+        if (otherHand != null)
         {
             var translation = Translation(null);
-            var text = otherType!.ToHistoryLink(BotName, otherHandType == HandType.Main ? translation.Label_main_hand : translation.Label_weak_hand, false);
-            additionalNote = string.Format(translation.MyInfo_another_rating_link, text, otherType.Rating, RatingName);
+            var text = otherHand!.ToHistoryLink(BotName, otherHandType == HandType.Main ? translation.Label_main_hand : translation.Label_weak_hand, false);
+            additionalNote = string.Format(translation.MyInfo_another_rating_link, text, otherHand.Rating, RatingName);
         }
 
         return additionalNote;
