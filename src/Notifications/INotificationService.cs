@@ -9,7 +9,7 @@ public interface INotificationService
 {
     Task NotifySendMessage(PrivateMessagesModel message, CancellationToken cancellationToken);
     /// <summary>
-    /// isWarning chooses between a warning and a final inactivity notice.
+    /// isFinal chooses between the final inactivity notice (true) and a warning (false).
     /// </summary>
-    Task NotifyInactivePlayerAsync(HandModel hand, bool isWarning, CancellationToken cancellationToken);
+    Task NotifyInactivePlayerAsync(HandModel hand, bool isFinal, CancellationToken cancellationToken);
 }

@@ -19,7 +19,7 @@ public class PushNotificationService : INotificationService
         fcmNotificationService = _fcmNotificationService;
     }
 
-    public async Task NotifyInactivePlayerAsync(HandModel hand, bool isWarning, CancellationToken cancellationToken)
+    public async Task NotifyInactivePlayerAsync(HandModel hand, bool isFinal, CancellationToken cancellationToken)
     {
         var translation = hand.Player.GetTranslation();
 
@@ -27,7 +27,7 @@ public class PushNotificationService : INotificationService
         // warning, the body depends on the hand type. In the final notice, the title depends on it
         // instead. The main hand gets the plain text and every other hand type gets the WeakHand
         // variant.
-        if (!isWarning)
+        if (!isFinal)
         {
             await fcmNotificationService.SendInactiveNotificationAsync(
                 hand.Player,

@@ -31,7 +31,7 @@ public class TelegramNotificationService : INotificationService
         botSettings = _botSettings;
     }
 
-    public async Task NotifyInactivePlayerAsync(HandModel hand, bool isWarning, CancellationToken cancellationToken)
+    public async Task NotifyInactivePlayerAsync(HandModel hand, bool isFinal, CancellationToken cancellationToken)
     {
         logger.LogInformation("Sending inactive warning to {hand}...", hand);
 
@@ -47,7 +47,7 @@ public class TelegramNotificationService : INotificationService
 
         // InactivePlayersTimer passes true for the final notice, whose points it has already taken:
         // this branch stores nothing. The warning below marks the hand, so that it is sent once.
-        if (isWarning)
+        if (isFinal)
         {
             var text = hand.HandType == HandType.Main ? translation.Inactive_notification : translation.Inactive_notification_WeakHand;
             text += string.Format(translation.Inactive_top_explanation, botSettings.Name);
@@ -56,10 +56,10 @@ public class TelegramNotificationService : INotificationService
             return;
         }
 
-        var warningMessageFinal = hand.HandType == HandType.Main ? translation.Inactive_warning : translation.Inactive_warning_WeakHand;
-        warningMessageFinal += string.Format(translation.Inactive_top_explanation, botSettings.Name);
+        var warningMessage = hand.HandType == HandType.Main ? translation.Inactive_warning : translation.Inactive_warning_WeakHand;
+        warningMessage += string.Format(translation.Inactive_top_explanation, botSettings.Name);
 
-        var message = await botClient.SafeRespondPersonalMessage(logger, database, hand.Player.TelegramUserId.Value, warningMessageFinal, cancellationToken);
+        var message = await botClient.SafeRespondPersonalMessage(logger, database, hand.Player.TelegramUserId.Value, warningMessage, cancellationToken);
         // The hand is marked as notified only when a message object comes back, so an unsent
         // notice leaves it unmarked.
         if (message != null)
