@@ -31,9 +31,9 @@ public class TournamentsTimer(IServiceScopeFactory serviceScopeFactory) : Timers
 
         // Each tournament is loaded independently; one load failure is logged and skipped without
         // stopping the rest.
-        foreach (var dbTounament in dbTournaments)
+        foreach (var dbTournament in dbTournaments)
         {
-            var uri = new Uri(dbTounament.Link);
+            var uri = new Uri(dbTournament.Link);
 
             ExternalTournament? externalTournament;
             try
@@ -42,12 +42,12 @@ public class TournamentsTimer(IServiceScopeFactory serviceScopeFactory) : Timers
             }
             catch(Exception exc)
             {
-                logger.LogError("Failed to load tournament {tournament}: {error}", dbTounament, exc.Message);
+                logger.LogError("Failed to load tournament {tournament}: {error}", dbTournament, exc.Message);
                 continue;
             }
 
             // Links the loaded tournament to its stored record before import.
-            externalTournament.DbId = dbTounament.Id;
+            externalTournament.DbId = dbTournament.Id;
 
             // Only completed tournaments are imported; running ones are checked again on the next
             // tick.
@@ -55,13 +55,13 @@ public class TournamentsTimer(IServiceScopeFactory serviceScopeFactory) : Timers
             {
                 // Imported games need a chat destination, so tournaments without Telegram ids are
                 // skipped and logged as critical every run until configured.
-                if (dbTounament.TelegramIds == null)
+                if (dbTournament.TelegramIds == null)
                 {
-                    logger.LogCritical("Tournament {tournament} has not specified Telegram ids!", dbTounament);
+                    logger.LogCritical("Tournament {tournament} has not specified Telegram ids!", dbTournament);
                     continue;
                 }
 
-                await import.RegisterTournamentGamesAsync(externalTournament, dbTounament.TelegramIds.Value, dbTounament.ImportedBy, cancellationToken);
+                await import.RegisterTournamentGamesAsync(externalTournament, dbTournament.TelegramIds.Value, dbTournament.ImportedBy, cancellationToken);
             }
         }
     }
