@@ -335,18 +335,18 @@ namespace ALDENO.ExternalRatings
             // Accepts a bare id, a full profile link, or a link to the mobile site.
             if (!int.TryParse(link, out profileId))
             {
-                var regex = Regex.Match(link, $@"{AbstractRttfProvider.ProfilesUri}(\d+)");
-                if (regex.Success)
+                var match = Regex.Match(link, $@"{AbstractRttfProvider.ProfilesUri}(\d+)");
+                if (match.Success)
                 {
                     // full link
-                    profileId = int.Parse(regex.Groups[1].Value);
+                    profileId = int.Parse(match.Groups[1].Value);
                     return true;
                 }
-                regex = MobileVersionRegex().Match(link);
-                if (regex.Success)
+                match = MobileVersionRegex().Match(link);
+                if (match.Success)
                 {
                     // mobile version link
-                    profileId = int.Parse(regex.Groups[2].Value);
+                    profileId = int.Parse(match.Groups[2].Value);
                     return true;
                 }
                 return false;

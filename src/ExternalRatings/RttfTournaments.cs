@@ -128,11 +128,11 @@ namespace ALDENO.ExternalRatings
             // patterns are anchored at the end, so any other trailing query throws.
             HandType handType = HandType.Main;
             var      leftHandPlayerRegex = new Regex(@"players/(\d+)\?type=(h)$");
-            Match    leftHandPlayerMatch = leftHandPlayerRegex.Match(link);
+            Match    playerMatch = leftHandPlayerRegex.Match(link);
 
-            if (leftHandPlayerMatch.Success)
+            if (playerMatch.Success)
             {
-                if (leftHandPlayerMatch.Groups[2].Value == "h")
+                if (playerMatch.Groups[2].Value == "h")
                 {
                     handType = HandType.Weak;
                 }
@@ -140,16 +140,16 @@ namespace ALDENO.ExternalRatings
             else
             {
                 var mainHandPlayerRegex = new Regex(@"players/(\d+)$");
-                leftHandPlayerMatch = mainHandPlayerRegex.Match(link);
+                playerMatch = mainHandPlayerRegex.Match(link);
 
-                if (!leftHandPlayerMatch.Success)
+                if (!playerMatch.Success)
                 {
                     throw new ArgumentException($"User link {link} does not match the expected format.");
                 }
             }
 
             // A digit run beyond int range throws OverflowException.
-            int userId = int.Parse(leftHandPlayerMatch.Groups[1].Value);
+            int userId = int.Parse(playerMatch.Groups[1].Value);
 
             return (userId, handType);
         }
