@@ -41,16 +41,16 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 
 	public async Task<PlayerModel> MergePlayersAsync(int playerId, PlayerModel mergingPlayer, CancellationToken cancellationToken)
 	{
-		// Step 1: Fetch playerA using playerRepository and Check if playerA exists
-		var playerA = await _playerRepository.GetPlayerAsync(playerId, true, cancellationToken: cancellationToken);
-		if (playerA == null)
+		// Step 1: Fetch player using playerRepository and Check if player exists
+		var player = await _playerRepository.GetPlayerAsync(playerId, true, cancellationToken: cancellationToken);
+		if (player == null)
 		{
 			_logger.LogCritical("Authorized user {userId} not found!", playerId);
 			throw new PlayerNotFoundException(playerId);
 		}
 
 		// Step 2: Determine which player is the source and which is the destination
-		(var playerFrom, var playerTo) = await DetermineMergeSourceAndDestination(mergingPlayer, playerA, cancellationToken);
+		(var playerFrom, var playerTo) = await DetermineMergeSourceAndDestination(mergingPlayer, player, cancellationToken);
 
 		// Step 3: Perform the merge
 		await _database.MergePlayersAsync(playerFrom.Id, playerTo.Id, true, cancellationToken);
@@ -58,7 +58,7 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 		return playerTo;
 	}
 
-	internal async Task<(PlayerModel PlayerA, PlayerModel PlayerB)> DetermineMergeSourceAndDestination(PlayerModel player1, PlayerModel player2, CancellationToken cancellationToken)
+	internal async Task<(PlayerModel PlayerFrom, PlayerModel PlayerTo)> DetermineMergeSourceAndDestination(PlayerModel player1, PlayerModel player2, CancellationToken cancellationToken)
 	{
 		if (player1.Hands.All(h => h.Games == 0))
 			return (player1, player2);
@@ -83,10 +83,10 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 		if (!hand1.IsNotQualified() && hand2.IsNotQualified())
 			return (player2, player1);
 
-		var lastGames1Task = await _gameRepository.GetLatestGamesAsync(hand1.Id, new() { PageSize = 10 }, cancellationToken: cancellationToken);
-		var lastGames2Task = await _gameRepository.GetLatestGamesAsync(hand2.Id, new() { PageSize = 10 }, cancellationToken: cancellationToken);
-		var lastGames1 = lastGames1Task.Item1;
-		var lastGames2 = lastGames2Task.Item1;
+		var lastGames1Result = await _gameRepository.GetLatestGamesAsync(hand1.Id, new() { PageSize = 10 }, cancellationToken: cancellationToken);
+		var lastGames2Result = await _gameRepository.GetLatestGamesAsync(hand2.Id, new() { PageSize = 10 }, cancellationToken: cancellationToken);
+		var lastGames1 = lastGames1Result.Item1;
+		var lastGames2 = lastGames2Result.Item1;
 
 		// A main hand without games counts as the oldest, so its player is the one merged away.
 		var lastGames1Avg = (long)(lastGames1.Average(g => (long?)g.SubmitDate.Ticks) ?? 0);
