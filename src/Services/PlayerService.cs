@@ -41,7 +41,7 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 
 	public async Task<PlayerModel> MergePlayersAsync(int playerId, PlayerModel mergingPlayer, CancellationToken cancellationToken)
 	{
-		// Step 1: Fetch player using playerRepository and Check if player exists
+		// Fetch player using playerRepository and Check if player exists
 		var player = await _playerRepository.GetPlayerAsync(playerId, true, cancellationToken: cancellationToken);
 		if (player == null)
 		{
@@ -49,10 +49,10 @@ public class PlayerService(ILogger<PlayerService> _logger, IPlayerRepository _pl
 			throw new PlayerNotFoundException(playerId);
 		}
 
-		// Step 2: Determine which player is the source and which is the destination
+		// Determine which player is the source and which is the destination
 		(var playerFrom, var playerTo) = await DetermineMergeSourceAndDestination(mergingPlayer, player, cancellationToken);
 
-		// Step 3: Perform the merge
+		// Perform the merge
 		await _database.MergePlayersAsync(playerFrom.Id, playerTo.Id, true, cancellationToken);
 		playerTo = await _playerRepository.GetPlayerAsync(playerTo.Id, true, true, true, cancellationToken);
 		return playerTo;
