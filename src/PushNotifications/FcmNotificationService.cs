@@ -51,9 +51,7 @@ public class FcmNotificationService : IFcmNotificationService
         try
         {
             // Send a message to the device corresponding to the provided registration token.
-            var result = await FirebaseMessaging.DefaultInstance.SendAsync(message, cancellationToken);
-
-            return result;
+            return await FirebaseMessaging.DefaultInstance.SendAsync(message, cancellationToken);
         }
         catch (FirebaseMessagingException fcmException) when (fcmException.ErrorCode == ErrorCode.NotFound)
         {

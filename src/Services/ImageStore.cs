@@ -47,25 +47,22 @@ public class ImageStore(HttpClient _httpClient, IPlayerService _playerService, A
 	public async Task<Guid> SetAvatarImageAsync(int playerId, string url, CancellationToken cancellationToken = default)
 	{
 		var filename = await UploadAvatarAsync(url, cancellationToken);
-		var oldAvatar = await SetUserAvatar(playerId, filename, null, cancellationToken);
 
-		return oldAvatar;
+		return await SetUserAvatar(playerId, filename, null, cancellationToken);
 	}
 
 	public async Task<Guid> SetAvatarImageAsync(int playerId, IFormFile file, CancellationToken cancellationToken = default)
 	{
 		var filename = await UploadAvatarAsync(file, cancellationToken);
-		var oldAvatar = await SetUserAvatar(playerId, filename, null, cancellationToken);
 
-		return oldAvatar;
+		return await SetUserAvatar(playerId, filename, null, cancellationToken);
 	}
 
 	public async Task<Guid> SetAvatarImageAsync(int playerId, Stream stream, string? telegramFileId = null, CancellationToken cancellationToken = default)
 	{
 		var filename = await UploadAvatarAsync(stream, cancellationToken);
-		var oldAvatar = await SetUserAvatar(playerId, filename, telegramFileId, cancellationToken);
 
-		return oldAvatar;
+		return await SetUserAvatar(playerId, filename, telegramFileId, cancellationToken);
 	}
 
 	private async Task<Guid> SetUserAvatar(int playerId, Guid imageName, string? telegramFileId, CancellationToken cancellationToken)
