@@ -269,7 +269,7 @@ namespace ALDENO.Helpers
             {
                 if (Enum.TryParse<TResult>(value, ignoreCase: true, out var enumResult))
                 {
-                    result = (TResult)(object)enumResult;
+                    result = enumResult;
                 }
                 else return false;
             }
