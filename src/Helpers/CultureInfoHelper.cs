@@ -55,7 +55,7 @@ public static class CultureInfoHelper
     {
         // Both hands of every game are counted. The query is enumerated twice, once by Count and
         // once by FirstOrDefault.
-        var languages = games.Select(cmd => cmd.PlayerHand1.LanguageCode).Union(games.Select(cmd => cmd.PlayerHand2.LanguageCode)).Distinct();
+        var languages = games.Select(game => game.PlayerHand1.LanguageCode).Union(games.Select(game => game.PlayerHand2.LanguageCode)).Distinct();
         if (languages.Count() > 1)
         {
             return GetCultureInfo(defaultLanguageCode);

@@ -332,7 +332,7 @@ public class GameMessageGenerator : ActionsBase
 			throw new ArgumentNullException(nameof(commands));
 		}
 
-		var players = commands.Select(g => g.Hand1).Union(commands.Select(g => g.Hand2)).Distinct();
+		var players = commands.Select(cmd => cmd.Hand1).Union(commands.Select(cmd => cmd.Hand2)).Distinct();
 		var languages = commands.Select(cmd => cmd.Hand1.LanguageCode).Union(commands.Select(cmd => cmd.Hand2.LanguageCode)).Distinct(StringComparer.Ordinal);
 
 		CultureInfo cultureInfo = CultureInfoHelper.GetCultureInfo(chatLanguage);
