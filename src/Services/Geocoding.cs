@@ -46,9 +46,7 @@ public class Geocoding : IGeocoding
         var shortLocality = result.AddressComponents.FirstOrDefault(a => a.Types.Contains("locality"))?.LongName;
         var shortRegion = result.AddressComponents.FirstOrDefault(a => a.Types.Contains("administrative_area_level_1"))?.ShortName;
         var shortCountry = result.AddressComponents.FirstOrDefault(a => a.Types.Contains("country"))?.ShortName;
-        var address = string.Join(", ", new[] { shortLocality ?? shortRegion, shortCountry }.Where(s => !string.IsNullOrWhiteSpace(s)));
-
-        return address;
+        return string.Join(", ", new[] { shortLocality ?? shortRegion, shortCountry }.Where(s => !string.IsNullOrWhiteSpace(s)));
     }
 
     #endregion Public Methods
