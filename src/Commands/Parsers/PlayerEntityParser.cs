@@ -53,8 +53,8 @@ public class PlayerEntityParser : IPlayerEntityParser
                 // A plain @mention carries only the handle text, so the player is looked up or
                 // created by that handle without the leading '@'.
                 case MessageEntityType.Mention:
-                    var mentionOrId = GetUsername(message, entityNumber, out type);
-                    model = await _database.GetOrCreatePlayerHandAsync(mentionOrId, type);
+                    var username = GetUsername(message, entityNumber, out type);
+                    model = await _database.GetOrCreatePlayerHandAsync(username, type);
                     break;
 
                 // A text mention carries a User object, so the player is resolved from that user
