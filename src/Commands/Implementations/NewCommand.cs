@@ -36,10 +36,6 @@ public class NewCommand : AbstractCommand
 
     internal override AbstractCommand ParseMessage()
     {
-        //assign service and parser services
-        var db = _databaseSR;
-        var playerParser = _playerEntityParserSR;
-
         // The raw text is stored before the command check, so Model.Command is set even when
         // parsing returns null.
         Model.Command = Message.Text;
@@ -66,11 +62,11 @@ public class NewCommand : AbstractCommand
         {
             // The parse result is ignored, so handType keeps whatever default the parser leaves
             // when no hand is given.
-            playerParser.TryParseHandType(Message, out var handType);
+            _playerEntityParserSR.TryParseHandType(Message, out var handType);
             
             // Blocks on the async player lookup; the player is created if missing and tied to this
             // chat.
-            Model.Hand1 = new(Message.From.GetOrCreatePlayerHandAsync(db, handType, Model.ChatId.Value).Result);
+            Model.Hand1 = new(Message.From.GetOrCreatePlayerHandAsync(_databaseSR, handType, Model.ChatId.Value).Result);
             // The sender registering their own game counts as confirmation for player one.
             Model.IsConfirmed1 = true;
         }
@@ -79,7 +75,7 @@ public class NewCommand : AbstractCommand
             /*          /new username1 username2 7:6
             *               ^your opponent^
             */
-            var opponent = playerParser.ParsePlayerAsync(Message, 1).Result;
+            var opponent = _playerEntityParserSR.ParsePlayerAsync(Message, 1).Result;
             // A null result leaves Hand1 unset and parsing goes on.
             if (opponent != null)
             {
@@ -97,7 +93,7 @@ public class NewCommand : AbstractCommand
             /*          /new username1 username2 7:6
              *                        ^*^
              */
-            var secondPlayer = playerParser.ParsePlayerAsync(Message, nextPlayerSerialNumber).Result;
+            var secondPlayer = _playerEntityParserSR.ParsePlayerAsync(Message, nextPlayerSerialNumber).Result;
             if(secondPlayer != null)
             {
                 Model.Hand2 = secondPlayer;

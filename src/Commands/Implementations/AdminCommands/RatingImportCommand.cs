@@ -30,15 +30,12 @@ namespace ALDENO.Commands.Implementations.AdminCommands
 
         internal override AbstractCommand ParseMessage()
         {
-            var _database = _databaseSR;
-            var _playerEntityParser = _playerEntityParserSR;
-
             Model.Command = Message!.Text!;
             if (Message!.GetCommandName(COMMAND_NAME) is null)
                 return null;
 
             // This blocks on an async call because ParseMessage is synchronous.
-            Model.Owner = Message!.From!.GetOrCreatePlayerAsync(_database, Message!.Chat.Id).Result;
+            Model.Owner = Message!.From!.GetOrCreatePlayerAsync(_databaseSR, Message!.Chat.Id).Result;
 
             // With a single entity no player is given, so the command returns with only Owner set
             // and the action has to cope with missing values.
@@ -49,7 +46,7 @@ namespace ALDENO.Commands.Implementations.AdminCommands
             }
             if (Message.Entities!.Length >= 2)
             {
-                var player = _playerEntityParser!.ParsePlayerAsync(Message, 1).Result;
+                var player = _playerEntityParserSR.ParsePlayerAsync(Message, 1).Result;
                 if (player is not null)
                     Model.Player = player;
                 else
