@@ -297,10 +297,10 @@ namespace ALDENO.Helpers
 
         public static string ToBase64Url(string plainText)
         {
-            var inArray = Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
+            var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
             // URL-safe alphabet without padding so the result fits in links and callback data;
             // FromBase64Url reverses it.
-            return inArray.Replace("+", "-")
+            return base64.Replace("+", "-")
                           .Replace("/", "_")
                           .TrimEnd('=');
         }
