@@ -364,8 +364,7 @@ namespace ALDENO.Helpers
                 }
             }
 
-            pattern = string.Join(' ', patterns);
-            return pattern;
+            return string.Join(' ', patterns);
         }
     }
 }
