@@ -474,17 +474,17 @@ public class NewGameAction : ActionsBase, Abstractions.INewGameAction
 
         // The score is passed as well, so the repository's limit check may depend on the result,
         // not only on the pair.
-        var limitedUserIds = await _gameRepository.ValidateGamesLimitAsync(command.Hand1.HandId, command.Hand2.HandId, command.Score1.Value, command.Score2.Value);
+        var limitedHandIds = await _gameRepository.ValidateGamesLimitAsync(command.Hand1.HandId, command.Hand2.HandId, command.Score1.Value, command.Score2.Value);
 
-        if (limitedUserIds == null)
+        if (limitedHandIds == null)
         {
             return (true, new List<PlayerHand>());
         }
 
         List<PlayerHand> outHands = new ();
-        foreach (var userId in limitedUserIds)
+        foreach (var handId in limitedHandIds)
         {
-            if (command.Hand1.HandId == userId)
+            if (command.Hand1.HandId == handId)
             {
                 outHands.Add(command.Hand1);
             }
