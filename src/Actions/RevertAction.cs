@@ -174,9 +174,9 @@ public class RevertAction(
 	/// The repository performs the revert. Notifications for both players go out only after it has
 	/// succeeded.
 	/// </summary>
-	public async Task<DataProviders.Models.GameModel?> RevertGameAsync(int gameId, int userId, CancellationToken cancellationToken)
+	public async Task<DataProviders.Models.GameModel?> RevertGameAsync(int gameId, int playerId, CancellationToken cancellationToken)
 	{
-		var gameModel = await gameRepository.RevertGameAsync(gameId, userId);
+		var gameModel = await gameRepository.RevertGameAsync(gameId, playerId);
 		if (gameModel == null)
 		{
 			return null;

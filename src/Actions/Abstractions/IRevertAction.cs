@@ -8,10 +8,10 @@ public interface IRevertAction : IAldenoAction
     Task AskRevertAsync(Message message, PlayerModel player, CancellationToken cancellationToken);
     Task RevertAllAsync(CallbackQuery callbackQuery, PlayerModel player, CancellationToken cancellationToken);
     /// <summary>
-    /// Works from raw internal game and user ids and returns the game, with no message or callback
+    /// Works from raw internal game and player ids and returns the game, with no message or callback
     /// needed.
     /// </summary>
-    Task<GameModel> RevertGameAsync(int gameId, int userId, CancellationToken cancellationToken);
+    Task<GameModel> RevertGameAsync(int gameId, int playerId, CancellationToken cancellationToken);
     Task RevertSelectedAsync(CallbackQuery callbackQuery, PlayerModel player, CancellationToken cancellationToken);
     Task SelectGameAsync(CallbackQuery callbackQuery, PlayerModel player, CancellationToken cancellationToken);
 }
