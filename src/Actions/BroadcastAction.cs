@@ -246,7 +246,7 @@ public class BroadcastAction : ActionsBase
         }
         AddDeferred(botClient.AnswerCallbackQuery(callbackQuery.Id, Translation().Confirmation_accepted, cancellationToken: cancellationToken));
         // The prompt text is replaced by the rejection notice, which also removes its buttons.
-        AddDeferred((botClient.SafeEditMessageText(logger, fromId, message.Id, Translation().Broadcast_reject, cancellationToken: cancellationToken)));
+        AddDeferred(botClient.SafeEditMessageText(logger, fromId, message.Id, Translation().Broadcast_reject, cancellationToken: cancellationToken));
 
         await dialog.CompleteAsync(ids, message.Id, command, player.Id);
     }
