@@ -387,23 +387,23 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     /// loser scored. This check must mirror the one in IncreaseQualificationPointsAsync exactly, or
     /// a revert would remove points that were never added.
     /// </summary>
-    private async Task DecreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel looser, decimal score1, decimal score2, DateTime untilDate)
+    private async Task DecreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel loser, decimal score1, decimal score2, DateTime untilDate)
     {
         // The window ends at the game's confirm date, so the game being reverted is itself counted
         // if it was a non-zero win. Example: one earlier non-zero win plus this 3:1 gives a count
         // of 2, which is over the limit of 1, so nothing is removed.
-        var pastNotZeroWinsCount = await GetPastNotZeroWinsCountAsync(context, winner.Id, looser.Id, untilDate - _configuration.QualificationTimeout, untilDate);
-        if (pastNotZeroWinsCount <= (score2 > 0 ? 1 : 0) && (score2 > 0 || HasAnyPastLoss(context, winner.Id, looser.Id, untilDate)))
+        var pastNotZeroWinsCount = await GetPastNotZeroWinsCountAsync(context, winner.Id, loser.Id, untilDate - _configuration.QualificationTimeout, untilDate);
+        if (pastNotZeroWinsCount <= (score2 > 0 ? 1 : 0) && (score2 > 0 || HasAnyPastLoss(context, winner.Id, loser.Id, untilDate)))
         {
             if (score1 != score2)
             {
-                winner.QualificationPoints -= GetWinnerQualificationPoints(looser, score1, score2);
-                looser.QualificationPoints -= GetLooserQualificationPoints(winner, score1, score2);
+                winner.QualificationPoints -= GetWinnerQualificationPoints(loser, score1, score2);
+                loser.QualificationPoints -= GetLoserQualificationPoints(winner, score1, score2);
             }
             else
             {
-                winner.QualificationPoints -= GetEqualsQualificationPoints(looser, score1, score2);
-                looser.QualificationPoints -= GetEqualsQualificationPoints(winner, score1, score2);
+                winner.QualificationPoints -= GetEqualsQualificationPoints(loser, score1, score2);
+                loser.QualificationPoints -= GetEqualsQualificationPoints(winner, score1, score2);
             }
         }
     }
@@ -695,25 +695,25 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     /// Same rule as the revert path. The count runs before the new points are added, and the game
     /// being rated is already confirmed, so it can fall inside its own window.
     /// </summary>
-    private async Task IncreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel looser,
+    private async Task IncreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel loser,
         decimal score1, decimal score2, DateTime untilDate)
     {
-        var pastNotZeroWinsCount = await GetPastNotZeroWinsCountAsync(context, winner.Id, looser.Id, untilDate - _configuration.QualificationTimeout, untilDate);
+        var pastNotZeroWinsCount = await GetPastNotZeroWinsCountAsync(context, winner.Id, loser.Id, untilDate - _configuration.QualificationTimeout, untilDate);
         // Example: a 3:0 win with no earlier game in which the loser scored gives no points to
         // either side. A 3:1 win is allowed while at most one other non-zero win over this
         // opponent falls within the window.
-        if (pastNotZeroWinsCount <= (score2 > 0 ? 1 : 0) && (score2 > 0 || HasAnyPastLoss(context, winner.Id, looser.Id, untilDate)))
+        if (pastNotZeroWinsCount <= (score2 > 0 ? 1 : 0) && (score2 > 0 || HasAnyPastLoss(context, winner.Id, loser.Id, untilDate)))
         {
 
             if (score1 != score2)
             {
-                winner.QualificationPoints += GetWinnerQualificationPoints(looser, score1, score2);
-                looser.QualificationPoints += GetLooserQualificationPoints(winner, score1, score2);
+                winner.QualificationPoints += GetWinnerQualificationPoints(loser, score1, score2);
+                loser.QualificationPoints += GetLoserQualificationPoints(winner, score1, score2);
             }
             else
             {
-                winner.QualificationPoints += GetEqualsQualificationPoints(looser, score1, score2);
-                looser.QualificationPoints += GetEqualsQualificationPoints(winner, score1, score2);
+                winner.QualificationPoints += GetEqualsQualificationPoints(loser, score1, score2);
+                loser.QualificationPoints += GetEqualsQualificationPoints(winner, score1, score2);
             }
         }
     }
@@ -722,17 +722,17 @@ internal class GameRepository : SqlServicesBase, IGameRepository
     /// Points depend on the opponent. An unqualified opponent gives half: 1 for a short game, 2 for
     /// a long one. A qualified opponent gives 2 or 4.
     /// </summary>
-    private static int GetWinnerQualificationPoints(HandModel looser, decimal score1, decimal score2)
+    private static int GetWinnerQualificationPoints(HandModel loser, decimal score1, decimal score2)
     {
         var isLongGame = IsLongGame(score1, score2);
-        if (looser.IsNotQualified())
+        if (loser.IsNotQualified())
         {
             return isLongGame ? 2 : 1;
         }
         return isLongGame ? 4 : 2;
     }
 
-    private static int GetLooserQualificationPoints(HandModel winner, decimal score1, decimal score2)
+    private static int GetLoserQualificationPoints(HandModel winner, decimal score1, decimal score2)
     {
         var isLongGame = IsLongGame(score1, score2);
         if (winner.IsNotQualified())

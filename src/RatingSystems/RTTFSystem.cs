@@ -97,17 +97,17 @@ public class RTTFSystem : IRatingSystem
         }
     }
 
-    static double CalculateDelta(double winnerRating, double looserRating, double tournamentFactor, double scoreFactor)
+    static double CalculateDelta(double winnerRating, double loserRating, double tournamentFactor, double scoreFactor)
     {
         // When the winner is more than the configured difference ahead, neither player's rating
         // changes.
-        if (winnerRating - looserRating > AldenoConfiguration.RttfPlayersDifference)
+        if (winnerRating - loserRating > AldenoConfiguration.RttfPlayersDifference)
         {
             return 0;
         }
         // Example: winner 500 and loser 450, factor 0.35 and score factor 1.2: (100 - 50) / 10 ×
         // 0.35 × 1.2 = 2.1. If the winner leads by more than 100, the delta is negative.
-        return (100 - (winnerRating - looserRating)) / 10 * tournamentFactor * scoreFactor;
+        return (100 - (winnerRating - loserRating)) / 10 * tournamentFactor * scoreFactor;
     }
 
     /// <summary>
