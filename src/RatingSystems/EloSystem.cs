@@ -100,14 +100,14 @@ public class EloSystem : IRatingSystem
         bool canIncreaseRating400)
     {
         // This is true when player 1 leads by more than 400 points.
-        var ratingDelta1 = rating1 - rating2 > 400;
+        var player1LeadsBy400 = rating1 - rating2 > 400;
         delta1 = CalculateDelta(rating1, rating2, score1, score2,
             GetPlayerFactor(rating1, games1, isQualified),
-            firstCalculation && ratingDelta1);
+            firstCalculation && player1LeadsBy400);
 
         // When the stronger player would lose rating, the loss is recomputed with the gap capped
         // at 400. That limits how much the favourite can lose.
-        if (!firstCalculation && ratingDelta1 && delta1 < 0)
+        if (!firstCalculation && player1LeadsBy400 && delta1 < 0)
         {
             delta1 = CalculateDelta(rating1, rating2, score1, score2,
                 GetPlayerFactor(rating1, games1, isQualified),
@@ -116,23 +116,23 @@ public class EloSystem : IRatingSystem
 
         // A favourite by more than 400 points who may not gain from this pairing gets a gain of
         // zero. Losses are still applied.
-        if (ratingDelta1 && !canIncreaseRating400 && delta1 > 0)
+        if (player1LeadsBy400 && !canIncreaseRating400 && delta1 > 0)
         {
             delta1 = 0;
         }
 
-        var ratingDelta2 = rating2 - rating1 > 400;
+        var player2LeadsBy400 = rating2 - rating1 > 400;
         delta2 = CalculateDelta(rating2, rating1, score2, score1,
             GetPlayerFactor(rating2, games2, isQualified),
-            firstCalculation && ratingDelta2);
-        if (!firstCalculation && ratingDelta2 && delta2 < 0)
+            firstCalculation && player2LeadsBy400);
+        if (!firstCalculation && player2LeadsBy400 && delta2 < 0)
         {
             delta2 = CalculateDelta(rating2, rating1, score2, score1,
                 GetPlayerFactor(rating2, games2, isQualified),
                 calculateAs400Difference: true);
         }
 
-        if (ratingDelta2 && !canIncreaseRating400 && delta2 > 0)
+        if (player2LeadsBy400 && !canIncreaseRating400 && delta2 > 0)
         {
             delta2 = 0;
         }
@@ -149,9 +149,9 @@ public class EloSystem : IRatingSystem
 
         // This is the Elo expected score. Equal ratings give 0.5. A player 400 points below gives
         // about 0.09.
-        var ratingDelta = 1 / (1 + (decimal)Math.Pow(10, (double)GetRatingDelta(rating1, rating2, calculateAs400Difference) / 400));
+        var expectedScore = 1 / (1 + (decimal)Math.Pow(10, (double)GetRatingDelta(rating1, rating2, calculateAs400Difference) / 400));
         var gameResult = GetGameResult(score1, score2);
-        return k * (gameResult - ratingDelta);
+        return k * (gameResult - expectedScore);
     }
 
     private static decimal GetRatingDelta(decimal rating1, decimal rating2, bool calculateAs400Difference)
