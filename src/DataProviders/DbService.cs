@@ -228,7 +228,7 @@ namespace ALDENO.DataProviders
             return player;
         }
         public async Task<HandModel> GetOrCreatePlayerHandAsync(long telegramId, string telegramUsername, string name, long telegramChatId,
-            string? languageCode, ALDENO.Types.HandType handType, CancellationToken cancellationToken = default)
+            string? languageCode, HandType handType, CancellationToken cancellationToken = default)
         {
             using var context = GetContext();
             using var transaction = await context.Database.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
@@ -243,7 +243,7 @@ namespace ALDENO.DataProviders
             using var context = GetContext();
             return await GetOrCreatePlayerHandAsync(context, playerId, handType, cancellationToken);
         }
-        public async Task<HandModel> GetOrCreatePlayerHandAsync(string telegramUsername, ALDENO.Types.HandType handType, CancellationToken cancellationToken = default)
+        public async Task<HandModel> GetOrCreatePlayerHandAsync(string telegramUsername, HandType handType, CancellationToken cancellationToken = default)
         {
             using var context = GetContext();
             // Uses the default isolation level, unlike the Telegram-id overloads, which use
