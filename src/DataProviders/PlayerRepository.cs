@@ -180,7 +180,7 @@ internal class PlayerRepository : SqlServicesBase, IPlayerRepository
         // either side are kept, so one hand type yields at most one point per game it took part
         // in. Qualifying and non-valuable games are skipped, so the history shows only rated
         // results.
-        var playerHands = context.Hands
+        var ratingPoints = context.Hands
             .Where(hand => hand.PlayerId == playerId && hand.HandType == handType)
             .SelectMany(hand => context.Games, (hand, game) => new { hand, game })
             .Where(h => h.game.IsValuable && !h.game.IsQualifying &&
@@ -190,7 +190,7 @@ internal class PlayerRepository : SqlServicesBase, IPlayerRepository
                 ? new RatingPoint(h.game.SubmitDate, h.game.StartRatingPlayer1 + h.game.RatingDelta1)
                 : new RatingPoint(h.game.SubmitDate, h.game.StartRatingPlayer2 + h.game.RatingDelta2));
 
-        return await playerHands.ToListAsync(cancellationToken);
+        return await ratingPoints.ToListAsync(cancellationToken);
     }
 
     public async Task<bool> AddFcmTokenAsync(int playerId, string token, CancellationToken cancellationToken)
