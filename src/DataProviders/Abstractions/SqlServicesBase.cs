@@ -117,9 +117,9 @@ namespace ALDENO.DataProviders.Abstractions
                 games2.ForEach(g => g.PlayerHand2Id = handMapping[g.PlayerHand2.Id].Id);
                 (await context.Games.Where(g => g.DiscardedById == removingPlayer.Id)
                     .ToListAsync(cancellationToken)).ForEach(g => g.DiscardedById = replacement.Id);
-                (await context.Imports.Include(g => g.Hand).Where(g => g.Hand.PlayerId == removingPlayer.Id)
+                (await context.Imports.Include(i => i.Hand).Where(i => i.Hand.PlayerId == removingPlayer.Id)
                     .ToListAsync(cancellationToken)).ForEach(i => i.HandId = handMapping[i.Hand.Id].Id);
-                (await context.Imports.Where(g => g.ImportedById == removingPlayer.Id)
+                (await context.Imports.Where(i => i.ImportedById == removingPlayer.Id)
                         .ToListAsync(cancellationToken))
                     .ForEach(i => i.ImportedById = replacement.Id);
                 (await context.Dialogs.Where(d => d.PlayerId == removingPlayer.Id).ToListAsync(cancellationToken))
